@@ -1,0 +1,9 @@
+/// <summary>
+/// Groups used for access control by other code.
+/// </summary>
+public enum AccessGroup
+{
+    AlphaAccess,
+    AlphaLight,
+    AlphaTester
+}

@@ -1,0 +1,6 @@
+/// <summary>
+/// Empty type.
+/// </summary>
+public class Enums
+{
+}

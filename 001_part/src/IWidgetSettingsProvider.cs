@@ -1,0 +1,7 @@
+/// <summary>
+/// Widgets implementing this expose a settings definition.
+/// </summary>
+public interface IWidgetSettingsProvider
+{
+    WidgetSettingsDefinition GetSettingsDefinition();
+}

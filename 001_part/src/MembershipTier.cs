@@ -1,0 +1,8 @@
+/// <summary>
+/// Membership levels that a player account can hold.
+/// </summary>
+public enum MembershipTier
+{
+    Free,
+    Gold
+}

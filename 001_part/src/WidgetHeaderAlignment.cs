@@ -1,0 +1,8 @@
+/// <summary>
+/// Alignment used for a widget's header.
+/// </summary>
+public enum WidgetHeaderAlignment
+{
+    Left,
+    Center
+}

@@ -1,0 +1,12 @@
+/// <summary>
+/// What the workspace opens at launch, if anything.
+/// </summary>
+public enum WorkspaceOpenPreference
+{
+    DoNotOpenAutomatically,
+    DefaultMatchHistory,
+    RememberMatchHistory,
+    DefaultCollections,
+    RememberCollections,
+    RememberToolsAndResources
+}

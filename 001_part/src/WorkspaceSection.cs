@@ -1,0 +1,9 @@
+/// <summary>
+/// Top-level sections of the workspace.
+/// </summary>
+public enum WorkspaceSection
+{
+    Collections,
+    MatchHistory,
+    ToolsAndResources
+}
