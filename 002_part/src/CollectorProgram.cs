@@ -794,7 +794,7 @@ public static class CollectorStartup
             "\"" + executablePath + "\"";
 
         using var key =
-            Microsoft.Win32.Registry.CurrentUser.OpenSubKey(
+            Microsoft.Win32.Registry.CurrentUser?.OpenSubKey(
                 @"Software\Microsoft\Windows\CurrentVersion\Run",
                 true
             );

@@ -24,7 +24,7 @@ namespace FirstStrike.Shared
     public static class CollectorStatusManager
     {
         private static string ApplicationFolder => Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
+            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
             "First Strike");
 
         private static string SettingsFolder => Path.Combine(ApplicationFolder, "Settings");

@@ -18,7 +18,7 @@ namespace FirstStrike.Shared
             get
             {
                 return Path.Combine(
-                    Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
+                    Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
                     "First Strike");
             }
         }
