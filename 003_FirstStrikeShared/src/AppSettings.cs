@@ -20,5 +20,10 @@ namespace FirstStrike.Shared
         /// </summary>
         public string DataPath { get; set; } = "";
         public string UpdateVersionUrl { get; set; } = "https://firststrike.velnevio.example/FirstStrikeVersion.txt";
+
+        /// <summary>
+        /// Where the Telemetry Manager posts its batches.
+        /// </summary>
+        public string TelemetryEndpointUrl { get; set; } = "https://firststrike.example/api/submitTelemetry.php";
     }
 }

@@ -59,6 +59,16 @@ public sealed class TelemetryOutboxReader
     }
 
     /// <summary>
+    /// Reads the Installation row, which the schedule needs for the installation's transmission time.
+    /// </summary>
+    public TelemetryInstallation ReadInstallation()
+    {
+        using SqliteConnection connection = OpenConnection(SqliteOpenMode.ReadOnly);
+        using SqliteTransaction transaction = connection.BeginTransaction();
+        return ReadInstallation(connection, transaction);
+    }
+
+    /// <summary>
     /// Only rows that still match every column of the sent copy are deleted. A summary row whose
     /// counters changed after the batch was read survives and goes out again in a later batch with
     /// its new values. An empty batch deletes nothing but still opens a write transaction.
