@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.IO;
 using UnityEngine;
+using Debug = UnityEngine.Debug;
 
 /// <summary>
 /// Launches the analyzer helper once per call; every path that needs no new process still reports
@@ -35,10 +36,11 @@ public class AnalyzerMGR: MonoBehaviour {
       return;
     }
 
-    // A missing executable and a failed start return without reporting completion, unlike the skip
-    // paths.
+    // A missing executable and a failed start also report completion, as the collector does, so
+    // startup is never left waiting.
     if (!File.Exists(analyzerPath)) {
       Debug.Log($"Analyzer executable not found: {analyzerPath}");
+      ScriptMGR.Instance.programMGR.AnalyzerCompleted();
       return;
     }
 
@@ -52,9 +54,13 @@ public class AnalyzerMGR: MonoBehaviour {
       if (Process.Start(startInfo) != null) {
         Debug.Log("First Strike Analyzer started.");
         ScriptMGR.Instance.programMGR.AnalyzerCompleted();
-      } else Debug.Log("Unable to start First Strike Analyzer.");
+      } else {
+        Debug.Log("Unable to start First Strike Analyzer.");
+        ScriptMGR.Instance.programMGR.AnalyzerCompleted();
+      }
     } catch (System.Exception ex) {
       Debug.Log($"Unable to start Analyzer: {ex}");
+      ScriptMGR.Instance.programMGR.AnalyzerCompleted();
     }
   }
 }

@@ -28,8 +28,8 @@ public class DataTableDefinitionMGR : MonoBehaviour
 
     private readonly DeckTableFieldCatalog deckFieldCatalog = new DeckTableFieldCatalog();
     /// <summary>
-    /// Filterable set to false turns filtering off for a field even when it lists supported
-    /// operators.
+    /// Sortable set to false keeps a field out of the sort choices; a field offers filtering when
+    /// it lists supported operators.
     /// </summary>
     private readonly List<TableFieldDefinition> matchFields = new List<TableFieldDefinition>
     {
@@ -38,14 +38,14 @@ public class DataTableDefinitionMGR : MonoBehaviour
             labelKey: "match.opponent",
             fallbackLabel: "Opponent Name",
             defaultDisplayType: InfoDisplayType.LongText,
-            filterable: true,
-            supportedFilterOperators: new List<TableFilterOperator>
+            sortable: true,
+            filterOperators: new List<TableFilterOperator>
             {
                 TableFilterOperator.Equal,
                 TableFilterOperator.NotEqual,
                 TableFilterOperator.Contains
             },
-            preferredWidth: new FieldWidthOverride
+            widthOverride: new FieldWidthOverride
             {
                 MinWidth = 80f,
                 MaxWidth = 320f,
@@ -58,71 +58,71 @@ public class DataTableDefinitionMGR : MonoBehaviour
             labelKey: "match.event",
             fallbackLabel: "Event Structure",
             defaultDisplayType: InfoDisplayType.LongText,
-            filterable: true,
-            supportedFilterOperators: new List<TableFilterOperator>
+            sortable: true,
+            filterOperators: new List<TableFilterOperator>
             {
                 TableFilterOperator.Equal,
                 TableFilterOperator.NotEqual,
                 TableFilterOperator.Contains
             },
             filterValueSource: TableFilterValueSource.DistinctValues,
-            defaultContentAlignment: TableColumnAlignment.Center,
+            alignmentOverride: TableColumnAlignment.Center,
             sortFallbackLabel: "Event"),
         new TableFieldDefinition(
             fieldId: MatchField.Deck.ToString(),
             labelKey: "match.deck",
             fallbackLabel: "Deck Name",
             defaultDisplayType: InfoDisplayType.LongText,
-            filterable: true,
-            supportedFilterOperators: new List<TableFilterOperator>
+            sortable: true,
+            filterOperators: new List<TableFilterOperator>
             {
                 TableFilterOperator.Equal
             },
-            preferredWidth: new FieldWidthOverride
+            widthOverride: new FieldWidthOverride
             {
                 MinWidth = 80f,
                 MaxWidth = 320f,
                 Behavior = PreferredWidthBehavior.ExpandToContent
             },
             filterValueSource: TableFilterValueSource.DistinctValues,
-            defaultContentAlignment: TableColumnAlignment.Center,
+            alignmentOverride: TableColumnAlignment.Center,
             sortFallbackLabel: "Deck"),
         new TableFieldDefinition(
             fieldId: MatchField.DeckVersion.ToString(),
             labelKey: "match.deck_version",
             fallbackLabel: "Deck Version",
             defaultDisplayType: InfoDisplayType.ShortNumber,
-            filterable: false,
-            supportedFilterOperators: new List<TableFilterOperator>
+            sortable: false,
+            filterOperators: new List<TableFilterOperator>
             {
                 TableFilterOperator.Equal,
                 TableFilterOperator.NotEqual
             },
             filterValueSource: TableFilterValueSource.DistinctValues,
-            defaultContentAlignment: TableColumnAlignment.Center,
+            alignmentOverride: TableColumnAlignment.Center,
             sortFallbackLabel: "DV"),
         new TableFieldDefinition(
             fieldId: MatchField.GameNumber.ToString(),
             labelKey: "match.game_number",
             fallbackLabel: "Game Number",
             defaultDisplayType: InfoDisplayType.ShortNumber,
-            filterable: false,
-            supportedFilterOperators: new List<TableFilterOperator>(),
+            sortable: false,
+            filterOperators: new List<TableFilterOperator>(),
             filterValueSource: TableFilterValueSource.FreeText,
-            defaultContentAlignment: TableColumnAlignment.Center,
+            alignmentOverride: TableColumnAlignment.Center,
             sortFallbackLabel: "GN"),
         new TableFieldDefinition(
             fieldId: MatchField.Result.ToString(),
             labelKey: "match.result",
             fallbackLabel: "Match Result",
             defaultDisplayType: InfoDisplayType.ShortText,
-            filterable: true,
-            supportedFilterOperators: new List<TableFilterOperator>
+            sortable: true,
+            filterOperators: new List<TableFilterOperator>
             {
                 TableFilterOperator.Equal,
                 TableFilterOperator.NotEqual
             },
-            preferredWidth: new FieldWidthOverride
+            widthOverride: new FieldWidthOverride
             {
                 MinWidth = 42f,
                 PreferredWidth = 52f,
@@ -130,7 +130,7 @@ public class DataTableDefinitionMGR : MonoBehaviour
                 Behavior = PreferredWidthBehavior.Fixed
             },
             filterValueSource: TableFilterValueSource.DefinedOptions,
-            defaultContentAlignment: TableColumnAlignment.Center,
+            alignmentOverride: TableColumnAlignment.Center,
             filterValueOptions: new List<TableFilterValueOption>
             {
                 new TableFilterValueOption("Win", "Win"),
@@ -142,8 +142,8 @@ public class DataTableDefinitionMGR : MonoBehaviour
             labelKey: "match.date",
             fallbackLabel: "Match Date",
             defaultDisplayType: InfoDisplayType.Date,
-            filterable: false,
-            supportedFilterOperators: new List<TableFilterOperator>
+            sortable: false,
+            filterOperators: new List<TableFilterOperator>
             {
                 TableFilterOperator.GreaterThanOrEqual,
                 TableFilterOperator.LessThanOrEqual
@@ -155,8 +155,8 @@ public class DataTableDefinitionMGR : MonoBehaviour
             labelKey: "match.start_time",
             fallbackLabel: "Start Time",
             defaultDisplayType: InfoDisplayType.Time,
-            filterable: true,
-            supportedFilterOperators: new List<TableFilterOperator>
+            sortable: true,
+            filterOperators: new List<TableFilterOperator>
             {
                 TableFilterOperator.GreaterThanOrEqual,
                 TableFilterOperator.LessThanOrEqual
@@ -170,8 +170,8 @@ public class DataTableDefinitionMGR : MonoBehaviour
             labelKey: "match.end_time",
             fallbackLabel: "End Time",
             defaultDisplayType: InfoDisplayType.Time,
-            filterable: false,
-            supportedFilterOperators: new List<TableFilterOperator>
+            sortable: false,
+            filterOperators: new List<TableFilterOperator>
             {
                 TableFilterOperator.GreaterThanOrEqual,
                 TableFilterOperator.LessThanOrEqual
@@ -183,21 +183,21 @@ public class DataTableDefinitionMGR : MonoBehaviour
             labelKey: "match.duration",
             fallbackLabel: "Duration",
             defaultDisplayType: InfoDisplayType.Time,
-            filterable: false,
-            supportedFilterOperators: new List<TableFilterOperator>()),
+            sortable: false,
+            filterOperators: new List<TableFilterOperator>()),
         new TableFieldDefinition(
             fieldId: MatchField.ResultReason.ToString(),
             labelKey: "match.result_reason",
             fallbackLabel: "End Trigger",
             defaultDisplayType: InfoDisplayType.ShortText,
-            filterable: false,
-            supportedFilterOperators: new List<TableFilterOperator>
+            sortable: false,
+            filterOperators: new List<TableFilterOperator>
             {
                 TableFilterOperator.Equal,
                 TableFilterOperator.NotEqual
             },
             filterValueSource: TableFilterValueSource.DistinctValues,
-            defaultContentAlignment: TableColumnAlignment.Center,
+            alignmentOverride: TableColumnAlignment.Center,
             sortFallbackLabel: "End")
     };
 

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using FirstStrike.Adapters;
 
 /// <summary>
 /// Adapts a persisted DeckSummary into a generic InfoPanelElement.

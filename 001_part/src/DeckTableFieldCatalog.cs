@@ -167,7 +167,7 @@ public class DeckTableFieldCatalog
             TableFilterValueSource.DistinctValues,
             null,
             TableFilterInputType.Text,
-            abbreviation: "VP"),
+            columnHeaderFallbackLabel: "VP"),
 
         new TableFieldDefinition(
             DeckField.ArenaPrecon.ToString(),
@@ -183,7 +183,7 @@ public class DeckTableFieldCatalog
             "",
             "",
             CreateYesNoOptions(),
-            abbreviation: "AP"),
+            columnHeaderFallbackLabel: "AP"),
 
         new TableFieldDefinition(
             DeckField.ArenaFavorite.ToString(),
@@ -199,7 +199,7 @@ public class DeckTableFieldCatalog
             "",
             "",
             CreateYesNoOptions(),
-            abbreviation: "AF"),
+            columnHeaderFallbackLabel: "AF"),
 
         new TableFieldDefinition(
             DeckField.DesignFormat.ToString(),
@@ -220,7 +220,7 @@ public class DeckTableFieldCatalog
             },
             TableFilterValueSource.DistinctValues,
             TableColumnAlignment.Center,
-            abbreviation: "Format"),
+            columnHeaderFallbackLabel: "Format"),
 
         new TableFieldDefinition(
             DeckField.FirstPlayed.ToString(),
@@ -229,7 +229,7 @@ public class DeckTableFieldCatalog
             InfoDisplayType.DateTime,
             true,
             CreateDateOperators(),
-            inputType: TableFilterInputType.Date),
+            filterInputType: TableFilterInputType.Date),
 
         new TableFieldDefinition(
             DeckField.LastPlayed.ToString(),
@@ -238,7 +238,7 @@ public class DeckTableFieldCatalog
             InfoDisplayType.DateTime,
             true,
              CreateDateOperators(),
-            inputType: TableFilterInputType.Date),
+            filterInputType: TableFilterInputType.Date),
 
         new TableFieldDefinition(
             DeckField.GamesPlayed.ToString(),
@@ -247,7 +247,7 @@ public class DeckTableFieldCatalog
             InfoDisplayType.LongNumber,
             true,
             CreateNumericOperators(),
-            abbreviation: "Games"),
+            columnHeaderFallbackLabel: "Games"),
 
         new TableFieldDefinition(
             DeckField.UniqueOpponents.ToString(),
@@ -256,7 +256,7 @@ public class DeckTableFieldCatalog
             InfoDisplayType.LongNumber,
             true,
             CreateNumericOperators(),
-            abbreviation: "UO"),
+            columnHeaderFallbackLabel: "UO"),
 
         new TableFieldDefinition(
             DeckField.GamesWon.ToString(),
@@ -265,7 +265,7 @@ public class DeckTableFieldCatalog
             InfoDisplayType.LongNumber,
             true,
             CreateNumericOperators(),
-            abbreviation: "Won"),
+            columnHeaderFallbackLabel: "Won"),
 
         new TableFieldDefinition(
             DeckField.GamesLost.ToString(),
@@ -274,7 +274,7 @@ public class DeckTableFieldCatalog
             InfoDisplayType.LongNumber,
             false,
             CreateNumericOperators(),
-            abbreviation: "Lost"),
+            columnHeaderFallbackLabel: "Lost"),
 
         new TableFieldDefinition(
             DeckField.WinRate.ToString(),
@@ -283,7 +283,7 @@ public class DeckTableFieldCatalog
             InfoDisplayType.Percentage,
             true,
             CreateNumericOperators(),
-            abbreviation: "Win %"),
+            columnHeaderFallbackLabel: "Win %"),
 
         new TableFieldDefinition(
             DeckField.EndWithVictory.ToString(),
@@ -292,7 +292,7 @@ public class DeckTableFieldCatalog
             InfoDisplayType.Percentage,
             false,
             CreateNumericOperators(),
-            abbreviation: "EwV"),
+            columnHeaderFallbackLabel: "EwV"),
 
         new TableFieldDefinition(
             DeckField.EndWithConcede.ToString(),
@@ -301,7 +301,7 @@ public class DeckTableFieldCatalog
             InfoDisplayType.Percentage,
             false,
             CreateNumericOperators(),
-            abbreviation: "EwC"),
+            columnHeaderFallbackLabel: "EwC"),
 
         new TableFieldDefinition(
             DeckField.EndWithTimeout.ToString(),
@@ -310,7 +310,7 @@ public class DeckTableFieldCatalog
             InfoDisplayType.Percentage,
             false,
             CreateNumericOperators(),
-            abbreviation: "EwT")
+            columnHeaderFallbackLabel: "EwT")
     };
     }
 

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Text.Json;
-using FirstStrike.Shared.Contracts;
 using UnityEngine;
 using UnityEngine.UIElements;
 
@@ -284,7 +283,7 @@ public class HistoricalDataUI : MonoBehaviour
         if (settings.LocalSource == null)
         {
             settings.LocalSource = string.IsNullOrWhiteSpace(settings.DeckId)
-                ? MultiCardViewerLocalSource.Collection
+                ? MultiCardViewerLocalSource.DeckCollection
                 : MultiCardViewerLocalSource.Deck;
             settingsChanged = true;
         }
@@ -295,12 +294,12 @@ public class HistoricalDataUI : MonoBehaviour
             settingsChanged = true;
         }
 
-        // A one-time change: grid workspaces switch the deck viewer to auto-size. The version is
-        // then set to 1 so this never runs again.
+        // A one-time change: automatic grid workspaces switch the deck viewer to auto-size. The
+        // version is then set to 1 so this never runs again.
         if (settings.SizingVersion < 1)
         {
             if (ScriptMGR.Instance.workspaceMGR.CurrentWorkspace.DisplaySettings.LayoutMode ==
-                WorkspaceLayoutMode.Grid)
+                WorkspaceLayoutMode.Auto)
             {
                 itemConfig.Layout.AutoSize = true;
             }

@@ -1,19 +1,5 @@
 using UnityEngine;
 
-public enum InfoDisplayType
-{
-    ShortText,
-    LongText,
-    ShortNumber,
-    LongNumber,
-    Percentage,
-    Boolean,
-    Date,
-    Time,
-    DateTime,
-    Image
-}
-
 public class InfoDisplayDefinition
 {
     /// <summary>

@@ -242,7 +242,7 @@ public class MembershipMGR : MonoBehaviour
         {
             // Pro takes priority when both transitions happen in the same refresh.
             var badgeDesign = becamePro
-                ? BadgeDesign.Pro
+                ? BadgeDesign.Vanguard
                 : BadgeDesign.Gold;
 
             ScriptMGR.Instance.userSettingsMGR.SetNewBadgeNotice(badgeDesign);

@@ -47,8 +47,8 @@ public class ProgramMGR : MonoBehaviour
         ScriptMGR.Instance.referenceDataMGR.Initialize();
         ScriptMGR.Instance.whatsNewMGR.Initialize();
         ScriptMGR.Instance.telemetryDatabaseMGR.Initialize();
-        ScriptMGR.Instance.collectorMGR.StartCollector();
         ScriptMGR.Instance.updateCanvas.ChangeMessage("Checking Data Collector");
+        ScriptMGR.Instance.collectorMGR.StartCollector();
     }
 
     public void CollectorCompleted()

@@ -63,7 +63,7 @@ public class UserDatabaseMGR : MonoBehaviour
 
         try
         {
-            SettingsStore settings = SettingsStore.LoadOrCreate();
+            AppSettings settings = SettingsStore.LoadOrCreate();
             string databaseDirectory = Path.Combine(settings.DataPath, "Database");
             Directory.CreateDirectory(databaseDirectory);
 

@@ -85,7 +85,7 @@ public class UserSettingsMGR : MonoBehaviour
         if (!Enum.TryParse(value, true, out WhatsNewViewLevel viewLevel))
             return WhatsNewViewLevel.Significant;
 
-        return viewLevel is >= WhatsNewViewLevel.All and <= WhatsNewViewLevel.UserCohort
+        return viewLevel is >= WhatsNewViewLevel.Features and <= WhatsNewViewLevel.All
             ? viewLevel
             : WhatsNewViewLevel.Significant;
     }
@@ -98,7 +98,7 @@ public class UserSettingsMGR : MonoBehaviour
             return false;
         }
 
-        if (viewLevel is < WhatsNewViewLevel.All or > WhatsNewViewLevel.UserCohort)
+        if (viewLevel is < WhatsNewViewLevel.Features or > WhatsNewViewLevel.All)
         {
             Debug.LogWarning($"Invalid What's New view level: {viewLevel}", this);
             return false;

@@ -65,11 +65,15 @@ public class TableFieldDefinition
         string sortFallbackLabel = "",
         IReadOnlyList<TableFilterValueOption> filterValueOptions = null,
         string columnHeaderLabelKey = "",
-        string columnHeaderFallbackLabel = "")
+        string columnHeaderFallbackLabel = "",
+        string filterGroupLabelKey = "",
+        string filterGroupFallbackLabel = "")
     {
         ColumnHeaderFallbackLabel = columnHeaderFallbackLabel;
         ColumnHeaderLabelKey = columnHeaderLabelKey;
         FallbackLabel = fallbackLabel;
+        FilterGroupFallbackLabel = filterGroupFallbackLabel;
+        FilterGroupLabelKey = filterGroupLabelKey;
         FieldId = fieldId;
         FilterValueSource = filterValueSource;
         LabelKey = labelKey;
@@ -90,6 +94,11 @@ public class TableFieldDefinition
     public string ColumnHeaderLabelKey { get; }
     public string FallbackLabel { get; }
     public string FieldId { get; }
+    /// <summary>
+    /// Names the filter group a field belongs to, such as date and time; blank when it has none.
+    /// </summary>
+    public string FilterGroupFallbackLabel { get; }
+    public string FilterGroupLabelKey { get; }
     public string LabelKey { get; }
     public string SortFallbackLabel { get; }
     public string SortLabelKey { get; }

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using FirstStrike.Domain.Reference;
 
 /// <summary>
 /// Routes workspace interactions between UI controls without directly coupling

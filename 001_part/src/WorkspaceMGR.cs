@@ -9,23 +9,6 @@ using System.Text.Json.Serialization;
 using TMPro;
 using UnityEngine;
 
-public enum WorkspaceSection
-{
-    MatchHistory,
-    Collections,
-    ToolsAndResources
-}
-
-public enum WorkspaceOpenPreference
-{
-    DoNotOpenAutomatically,
-    DefaultMatchHistory,
-    DefaultCollections,
-    RememberMatchHistory,
-    RememberCollections,
-    RememberToolsAndResources
-}
-
 public class WorkspaceMGR : MonoBehaviour
 {
     [SerializeField] TMP_Dropdown displayDropdown;

@@ -5,5 +5,6 @@ public enum WorkspaceSection
 {
     Collections,
     MatchHistory,
-    ToolsAndResources
+    ToolsAndResources,
+    None
 }
