@@ -51,6 +51,16 @@ namespace UnityEngine.UIElements
 
         public Button() : this(null) { }
 
+        public Button(Action clickEvent)
+        {
+            clicked += clickEvent;
+            RegisterCallback<ClickEvent>(e =>
+            {
+                if (enabledInHierarchy && OwnsClick(this, e))
+                    clicked?.Invoke();
+            });
+        }
+
         /// <summary>False when the click was meant for a button or toggle nested inside this control.</summary>
         internal static bool OwnsClick(VisualElement control, EventBase e)
         {
@@ -60,16 +70,6 @@ namespace UnityEngine.UIElements
                     return false;
             }
             return true;
-        }
-
-        public Button(Action clickEvent)
-        {
-            clicked += clickEvent;
-            RegisterCallback<ClickEvent>(e =>
-            {
-                if (enabledInHierarchy && OwnsClick(this, e))
-                    clicked?.Invoke();
-            });
         }
     }
 
@@ -216,7 +216,7 @@ namespace UnityEngine.UIElements
                 choiceList.AddRange(value ?? Array.Empty<string>());
                 for (int i = 0; i < choiceList.Count; i++)
                     HierarchyAdd(new RadioButton { text = choiceList[i], group = this, index = i, name = choiceList[i] });
-                SetValueWithoutNotify(value == null ? -1 : this.value);
+                SetValueWithoutNotify(this.value);
             }
         }
 

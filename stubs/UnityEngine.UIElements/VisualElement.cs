@@ -85,7 +85,7 @@ namespace UnityEngine.UIElements
         public int IndexOf(VisualElement element) => contentContainer == this ? children.IndexOf(element) : contentContainer.IndexOf(element);
         public bool Contains(VisualElement child)
         {
-            for (VisualElement e = child; e != null; e = e.hierarchyParent)
+            for (VisualElement e = child?.hierarchyParent; e != null; e = e.hierarchyParent)
             {
                 if (e == this)
                     return true;
@@ -258,7 +258,7 @@ namespace UnityEngine.UIElements
                 list.RemoveAll(c => c.key.Equals(callback));
         }
 
-        /// <summary>Dispatches the event to this element and, when it bubbles, to its ancestors; elements off a panel get nothing.</summary>
+        /// <summary>Dispatches the event to this element and, when it bubbles, to its ancestors; elements off a panel get nothing. A callback's exception is logged.</summary>
         public void SendEvent(EventBase e)
         {
             if (panel == null)
@@ -285,7 +285,7 @@ namespace UnityEngine.UIElements
             e.currentTarget = this;
             foreach (var callback in list.ToArray())
             {
-                callback.call(e);
+                Panel.Guard(() => callback.call(e));
                 if (e.isImmediatePropagationStopped)
                     break;
             }

@@ -26,11 +26,6 @@ namespace UnityEngine
             }
         }
 
-        /// <summary>Clears a trigger (nothing pending in the stand-in).</summary>
-        public void ResetTrigger(string name)
-        {
-        }
-
         internal override void Lifecycle(string message)
         {
             if (message == "OnEnable")

@@ -1,7 +1,4 @@
-// Stand-in for Unity's asset types Texture, Texture2D, Sprite, TextAsset, Material, Shader, RenderTexture, Graphics and ImageConversion (Unity engine core).
-using System;
-using System.Text;
-
+// Stand-in for Unity's asset types Texture, Texture2D, Sprite, TextAsset, Shader, Material, RenderTexture, Graphics and ImageConversion (Unity engine core).
 namespace UnityEngine
 {
     /// <summary>Base of textures.</summary>
@@ -15,12 +12,9 @@ namespace UnityEngine
 
         /// <summary>Wrap mode (kept).</summary>
         public TextureWrapMode wrapMode { get; set; }
-
-        /// <summary>Filter mode (kept).</summary>
-        public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
     }
 
-    /// <summary>A texture with its image bytes (pixels are not decoded).</summary>
+    /// <summary>A texture of a size (pixels are not kept).</summary>
     public class Texture2D : Texture
     {
         /// <summary>Creates a texture of the size.</summary>
@@ -29,15 +23,12 @@ namespace UnityEngine
             this.width = width;
             this.height = height;
         }
-
-        /// <summary>The encoded image this texture was loaded from, if any.</summary>
-        public byte[] EncodedData { get; internal set; }
     }
 
     /// <summary>Loads encoded images into textures.</summary>
     public static class ImageConversion
     {
-        /// <summary>Takes the size of a PNG or JPEG image; false if the bytes are neither.</summary>
+        /// <summary>Takes the size of a PNG or JPEG image (pixels are not kept); false if the bytes are neither.</summary>
         public static bool LoadImage(this Texture2D tex, byte[] data)
         {
             if (data == null || data.Length < 24)
@@ -48,54 +39,36 @@ namespace UnityEngine
             {
                 tex.width = (data[16] << 24) | (data[17] << 16) | (data[18] << 8) | data[19];
                 tex.height = (data[20] << 24) | (data[21] << 16) | (data[22] << 8) | data[23];
-                tex.EncodedData = data;
                 return true;
             }
-            if (data[0] == 0xFF && data[1] == 0xD8)
+            for (int i = 2; data[0] == 0xFF && data[1] == 0xD8 && i + 8 < data.Length;)
             {
-                for (int i = 2; i + 9 < data.Length;)
+                if (data[i] != 0xFF)
                 {
-                    if (data[i] != 0xFF)
-                    {
-                        i++;
-                        continue;
-                    }
-                    byte marker = data[i + 1];
-                    if (marker >= 0xC0 && marker <= 0xC3)
-                    {
-                        tex.height = (data[i + 5] << 8) | data[i + 6];
-                        tex.width = (data[i + 7] << 8) | data[i + 8];
-                        tex.EncodedData = data;
-                        return true;
-                    }
-                    i += 2 + ((data[i + 2] << 8) | data[i + 3]);
+                    i++;
+                    continue;
                 }
+                byte marker = data[i + 1];
+                if (marker >= 0xC0 && marker <= 0xC3)
+                {
+                    tex.height = (data[i + 5] << 8) | data[i + 6];
+                    tex.width = (data[i + 7] << 8) | data[i + 8];
+                    return true;
+                }
+                i += 2 + ((data[i + 2] << 8) | data[i + 3]);
             }
             return false;
         }
     }
 
-    /// <summary>A region of a texture.</summary>
+    /// <summary>An image for uGUI.</summary>
     public class Sprite : Object
     {
-        /// <summary>The texture.</summary>
-        public Texture2D texture { get; private set; }
-
-        /// <summary>The region of the texture.</summary>
-        public Rect rect { get; private set; }
-
-        /// <summary>Creates a sprite from a texture region.</summary>
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => new Sprite { texture = texture, rect = rect, name = texture?.name ?? "" };
     }
 
     /// <summary>A text file asset.</summary>
     public class TextAsset : Object
     {
-        /// <summary>Creates an empty text asset.</summary>
-        public TextAsset() : this("")
-        {
-        }
-
         /// <summary>Creates a text asset with the text.</summary>
         public TextAsset(string text)
         {
@@ -104,11 +77,6 @@ namespace UnityEngine
 
         /// <summary>The file's text.</summary>
         public string text { get; set; }
-
-        private byte[] data;
-
-        /// <summary>The file's bytes.</summary>
-        public byte[] bytes { get => data ?? Encoding.UTF8.GetBytes(text ?? ""); set => data = value; }
 
         /// <inheritdoc/>
         public override string ToString() => text;
@@ -124,6 +92,8 @@ namespace UnityEngine
     /// <summary>A material (a shader with properties).</summary>
     public class Material : Object
     {
+        private readonly Shader shader;
+
         /// <summary>Creates a material for the shader.</summary>
         public Material(Shader shader)
         {
@@ -137,9 +107,6 @@ namespace UnityEngine
             shader = source.shader;
             name = source.name;
         }
-
-        /// <summary>The shader.</summary>
-        public Shader shader { get; set; }
     }
 
     /// <summary>A texture that can be rendered into.</summary>
@@ -150,34 +117,22 @@ namespace UnityEngine
         {
             this.width = width;
             this.height = height;
-            this.format = format;
         }
 
-        /// <summary>Pixel format.</summary>
-        public RenderTextureFormat format { get; }
+        /// <summary>Creates the texture on the GPU (nothing to do here).</summary>
+        public bool Create() => true;
 
-        /// <summary>Whether Create was called and Release not since.</summary>
-        public bool IsCreated() => created;
-
-        private bool created;
-
-        /// <summary>Creates the texture on the GPU (here: marks it created).</summary>
-        public bool Create() => created = true;
-
-        /// <summary>Releases the GPU texture.</summary>
-        public void Release() => created = false;
+        /// <summary>Releases the GPU texture (nothing to do here).</summary>
+        public void Release()
+        {
+        }
     }
 
-    /// <summary>Rendering calls (no rendering in the stand-in).</summary>
+    /// <summary>Rendering calls (nothing is drawn in the stand-in).</summary>
     public static class Graphics
     {
         /// <summary>Copies a texture through a material (nothing is drawn).</summary>
         public static void Blit(Texture source, RenderTexture dest, Material mat)
-        {
-        }
-
-        /// <summary>Copies a texture (nothing is drawn).</summary>
-        public static void Blit(Texture source, RenderTexture dest)
         {
         }
     }

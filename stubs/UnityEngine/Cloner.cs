@@ -49,7 +49,7 @@ namespace UnityEngine
 
         private static GameObject CloneTree(GameObject source, Dictionary<Object, Object> map)
         {
-            var clone = new GameObject(source.name) { tag = source.tag };
+            var clone = new GameObject(source.name);
             clone.SetActive(false);
             map[source] = clone;
             map[source.transform] = clone.transform;
@@ -57,11 +57,8 @@ namespace UnityEngine
             {
                 to.anchorMin = from.anchorMin;
                 to.anchorMax = from.anchorMax;
-                to.pivot = from.pivot;
                 to.offsetMin = from.offsetMin;
                 to.offsetMax = from.offsetMax;
-                to.localPosition = from.localPosition;
-                to.localScale = from.localScale;
             }
             foreach (Component c in source.components)
             {

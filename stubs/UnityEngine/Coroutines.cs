@@ -64,6 +64,7 @@ namespace UnityEngine
     /// <summary>Waits the given seconds of real time.</summary>
     public class WaitForSecondsRealtime : CustomYieldInstruction
     {
+        private readonly float waitTime;
         private float until = -1f;
 
         /// <summary>Waits the given seconds of real time.</summary>
@@ -71,9 +72,6 @@ namespace UnityEngine
         {
             waitTime = time;
         }
-
-        /// <summary>Seconds to wait.</summary>
-        public float waitTime { get; set; }
 
         /// <inheritdoc/>
         public override bool keepWaiting
@@ -92,36 +90,6 @@ namespace UnityEngine
                 return wait;
             }
         }
-    }
-
-    /// <summary>Waits until the predicate is true.</summary>
-    public sealed class WaitUntil : CustomYieldInstruction
-    {
-        private readonly Func<bool> predicate;
-
-        /// <summary>Waits until the predicate is true.</summary>
-        public WaitUntil(Func<bool> predicate)
-        {
-            this.predicate = predicate;
-        }
-
-        /// <inheritdoc/>
-        public override bool keepWaiting => !predicate();
-    }
-
-    /// <summary>Waits while the predicate is true.</summary>
-    public sealed class WaitWhile : CustomYieldInstruction
-    {
-        private readonly Func<bool> predicate;
-
-        /// <summary>Waits while the predicate is true.</summary>
-        public WaitWhile(Func<bool> predicate)
-        {
-            this.predicate = predicate;
-        }
-
-        /// <inheritdoc/>
-        public override bool keepWaiting => predicate();
     }
 
     /// <summary>An operation that finishes later; coroutines can yield it.</summary>

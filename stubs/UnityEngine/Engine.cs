@@ -7,30 +7,11 @@ using UnityEngine.StandIn;
 
 namespace UnityEngine
 {
-    /// <summary>Kind of a log message.</summary>
-    public enum LogType
-    {
-        Error,
-        Assert,
-        Warning,
-        Log,
-        Exception
-    }
-
     /// <summary>The running application.</summary>
     public static class Application
     {
-        /// <summary>Handler of logMessageReceived.</summary>
-        public delegate void LogCallback(string condition, string stackTrace, LogType type);
-
-        /// <summary>Raised for every Debug message.</summary>
-        public static event LogCallback logMessageReceived;
-
         /// <summary>The game's data folder (set by the start).</summary>
         public static string dataPath { get; set; } = Path.Combine(AppContext.BaseDirectory, "Data");
-
-        /// <summary>Folder for data kept between runs (set by the start).</summary>
-        public static string persistentDataPath { get; set; } = Path.Combine(AppContext.BaseDirectory, "Persistent");
 
         /// <summary>File the Debug messages are also appended to, if set (the player log; set by the start).</summary>
         public static string consoleLogPath { get; set; }
@@ -47,13 +28,8 @@ namespace UnityEngine
         /// <summary>Asks the player loop to end.</summary>
         public static void Quit() => PlayerLoop.QuitRequested = true;
 
-        /// <summary>Asks the player loop to end with an exit code.</summary>
-        public static void Quit(int exitCode) => Quit();
-
         /// <summary>Prints the URL (no browser is opened).</summary>
         public static void OpenURL(string url) => Console.WriteLine("OpenURL: " + url);
-
-        internal static void Raise(string condition, string stackTrace, LogType type) => logMessageReceived?.Invoke(condition, stackTrace, type);
     }
 
     /// <summary>Writes messages to the console.</summary>
@@ -61,24 +37,21 @@ namespace UnityEngine
     {
         private static readonly object gate = new object();
 
-        public static void Log(object message) => Write(LogType.Log, message, null);
-        public static void Log(object message, Object context) => Write(LogType.Log, message, null);
-        public static void LogWarning(object message) => Write(LogType.Warning, message, null);
-        public static void LogWarning(object message, Object context) => Write(LogType.Warning, message, null);
-        public static void LogError(object message) => Write(LogType.Error, message, null);
-        public static void LogError(object message, Object context) => Write(LogType.Error, message, null);
-        public static void LogException(Exception exception) => Write(LogType.Exception, exception.GetType().Name + ": " + exception.Message, exception.StackTrace);
+        public static void Log(object message) => Write("Log", message, null);
+        public static void Log(object message, Object context) => Write("Log", message, null);
+        public static void LogWarning(object message) => Write("Warning", message, null);
+        public static void LogWarning(object message, Object context) => Write("Warning", message, null);
+        public static void LogError(object message) => Write("Error", message, null);
+        public static void LogError(object message, Object context) => Write("Error", message, null);
+        public static void LogException(Exception exception) => Write("Exception", exception.GetType().Name + ": " + exception.Message, exception.StackTrace);
         public static void LogException(Exception exception, Object context) => LogException(exception);
-        public static void LogFormat(string format, params object[] args) => Log(string.Format(format, args));
-        public static void LogWarningFormat(string format, params object[] args) => LogWarning(string.Format(format, args));
-        public static void LogErrorFormat(string format, params object[] args) => LogError(string.Format(format, args));
 
-        private static void Write(LogType type, object message, string stackTrace)
+        private static void Write(string type, object message, string stackTrace)
         {
             string text = message?.ToString() ?? "Null";
             lock (gate)
             {
-                Console.WriteLine(type == LogType.Log ? text : $"[{type}] {text}");
+                Console.WriteLine(type == "Log" ? text : $"[{type}] {text}");
                 if (stackTrace != null)
                 {
                     Console.WriteLine(stackTrace);
@@ -88,30 +61,17 @@ namespace UnityEngine
                     File.AppendAllText(Application.consoleLogPath, $"{DateTime.Now:HH:mm:ss.fff} [{type}] {text}{Environment.NewLine}" + (stackTrace != null ? stackTrace + Environment.NewLine : ""));
                 }
             }
-            Application.Raise(text, stackTrace ?? "", type);
         }
     }
 
     /// <summary>Frame time of the player loop.</summary>
     public static class Time
     {
-        /// <summary>Seconds at the start of this frame.</summary>
-        public static float time => PlayerLoop.FrameTime;
-
         /// <summary>Seconds at the start of this frame, unscaled.</summary>
         public static float unscaledTime => PlayerLoop.FrameTime;
 
-        /// <summary>Seconds since the last frame.</summary>
-        public static float deltaTime => PlayerLoop.DeltaTime;
-
-        /// <summary>Seconds since the last frame, unscaled.</summary>
-        public static float unscaledDeltaTime => PlayerLoop.DeltaTime;
-
         /// <summary>Real seconds since start.</summary>
         public static float realtimeSinceStartup => PlayerLoop.RealtimeSinceStartup;
-
-        /// <summary>Number of frames run.</summary>
-        public static int frameCount => PlayerLoop.FrameCount;
     }
 
     /// <summary>A display attached to the machine.</summary>
@@ -177,7 +137,7 @@ namespace UnityEngine
     /// <summary>Loads text assets from the Resources folder (a folder on disk set by the start).</summary>
     public static class Resources
     {
-        private static readonly string[] textExtensions = { ".txt", ".json", ".bytes", ".csv", ".xml", ".html", ".htm", ".yaml", ".md", ".uxml", ".uss" };
+        private static readonly string[] textExtensions = { ".txt", ".json", ".bytes", ".csv", ".xml", ".html", ".htm", ".yaml", ".md" };
 
         /// <summary>Folder that stands for Unity's Resources folders.</summary>
         public static string RootFolder { get; set; } = Path.Combine(AppContext.BaseDirectory, "Resources");
@@ -213,7 +173,7 @@ namespace UnityEngine
             {
                 return null;
             }
-            return new TextAsset(File.ReadAllText(file)) { name = Path.GetFileNameWithoutExtension(file), bytes = File.ReadAllBytes(file) } as T;
+            return new TextAsset(File.ReadAllText(file)) { name = Path.GetFileNameWithoutExtension(file) } as T;
         }
     }
 }

@@ -30,15 +30,6 @@ namespace UnityEngine
         /// <summary>Cancels the pending invokes of the named method.</summary>
         public void CancelInvoke(string methodName) => PlayerLoop.CancelInvokes(this, methodName);
 
-        /// <summary>Whether any invoke is pending.</summary>
-        public bool IsInvoking() => PlayerLoop.IsInvoking(this, null);
-
-        /// <summary>Whether an invoke of the named method is pending.</summary>
-        public bool IsInvoking(string methodName) => PlayerLoop.IsInvoking(this, methodName);
-
-        /// <summary>Writes a message to the log.</summary>
-        public static void print(object message) => Debug.Log(message);
-
         internal override void Lifecycle(string message)
         {
             if (message == "Start")

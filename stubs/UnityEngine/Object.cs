@@ -27,9 +27,6 @@ namespace UnityEngine
         /// <summary>Clones an object under a parent.</summary>
         public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Cloner.Clone(original, parent);
 
-        /// <summary>Clones an object under a parent.</summary>
-        public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object => (T)Cloner.Clone(original, parent);
-
         /// <summary>Any active object of the type in the scene, or null.</summary>
         public static T FindAnyObjectByType<T>() where T : Object
         {
@@ -97,9 +94,6 @@ namespace UnityEngine
 
         /// <summary>First component of the type on the GameObject.</summary>
         public T GetComponent<T>() => owner.GetComponent<T>();
-
-        /// <summary>Looks for a component of the type.</summary>
-        public bool TryGetComponent<T>(out T component) => owner.TryGetComponent(out component);
     }
 
     /// <summary>A component that can be enabled or disabled.</summary>
@@ -107,9 +101,9 @@ namespace UnityEngine
     {
         private bool isEnabled = true;
         internal bool awoken;
+        internal bool live;
 
         internal bool enabledRaw { set => isEnabled = value; }
-        internal bool live;
 
         /// <summary>Enabled behaviours get updates; changing it sends OnEnable/OnDisable.</summary>
         public bool enabled
@@ -226,29 +220,8 @@ namespace UnityEngine
             return null;
         }
 
-        /// <summary>Looks for a component of the type.</summary>
-        public bool TryGetComponent<T>(out T component)
-        {
-            component = GetComponent<T>();
-            return component != null;
-        }
-
-        /// <summary>All components of the type.</summary>
-        public T[] GetComponents<T>()
-        {
-            var list = new List<T>();
-            foreach (Component c in components)
-            {
-                if (c is T t && !c.destroyed)
-                {
-                    list.Add(t);
-                }
-            }
-            return list.ToArray();
-        }
-
         /// <summary>Calls the named method on every MonoBehaviour of this object.</summary>
-        public void SendMessage(string methodName)
+        internal void SendMessage(string methodName)
         {
             foreach (Component c in components.ToArray())
             {

@@ -82,8 +82,6 @@ namespace UnityEngine.StandIn
 
         internal static float FrameTime { get; private set; }
 
-        internal static float DeltaTime { get; private set; }
-
         internal static bool IsMainThread => Environment.CurrentManagedThreadId == mainThreadId;
 
         private static bool Loading => FrameCount == 0;
@@ -163,12 +161,11 @@ namespace UnityEngine.StandIn
             ExecutionOrder.Clear();
             FrameCount = 0;
             FrameTime = 0f;
-            DeltaTime = 0f;
             QuitRequested = false;
             clock = Stopwatch.StartNew();
         }
 
-        /// <summary>Runs one frame: Awake/OnEnable of new objects, Start, Update, coroutines, posted work, LateUpdate, timers, FrameUpdate, end-of-frame coroutines, destroys.</summary>
+        /// <summary>Runs one frame: Awake/OnEnable of new objects, Start (then OnApplicationFocus(true) in the first frame), Update, coroutines, posted work, LateUpdate, timers, FrameUpdate, end-of-frame coroutines, destroys.</summary>
         public static void RunFrame()
         {
             if (SynchronizationContext.Current != context || !IsMainThread)
@@ -176,19 +173,13 @@ namespace UnityEngine.StandIn
                 Install();
             }
             FrameCount++;
-            float now = RealtimeSinceStartup;
-            DeltaTime = FrameCount == 1 ? 0f : now - FrameTime;
-            FrameTime = now;
+            FrameTime = RealtimeSinceStartup;
             inFrame = true;
             try
             {
                 foreach (Behaviour b in Ordered(b => !b.awoken && b.owner.activeInHierarchy))
                 {
                     Refresh(b);
-                }
-                if (FrameCount == 1)
-                {
-                    SetFocus(true);
                 }
                 foreach (Behaviour b in Ordered(b => b.live && b is MonoBehaviour mb && !mb.started))
                 {
@@ -198,6 +189,10 @@ namespace UnityEngine.StandIn
                         mb.started = true;
                         mb.Lifecycle("Start");
                     }
+                }
+                if (FrameCount == 1)
+                {
+                    SetFocus(true);
                 }
                 SendToStarted("Update");
                 RunRoutines(false);
@@ -378,9 +373,6 @@ namespace UnityEngine.StandIn
 
         internal static void CancelInvokes(Behaviour owner, string method) =>
             timers.RemoveAll(t => t.Owner == owner && t.Method != null && (method == null || t.Method == method));
-
-        internal static bool IsInvoking(Behaviour owner, string method) =>
-            timers.Any(t => t.Owner == owner && t.Method != null && (method == null || t.Method == method));
 
         internal static void CancelTimers(Behaviour owner) => timers.RemoveAll(t => t.Owner == owner);
 
