@@ -1,0 +1,105 @@
+using Microsoft.AspNetCore.Builder;
+using FirstStrike.Backend;
+using FirstStrike.DashboardStart;
+using UnityEngine.Networking;
+using UnityEngine.StandIn;
+
+/// <summary>
+/// One Dashboard start in this process: a temporary home (LocalApplicationData), an install folder
+/// with the built helpers, the backend stand-in on a free port, and the scene on the player loop.
+/// </summary>
+public sealed class DashboardRun : IDisposable
+{
+    private readonly string previousDataHome = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+    private readonly string previousHostMap = Environment.GetEnvironmentVariable(HostMap.Variable);
+    private readonly WebApplication backend;
+
+    public DashboardRun()
+    {
+        Root = Directory.CreateTempSubdirectory("fs-dash-").FullName;
+        // GetFolderPath answers "" for a folder that does not exist yet.
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateDirectory(Path.Combine(Root, "share")).FullName);
+        backend = BackendProgram.Build(["--urls", "http://127.0.0.1:0", "--storage", Path.Combine(Root, "backend"), "--Logging:LogLevel:Default", "Warning"]);
+        Task.Run(() => backend.StartAsync()).GetAwaiter().GetResult();
+        Environment.SetEnvironmentVariable(HostMap.Variable, "*=" + backend.Urls.First());
+        Install = Path.Combine(Root, "install");
+        DataPath = Path.Combine(Root, "data");
+    }
+
+    public string Root { get; }
+
+    public string Install { get; }
+
+    public string DataPath { get; }
+
+    public string ArenaLog => Path.Combine(Root, "arena", "Player.log");
+
+    public DashboardScene Scene { get; private set; }
+
+    /// <summary>Writes the settings and the game's log (with detailed logs on or off) as a user's machine would hold them.</summary>
+    public void Prepare(bool arenaIntegration = true, bool detailedLogs = true)
+    {
+        AppSettings settings = SettingsStore.LoadOrCreate();
+        settings.DataPath = DataPath;
+        settings.ArenaIntegrationEnabled = arenaIntegration;
+        settings.TelemetryEndpointUrl = backend.Urls.First() + "/api/submitTelemetry.php";
+        SettingsStore.Save(settings);
+        Directory.CreateDirectory(Path.GetDirectoryName(ArenaLog));
+        File.WriteAllText(ArenaLog, $"DETAILED LOGS: {(detailedLogs ? "ENABLED" : "DISABLED")}\n");
+        File.WriteAllText(Path.Combine(SettingsStore.SettingsFolder, "CollectorConfig.json"),
+            $"{{\"ConfigVersion\": 1, \"ArenaLogPath\": \"{ArenaLog}\", \"PreviousArenaLogPath\": \"{ArenaLog}.prev\"}}");
+    }
+
+    /// <summary>Builds the install folder, loads the scene and runs frames until only the canvas is showing.</summary>
+    public void StartUntilScreen(string canvas, int seconds = 120)
+    {
+        Scene = DashboardScene.Load(DashboardInstall.Build(Install));
+        var limit = DateTime.UtcNow.AddSeconds(seconds);
+        while (!Scene.ActiveCanvases.SequenceEqual([canvas]))
+        {
+            if (DateTime.UtcNow > limit)
+            {
+                throw new TimeoutException($"Waiting for {canvas}; showing: {string.Join(", ", Scene.ActiveCanvases)}; status: {Scene.UpdateStatus}");
+            }
+            PlayerLoop.RunFrame();
+            Thread.Sleep(10);
+        }
+    }
+
+    /// <summary>The helper programs (by name) running from this run's install folder.</summary>
+    public List<string> Helpers()
+    {
+        var running = DashboardInstall.RunningHelpers(Install);
+        var names = running.Select(p => p.ProcessName).OrderBy(n => n).ToList();
+        running.ForEach(p => p.Dispose());
+        return names;
+    }
+
+    public void Dispose()
+    {
+        PlayerLoop.Reset();
+        // The player loop made this thread its main thread; waits below must not need it.
+        SynchronizationContext.SetSynchronizationContext(null);
+        DashboardInstall.StopHelpers(Install);
+        Task.Run(async () =>
+        {
+            await backend.StopAsync();
+            await backend.DisposeAsync();
+        }).GetAwaiter().GetResult();
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", previousDataHome);
+        Environment.SetEnvironmentVariable(HostMap.Variable, previousHostMap);
+        try
+        {
+            Directory.Delete(Root, true);
+        }
+        catch (IOException)
+        {
+        }
+    }
+}
+
+/// <summary>The player loop and the environment are process-wide: the Dashboard tests run one at a time.</summary>
+[CollectionDefinition("Dashboard", DisableParallelization = true)]
+public sealed class DashboardCollection
+{
+}
