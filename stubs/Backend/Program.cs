@@ -23,12 +23,14 @@ public static class BackendProgram
         string storage = Path.GetFullPath(app.Configuration["storage"] ?? Path.Combine(AppContext.BaseDirectory, "Storage"));
         string staticFolder = Directory.CreateDirectory(Path.Combine(AppContext.BaseDirectory, "static")).FullName;
         TelemetryIntake telemetry = new(Path.Combine(storage, "Telemetry"));
+        Players players = new(Path.Combine(storage, "Players"));
 
         // Files under stubs/Backend/static, e.g. /FirstStrikeVersion.txt.
         app.UseStaticFiles(new StaticFileOptions { FileProvider = new PhysicalFileProvider(staticFolder) });
 
         app.MapPost("/api/submitTelemetry.php", telemetry.SubmitAsync);
         app.MapGet("/stub/telemetry", telemetry.List);
+        Players.Map(app, players);
 
         return app;
     }
