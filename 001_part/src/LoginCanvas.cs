@@ -196,10 +196,10 @@ public class LoginCanvas : MonoBehaviour
         }
     }
 
-    //Records an authentication error
-    private void RecordError()
+    //Records an authentication error, or the given (account) error
+    private void RecordError(string message = null)
     {
-        string message = ScriptMGR.Instance.authenticationMGR.LastError;
+        message ??= ScriptMGR.Instance.authenticationMGR.LastError;
         Debug.LogWarning(message);
         errorMessage.text = message;
     }
@@ -298,7 +298,7 @@ public class LoginCanvas : MonoBehaviour
         {
             // Leaves the submit button disabled here, unlike the LoginCompleted failure path
             // below.
-            RecordError();
+            RecordError(ScriptMGR.Instance.accountMGR.LastError);
             return false;
         }
 

@@ -18,6 +18,9 @@ public sealed class Player
 
     /// <summary>"Free" until a test's own call (POST /stub/tier) sets "Gold" or "Vanguard".</summary>
     public string Tier { get; set; } = "Free";
+
+    /// <summary>The First Strike account (Accounts.cs), null until resolveAccount creates it.</summary>
+    public Account? Account { get; set; }
 }
 
 /// <summary>
@@ -59,6 +62,15 @@ public sealed class Players
     public Player? FindByUsername(string username)
     {
         return Where(p => string.Equals(p.Username, username, StringComparison.OrdinalIgnoreCase));
+    }
+
+    /// <summary>A snapshot of every player.</summary>
+    public List<Player> All()
+    {
+        lock (all)
+        {
+            return [.. all];
+        }
     }
 
     /// <summary>Writes every player to its file.</summary>
@@ -220,7 +232,7 @@ public sealed class Players
         return Convert.ToHexString(RandomNumberGenerator.GetBytes(24)).ToLowerInvariant();
     }
 
-    private static string Hash(string password)
+    internal static string Hash(string password)
     {
         return Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(password)));
     }

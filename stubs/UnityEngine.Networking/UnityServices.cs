@@ -1,5 +1,6 @@
 // Stands in for Unity Gaming Services Core and Authentication: a sign-in service whose accounts live in the backend stand-in (POST /auth/*).
 using System;
+using System.IO;
 using System.Net.Http;
 using System.Text;
 using System.Text.Json;
@@ -12,9 +13,10 @@ namespace Unity.Services.Core
     /// <summary>Starts the services.</summary>
     public static class UnityServices
     {
-        /// <summary>Completes at once: the stand-in needs no set-up.</summary>
+        /// <summary>Completes at once; the sign-in starts signed out, with the session token kept by an earlier start.</summary>
         public static Task InitializeAsync()
         {
+            Unity.Services.Authentication.AuthenticationService.Instance.Start();
             return Task.CompletedTask;
         }
     }
@@ -106,8 +108,37 @@ namespace Unity.Services.Authentication
             PlayerId = null;
             if (clearCredentials)
             {
-                SessionToken = null;
+                KeepSessionToken(null);
             }
+        }
+
+        /// <summary>
+        /// The session token is kept between starts as Unity keeps it in the player's preferences:
+        /// in a file under LocalApplicationData (XDG_DATA_HOME on Linux).
+        /// </summary>
+        private static string SessionTokenFile => Path.Combine(
+            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.DoNotVerify),
+            "unity3d", "SessionToken");
+
+        /// <summary>A start of the services: signed out, with the kept session token.</summary>
+        internal void Start()
+        {
+            AccessToken = null;
+            PlayerId = null;
+            SessionToken = File.Exists(SessionTokenFile) ? File.ReadAllText(SessionTokenFile).Trim() : null;
+        }
+
+        private void KeepSessionToken(string token)
+        {
+            SessionToken = token;
+            if (string.IsNullOrEmpty(token))
+            {
+                File.Delete(SessionTokenFile);
+                return;
+            }
+
+            Directory.CreateDirectory(Path.GetDirectoryName(SessionTokenFile));
+            File.WriteAllText(SessionTokenFile, token);
         }
 
         private async Task SignIn(string path, Credentials credentials)
@@ -115,7 +146,7 @@ namespace Unity.Services.Authentication
             Session session = await Post(path, credentials);
             AccessToken = session.AccessToken;
             PlayerId = session.PlayerId;
-            SessionToken = session.SessionToken;
+            KeepSessionToken(session.SessionToken);
         }
 
         private async Task<Session> Post(string path, Credentials credentials)
