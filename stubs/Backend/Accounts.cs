@@ -106,7 +106,7 @@ public static class Accounts
                 account.PendingRecoveryEmail = email;
                 account.VerificationToken = NewToken();
                 Mail(mails, email, "Verify your First Strike recovery e-mail",
-                    $"Follow this link to verify {email} as the recovery address of {account.FirstStrikeName}:",
+                    $"Follow this link to verify {email} as your First Strike recovery address:",
                     $"{request.Scheme}://{request.Host}/api/verifyRecoveryEmail.php?token={account.VerificationToken}");
                 return Answer(account);
             }));
