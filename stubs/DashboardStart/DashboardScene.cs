@@ -65,8 +65,37 @@ namespace FirstStrike.DashboardStart
             ["minorItemPrefab"] = typeof(WhatsNewDisplay)
         };
 
+        /// <summary>
+        /// The value events the scene wires in the inspector: a control field's onValueChanged calls the
+        /// screen's method (with the new value when the method takes one).
+        /// </summary>
+        private static readonly (Type Owner, string Control, string Method)[] ValueEvents =
+        {
+            (typeof(LoginCanvas), "userNameInput", nameof(LoginCanvas.UserNameCheck)),
+            (typeof(LoginCanvas), "passwordInput", nameof(LoginCanvas.PasswordCheck)),
+            (typeof(LoginCanvas), "recoveryEmailInput", nameof(LoginCanvas.RecoveryEmailCheck)),
+            (typeof(AccountSettingsCanvas), "displayNameInput", nameof(AccountSettingsCanvas.DisplayNameCheck)),
+            (typeof(AccountSettingsCanvas), "recoveryEmailInput", nameof(AccountSettingsCanvas.RecoveryEmailCheck)),
+            (typeof(AccountSettingsCanvas), "currentPasswordInput", nameof(AccountSettingsCanvas.PasswordCheck)),
+            (typeof(AccountSettingsCanvas), "newPasswordInput", nameof(AccountSettingsCanvas.PasswordCheck)),
+            (typeof(AccountSettingsCanvas), "confirmPasswordInput", nameof(AccountSettingsCanvas.PasswordCheck)),
+            (typeof(AlphaCanvas), "alphaAcknowledgement", nameof(AlphaCanvas.CompleteCheck)),
+            (typeof(AlphaCanvas), "dataSharingAcknowledgement", nameof(AlphaCanvas.CompleteCheck)),
+            (typeof(AlphaCanvas), "ageVerification", nameof(AlphaCanvas.CompleteCheck)),
+            (typeof(ArenaAccounts), "noneToggle", nameof(ArenaAccounts.NoneSelected)),
+            (typeof(SettingsSwitcher), "settingsOptions", nameof(SettingsSwitcher.SettingsOptionSelected)),
+            (typeof(TutorialMGR), "tutorialOptions", nameof(TutorialMGR.TutorialOptionSelected)),
+            (typeof(WhatsNewCanvas), "featuresToggle", nameof(WhatsNewCanvas.ShowOnlyNewFeatures)),
+            (typeof(WhatsNewCanvas), "significantToggle", nameof(WhatsNewCanvas.ShowSignificantChanges)),
+            (typeof(WhatsNewCanvas), "allToggle", nameof(WhatsNewCanvas.ShowAllChanges)),
+            (typeof(WorkspaceMGR), "displayDropdown", nameof(WorkspaceMGR.SelectDisplay)),
+            (typeof(CardOfTheDay), "languages", nameof(CardOfTheDay.SetPreferredLanguage)),
+            (typeof(CardOfTheDay), "ratingsAlways", nameof(CardOfTheDay.SetCommunityRatingsAlwaysShow))
+        };
+
         private readonly Dictionary<Type, Component> singletons = new Dictionary<Type, Component>();
         private readonly Dictionary<string, GameObject> canvases = new Dictionary<string, GameObject>();
+        private Dictionary<string, GameObject> headers;
         private readonly Queue<Component> unfilled = new Queue<Component>();
         private readonly Dictionary<string, string> assetFiles;
         private readonly Assembly dashboard = typeof(ScriptMGR).Assembly;
@@ -95,6 +124,13 @@ namespace FirstStrike.DashboardStart
 
         /// <summary>The canvas object of a CanvasMGR field name (or extra canvas name).</summary>
         public GameObject Canvas(string name) => canvases[name];
+
+        /// <summary>Whether the scene has a canvas of that name.</summary>
+        public bool HasCanvas(string name) => canvases.ContainsKey(name);
+
+        /// <summary>What the user sees: the background with its header, the active menu headers, then the active canvases.</summary>
+        public IEnumerable<GameObject> ShownObjects() =>
+            new[] { singletons[typeof(DefaultHeader)].gameObject }.Concat(headers.Values).Concat(canvases.Values).Where(go => go != null && go.activeInHierarchy);
 
         /// <summary>
         /// Resets the player loop and builds the scene. dataPath becomes Application.dataPath;
@@ -134,7 +170,7 @@ namespace FirstStrike.DashboardStart
             Add(singletons[typeof(DefaultHeader)].gameObject, typeof(BackgroundCanvas));
 
             // Headers and canvases, inactive at load but the update and download screens, which hide themselves in Start.
-            var headers = HeaderNames.ToDictionary(n => n, n => Inactive(new GameObject(n)));
+            headers = HeaderNames.ToDictionary(n => n, n => Inactive(new GameObject(n)));
             Add(headers["dataHeader"], typeof(DataHeader));
             foreach ((string name, Type screen, string display, string list) in CanvasTable)
             {
@@ -245,6 +281,10 @@ namespace FirstStrike.DashboardStart
                     }
                 }
             }
+            foreach ((Type _, string control, string method) in ValueEvents.Where(e => e.Owner == owner.GetType()))
+            {
+                Wire(owner, control, method);
+            }
             if (owner is RatingsBar bar)
             {
                 string kind = bar.name.Replace("Ratings", "");
@@ -255,6 +295,25 @@ namespace FirstStrike.DashboardStart
             {
                 var languages = (TMP_Dropdown)typeof(CardOfTheDay).GetField("languages", BindingFlags.Instance | BindingFlags.NonPublic)?.GetValue(owner);
                 languages?.options.AddRange(Enum.GetNames(typeof(LanguageVersion)).Select(n => new TMP_Dropdown.OptionData(n)));
+            }
+        }
+
+        private static void Wire(Component owner, string control, string methodName)
+        {
+            FieldInfo field = owner.GetType().GetField(control, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+            MethodInfo method = owner.GetType().GetMethod(methodName, BindingFlags.Instance | BindingFlags.Public);
+            void Call(object value) => method.Invoke(owner, method.GetParameters().Length == 0 ? Array.Empty<object>() : new[] { value });
+            switch (field?.GetValue(owner))
+            {
+                case TMP_InputField input:
+                    input.onValueChanged.AddListener(v => Call(v));
+                    break;
+                case UnityEngine.UI.Toggle toggle:
+                    toggle.onValueChanged.AddListener(v => Call(v));
+                    break;
+                case TMP_Dropdown dropdown:
+                    dropdown.onValueChanged.AddListener(v => Call(v));
+                    break;
             }
         }
 

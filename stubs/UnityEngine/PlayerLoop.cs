@@ -253,6 +253,9 @@ namespace UnityEngine.StandIn
 
         internal static IEnumerable<GameObject> SceneObjects() => objects.Where(go => !go.destroyed && !go.IsPrefab).ToArray();
 
+        /// <summary>The live components of the scene's objects (the start's commands look them up).</summary>
+        public static IEnumerable<Component> SceneComponents() => SceneObjects().SelectMany(go => go.components.Where(c => !c.destroyed)).ToArray();
+
         internal static void Added(Component c)
         {
             if (c is Behaviour b)

@@ -66,6 +66,18 @@ public sealed class DashboardRun : IDisposable
         }
     }
 
+    /// <summary>Carries out the start's command lines on the player loop, as the user types them; returns what they printed.</summary>
+    public string Commands(params string[] lines)
+    {
+        var output = new StringWriter();
+        var commands = new DashboardCommands(Scene, output);
+        foreach (string line in lines)
+        {
+            commands.Execute(line);
+        }
+        return output.ToString();
+    }
+
     /// <summary>The helper programs (by name) running from this run's install folder.</summary>
     public List<string> Helpers()
     {

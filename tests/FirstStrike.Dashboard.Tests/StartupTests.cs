@@ -20,6 +20,26 @@ public class StartupTests
     }
 
     [Fact]
+    public void TheStartsCommandsPressSetAndShowAndRefuseWhatTheSceneLacks()
+    {
+        using var run = new DashboardRun();
+        run.Prepare();
+        run.StartUntilScreen("loginCanvas");
+
+        string output = run.Commands("press LoginCanvas.LoginPressed", "show", "set LoginCanvas.userNameInput \"a player\"",
+            "set LoginCanvas.passwordInput secret", "show", "press NoSuch.Thing", "press LoginCanvas.Nothing", "set LoginCanvas.errorMessage x");
+
+        string[] shows = output.Split("> show");
+        Assert.Contains("button loginFunction (disabled)", shows[1]);
+        Assert.Contains("input userNameInput: \"a player\"", shows[2]);
+        // The inputs' value events run the screen's checks, which unlock the login button.
+        Assert.Contains("button loginFunction\n", shows[2].Replace("\r", ""));
+        Assert.Contains("failed: no NoSuch in the scene", output);
+        Assert.Contains("failed: LoginCanvas has no public method Nothing with no parameter", output);
+        Assert.Contains("failed: errorMessage is a TextMeshProUGUI, not an input field, toggle or dropdown", output);
+    }
+
+    [Fact]
     public void WithArenaIntegrationOffItGoesToLoginWithoutTheCollector()
     {
         using var run = new DashboardRun();
