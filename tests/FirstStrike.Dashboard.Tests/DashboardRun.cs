@@ -78,6 +78,31 @@ public sealed class DashboardRun : IDisposable
         return output.ToString();
     }
 
+    /// <summary>
+    /// From the login screen: creates the account, then walks setup (name from the credentials, alpha
+    /// screening, the Arena accounts review when the Analyzer has found accounts) to the main menu.
+    /// </summary>
+    public string SignUpToMainMenu(string username, string password)
+    {
+        string output = Commands("wait loginCanvas", "press LoginCanvas.CreatePressed", $"set LoginCanvas.userNameInput \"{username}\"",
+            $"set LoginCanvas.passwordInput \"{password}\"", "press LoginCanvas.CreatePressed", "wait nameSelectionCanvas",
+            "press NameSelection.UseCredentialsPressed", "wait alphaScreening", "set AlphaCanvas.alphaAcknowledgement on",
+            "set AlphaCanvas.dataSharingAcknowledgement on", "set AlphaCanvas.ageVerification on", "set AlphaCanvas.activePlayer on",
+            "press AlphaCanvas.SetActivityLevel 0", "press AlphaCanvas.SubmitPressed");
+        var limit = DateTime.UtcNow.AddSeconds(60);
+        while (!Scene.ActiveCanvases.SequenceEqual(["mainMenuCanvas"]) && !Scene.ActiveCanvases.SequenceEqual(["arenaAccountsCanvas"]) && DateTime.UtcNow < limit)
+        {
+            PlayerLoop.RunFrame();
+            Thread.Sleep(10);
+        }
+        if (Scene.ActiveCanvases.SequenceEqual(["arenaAccountsCanvas"]))
+        {
+            output += Commands("press ArenaAccounts.SubmitPressed");
+        }
+        output += Commands("wait mainMenuCanvas");
+        return output.Contains("ok: mainMenuCanvas") ? output : throw new InvalidOperationException("Setup did not reach the main menu:\n" + output);
+    }
+
     /// <summary>The helper programs (by name) running from this run's install folder.</summary>
     public List<string> Helpers()
     {
