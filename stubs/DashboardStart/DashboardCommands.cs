@@ -346,7 +346,7 @@ namespace FirstStrike.DashboardStart
                 string[] parts = step.Split('#', 2);
                 int nth = parts.Length == 2 ? int.Parse(parts[1], CultureInfo.InvariantCulture) : 1;
                 List<VisualElement> matches = scope.SelectMany(root => root.Query<VisualElement>().ToList())
-                    .Where(e => e.resolvedStyle.display != DisplayStyle.None)
+                    .Where(Shown)
                     .Where(e => e.name == parts[0] || (e is TextElement t && t.text == parts[0] && !(e.parent is Button)))
                     .Distinct().ToList();
                 if (matches.Count < nth || nth < 1)
@@ -356,6 +356,19 @@ namespace FirstStrike.DashboardStart
                 scope = new[] { matches[nth - 1] };
             }
             return scope.First();
+        }
+
+        /// <summary>Neither the element nor any of its ancestors is hidden.</summary>
+        private static bool Shown(VisualElement element)
+        {
+            for (VisualElement e = element; e != null; e = e.parent)
+            {
+                if (e.resolvedStyle.display == DisplayStyle.None)
+                {
+                    return false;
+                }
+            }
+            return true;
         }
 
         private static IEnumerable<PanelRenderer> Panels(Component owner)
