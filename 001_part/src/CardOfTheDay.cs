@@ -498,9 +498,9 @@ public class CardOfTheDay : MonoBehaviour
       return;
     }
 
-    // Mechanics ratings are keyed by the default printing's catalog ID. Other rating types are
+    // Design ratings are keyed by the default printing's catalog ID. Other rating types are
     // keyed by oracle ID.
-    if (ratingType == RatingType.Mechanics)
+    if (ratingType == RatingType.Design)
     {
       if (!ScriptMGR.Instance.cardCatalogMGR.TryGetDefaultPrintingCatalogID(
           cardShown.CatalogID, out string defaultPrintingCatalogID) ||
