@@ -243,6 +243,7 @@ namespace FirstStrike.DashboardStart
                     UIButton button => $"button {go.name}{(button.interactable ? "" : " (disabled)")}",
                     TMP_Text label when !string.IsNullOrEmpty(label.text) => $"text {go.name}: \"{label.text}\"",
                     PanelRenderer panel when panel.rootVisualElement != null => $"panel {go.name}:",
+                    UnityEngine.UI.RawImage image when image.texture != null => $"image {go.name}: {image.texture.name}",
                     _ => null
                 };
                 if (line != null)

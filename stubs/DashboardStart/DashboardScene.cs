@@ -290,6 +290,8 @@ namespace FirstStrike.DashboardStart
                 string kind = bar.name.Replace("Ratings", "");
                 typeof(RatingsBar).GetField("ratingType", BindingFlags.Instance | BindingFlags.NonPublic)
                     ?.SetValue(bar, Enum.Parse(typeof(RatingType), kind, true));
+                // Its average text is named after the bar (designRatingsDisplay...), so show tells the three apart.
+                ((Component)typeof(RatingsBar).GetField("ratingDisplay", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(bar)).gameObject.name = bar.name + "Display";
             }
             if (owner is CardOfTheDay)
             {
