@@ -22,7 +22,7 @@ public class CardPanelTests
         Assert.Equal(403, (int)bob.PostAsJsonAsync("api/setVanguardSignature.php", new { catalogId = MeadowSentry }).Result.StatusCode);
         bob.PostAsync("stub/tier?username=bob&tier=Vanguard", null).Result.EnsureSuccessStatusCode();
         bob.PostAsJsonAsync("api/setVanguardSignature.php", new { catalogId = MeadowSentry }).Result.EnsureSuccessStatusCode();
-        SignUp(run, "ann");
+        run.SignUpToMainMenu("ann", "Secret#123");
 
         // The oracle button shows once the flip is complete: a newer printing exists.
         string revealed = ShowWhen(run, "button oracleVersionBTN");
@@ -42,7 +42,7 @@ public class CardPanelTests
     public void NextShowsARandomCardFromTheCatalog()
     {
         using var run = Start(MeadowSentry);
-        SignUp(run, "ann");
+        run.SignUpToMainMenu("ann", "Secret#123");
         ShowWhen(run, "image cardDisplay: " + MeadowSentry);
 
         run.Commands("press CardOfTheDay.NextCardPressed");
@@ -60,7 +60,7 @@ public class CardPanelTests
         using HttpClient bob = SignUpElsewhere("bob");
         bob.PostAsJsonAsync("api/submitRating.php", new { ratingType = "Mechanics", targetID = MeadowSentryOracle, rating = 2, operationID = Guid.NewGuid().ToString() })
             .Result.EnsureSuccessStatusCode();
-        SignUp(run, "ann");
+        run.SignUpToMainMenu("ann", "Secret#123");
         Assert.DoesNotContain("RatingsDisplay", ShowWhen(run, "image cardDisplay: " + MeadowSentry));
 
         run.Commands("press RatingsBar#mechanicsRatings.RecordUserRating 4", "press RatingsBar#favoriteRatings.RecordUserRating 5",
@@ -82,7 +82,7 @@ public class CardPanelTests
     public void ARatingMadeWhileTheServiceIsDownStaysQueuedAndIsSentWithTheNextRating()
     {
         using var run = Start(MeadowSentry);
-        SignUp(run, "ann");
+        run.SignUpToMainMenu("ann", "Secret#123");
         ShowWhen(run, "image cardDisplay: " + MeadowSentry);
         string hostMap = Environment.GetEnvironmentVariable(HostMap.Variable);
 
@@ -109,14 +109,6 @@ public class CardPanelTests
             JsonSerializer.Serialize(new { date = DateTime.UtcNow.ToString("yyyy-MM-dd"), catalogId = cardOfTheDay }));
         run.StartUntilScreen("loginCanvas");
         return run;
-    }
-
-    private static void SignUp(DashboardRun run, string username)
-    {
-        run.Commands("press LoginCanvas.CreatePressed", $"set LoginCanvas.userNameInput {username}", "set LoginCanvas.passwordInput Secret#123",
-            "press LoginCanvas.CreatePressed", "wait nameSelectionCanvas", "press NameSelection.UseCredentialsPressed", "wait alphaScreening",
-            "set AlphaCanvas.alphaAcknowledgement on", "set AlphaCanvas.dataSharingAcknowledgement on", "set AlphaCanvas.ageVerification on",
-            "set AlphaCanvas.activePlayer on", "press AlphaCanvas.SetActivityLevel 0", "press AlphaCanvas.SubmitPressed", "wait mainMenuCanvas");
     }
 
     /// <summary>Another user of the web API, signed in from elsewhere: a client with their bearer token.</summary>
