@@ -29,11 +29,19 @@ public class DataManagementTests
             + "{\"scope\":\"MatchScope_Match\",\"result\":\"ResultType_WinLoss\",\"winningTeamId\":1,\"reason\":\"ResultReason_Game\"}]}}}}",
         "");
 
-    /// <summary>
-    /// Signs up and opens the screen from the settings picker. With a played deck, the game's log holds it and
-    /// setup starts once the Analyzer has it in its database; without, the start runs no helpers.
-    /// </summary>
+    /// <summary>Signs up and opens the screen from the settings picker.</summary>
     private static DashboardRun Open(string username, bool playedDeck = false)
+    {
+        DashboardRun run = SignUp(username, playedDeck);
+        OpenScreen(run);
+        return run;
+    }
+
+    /// <summary>
+    /// With a played deck, the game's log holds it and setup starts once the Analyzer has it in its database;
+    /// without, the start runs no helpers.
+    /// </summary>
+    private static DashboardRun SignUp(string username, bool playedDeck = false)
     {
         var run = new DashboardRun();
         run.Prepare(arenaIntegration: playedDeck);
@@ -47,7 +55,6 @@ public class DataManagementTests
             Thread.Sleep(10);
         }
         run.SignUpToMainMenu(username, "secret-1");
-        OpenScreen(run);
         return run;
     }
 
@@ -122,7 +129,7 @@ public class DataManagementTests
     [Fact]
     public void WithGoldSetByTheTestAnotherSourceIsCreatedRenamedAndArchived()
     {
-        using var run = Open("dm-gold");
+        using var run = SignUp("dm-gold");
         SetTier("dm-gold", "Gold");
         // Membership is read at sign-in: a second start continues the session.
         run.StartUntilScreen("loginCanvas");
