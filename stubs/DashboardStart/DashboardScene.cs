@@ -340,11 +340,11 @@ namespace FirstStrike.DashboardStart
             return prefab;
         }
 
-        /// <summary>An asset field gets its file by name (a suffix such as Asset, Json, Texture or Image aside).</summary>
+        /// <summary>An asset field gets its file by name (a suffix such as Asset, Json, Texture or Image aside), else by its type's name.</summary>
         private Object Asset(string name, Type type)
         {
             string key = name.ToLowerInvariant();
-            string file = new[] { key, Strip(key, "asset"), Strip(key, "json"), Strip(key, "texture"), Strip(key, "image"), key.Replace("default", "") }
+            string file = new[] { key, Strip(key, "asset"), Strip(key, "json"), Strip(key, "texture"), Strip(key, "image"), key.Replace("default", ""), type.Name.ToLowerInvariant() }
                 .Select(k => assetFiles.TryGetValue(k, out string f) ? f : null).FirstOrDefault(f => f != null);
             if (type == typeof(Material))
             {

@@ -273,14 +273,22 @@ namespace UnityEngine
                 return false;
             }
 
-            result = existing ?? Activator.CreateInstance(type, true);
+            result = existing ?? New(type);
             Fill(result, json);
             return true;
         }
 
         private static object Default(Type type)
         {
-            return type == typeof(string) ? null : type.IsValueType || IsSerializable(type) ? Activator.CreateInstance(type, true) : null;
+            return type == typeof(string) ? null : type.IsValueType || IsSerializable(type) ? New(type) : null;
+        }
+
+        /// <summary>Like Unity's serializer, makes an object of a type that has no parameterless constructor without calling one.</summary>
+        private static object New(Type type)
+        {
+            return type.IsValueType || type.GetConstructor(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, Type.EmptyTypes) != null
+                ? Activator.CreateInstance(type, true)
+                : System.Runtime.CompilerServices.RuntimeHelpers.GetUninitializedObject(type);
         }
     }
 }
