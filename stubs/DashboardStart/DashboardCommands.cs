@@ -239,6 +239,7 @@ namespace FirstStrike.DashboardStart
                 {
                     TMP_InputField input => $"input {go.name}: \"{input.text}\"",
                     UIToggle toggle => $"toggle {go.name}: {(toggle.isOn ? "on" : "off")}",
+                    UnityEngine.UI.Image image when !image.color.Equals(Color.white) => $"image {go.name}: #{ColorUtilityHex(image.color)}",
                     TMP_Dropdown dropdown => $"dropdown {go.name}: {dropdown.value} \"{(dropdown.value < dropdown.options.Count ? dropdown.options[dropdown.value].text : "")}\" of [{string.Join(", ", dropdown.options.Select(o => o.text))}]",
                     UIButton button => $"button {go.name}{(button.interactable ? "" : " (disabled)")}",
                     TMP_Text label when !string.IsNullOrEmpty(label.text) => $"text {go.name}: \"{label.text}\"",
@@ -397,6 +398,11 @@ namespace FirstStrike.DashboardStart
             {
                 return Bool(value);
             }
+            if (type == typeof(GameObject))
+            {
+                return PlayerLoop.SceneComponents().Select(c => c.gameObject).FirstOrDefault(go => go.name == value)
+                    ?? throw new ArgumentException($"no object {value} in the scene");
+            }
             if (type.IsEnum)
             {
                 return Enum.Parse(type, value, true);
@@ -414,6 +420,13 @@ namespace FirstStrike.DashboardStart
             "false" or "off" or "0" or "no" => false,
             _ => throw new FormatException($"'{value}' is not on/off")
         };
+
+        /// <summary>A tint as RRGGBBAA.</summary>
+        private static string ColorUtilityHex(Color color)
+        {
+            Color32 c = color;
+            return $"{c.r:X2}{c.g:X2}{c.b:X2}{c.a:X2}";
+        }
 
         private static float Seconds(string value) => float.Parse(value, CultureInfo.InvariantCulture);
 

@@ -25,7 +25,7 @@ namespace FirstStrike.DashboardStart
         /// <summary>CanvasMGR field (or extra canvas), its screen component, and its settings/tutorial display name.</summary>
         private static readonly (string Name, Type Screen, string Display, string List)[] CanvasTable =
         {
-            ("aboutPage", typeof(AboutPage), "About", Settings),
+            ("aboutPage", typeof(AboutPage), "About", Tutorials),
             ("accountSettings", typeof(AccountSettingsCanvas), "Account", Settings),
             ("alphaScreening", typeof(AlphaCanvas), null, null),
             ("arenaAccountsCanvas", typeof(ArenaAccounts), null, null),
@@ -226,7 +226,22 @@ namespace FirstStrike.DashboardStart
             {
                 Fill(unfilled.Dequeue());
             }
+
+            // The pickers sit on their menu headers, the monitor button and its note on the display screen.
+            foreach ((Type owner, string control, string parent) in Placements)
+            {
+                var placed = (Component)owner.GetField(control, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(singletons[owner]);
+                placed.transform.SetParent((headers.TryGetValue(parent, out GameObject header) ? header : canvases[parent]).transform);
+            }
         }
+
+        private static readonly (Type Owner, string Control, string Parent)[] Placements =
+        {
+            (typeof(SettingsSwitcher), "settingsOptions", "settingsHeader"),
+            (typeof(TutorialMGR), "tutorialOptions", "tutorialsHeader"),
+            (typeof(DisplayMGR), "switchMonitorButton", "displaySettings"),
+            (typeof(DisplayMGR), "singleMonitorMessage", "displaySettings")
+        };
 
         private CanvasHeader[] Headers(string list) =>
             CanvasTable.Where(c => c.List == list).Select(c => canvases[c.Name].GetComponent<CanvasHeader>()).ToArray();
@@ -295,6 +310,27 @@ namespace FirstStrike.DashboardStart
             {
                 var languages = (TMP_Dropdown)typeof(CardOfTheDay).GetField("languages", BindingFlags.Instance | BindingFlags.NonPublic)?.GetValue(owner);
                 languages?.options.AddRange(Enum.GetNames(typeof(LanguageVersion)).Select(n => new TMP_Dropdown.OptionData(n)));
+            }
+            if (owner is DisplayMGR)
+            {
+                ((TMP_Text)typeof(DisplayMGR).GetField("singleMonitorMessage", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(owner)).text = "Only one monitor is connected.";
+            }
+            if (owner is DefaultHeader)
+            {
+                // The header's controls are buttons.
+                foreach (FieldInfo f in typeof(DefaultHeader).GetFields(BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                {
+                    foreach (GameObject control in f.GetValue(owner) as GameObject[] ?? new[] { (GameObject)f.GetValue(owner) })
+                    {
+                        control.AddComponent<UnityEngine.UI.Button>();
+                    }
+                }
+            }
+            if (owner is ResourceMGR resources)
+            {
+                // The main menu buttons' cover: plain, or gold while it has something new.
+                resources.highlightOff = new Color32(255, 255, 255, 255);
+                resources.highlightOn = new Color32(255, 200, 60, 255);
             }
         }
 
