@@ -311,6 +311,26 @@ namespace FirstStrike.DashboardStart
                 var languages = (TMP_Dropdown)typeof(CardOfTheDay).GetField("languages", BindingFlags.Instance | BindingFlags.NonPublic)?.GetValue(owner);
                 languages?.options.AddRange(Enum.GetNames(typeof(LanguageVersion)).Select(n => new TMP_Dropdown.OptionData(n)));
             }
+            if (owner is WhatsNewCanvas)
+            {
+                // The section headers sit among the items with their titles; the filter toggles form one group.
+                var content = (Transform)typeof(WhatsNewCanvas).GetField("itemContent", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(owner);
+                var group = owner.gameObject.AddComponent<UnityEngine.UI.ToggleGroup>();
+                foreach ((string field, string title) in new[] { ("sectionHeaderCurrent", "In this version"), ("sectionHeaderUnseen", "Not seen yet"), ("sectionHeaderPrevious", "Seen before"),
+                    ("featuresToggle", null), ("significantToggle", null), ("allToggle", null) })
+                {
+                    object value = typeof(WhatsNewCanvas).GetField(field, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(owner);
+                    if (value is GameObject header)
+                    {
+                        header.transform.SetParent(content);
+                        header.AddComponent<TextMeshProUGUI>().text = title;
+                    }
+                    else
+                    {
+                        ((UnityEngine.UI.Toggle)value).group = group;
+                    }
+                }
+            }
             if (owner is DisplayMGR)
             {
                 ((TMP_Text)typeof(DisplayMGR).GetField("singleMonitorMessage", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(owner)).text = "Only one monitor is connected.";

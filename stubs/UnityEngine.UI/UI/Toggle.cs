@@ -1,4 +1,4 @@
-// Stand-in for uGUI's Toggle (UnityEngine.UI): an on/off state raising onValueChanged when it changes.
+// Stand-in for uGUI's Toggle and ToggleGroup (UnityEngine.UI): an on/off state raising onValueChanged when it changes; in a group, turning one on turns the others off.
 using UnityEngine.Events;
 using UnityEngine.EventSystems;
 
@@ -60,9 +60,52 @@ namespace UnityEngine.UI
                 return;
             }
             m_IsOn = value;
+            if (value && group != null)
+            {
+                group.NotifyToggleOn(this, notify);
+            }
             if (notify)
             {
                 onValueChanged.Invoke(value);
+            }
+        }
+
+        /// <summary>The group this toggle belongs to, if any.</summary>
+        public ToggleGroup group
+        {
+            get { return m_Group; }
+            set
+            {
+                m_Group?.toggles.Remove(this);
+                m_Group = value;
+                m_Group?.toggles.Add(this);
+            }
+        }
+
+        private ToggleGroup m_Group;
+    }
+
+    /// <summary>Toggles of which one is on: turning one on turns the others of the group off.</summary>
+    public class ToggleGroup : MonoBehaviour
+    {
+        internal readonly System.Collections.Generic.List<Toggle> toggles = new System.Collections.Generic.List<Toggle>();
+
+        /// <summary>Turns every other toggle of the group off (raising their events when sendCallback).</summary>
+        public void NotifyToggleOn(Toggle toggle, bool sendCallback = true)
+        {
+            foreach (Toggle other in toggles.ToArray())
+            {
+                if (other != toggle)
+                {
+                    if (sendCallback)
+                    {
+                        other.isOn = false;
+                    }
+                    else
+                    {
+                        other.SetIsOnWithoutNotify(false);
+                    }
+                }
             }
         }
     }
