@@ -12,7 +12,7 @@ public class SmallScreensTests
         using var run = new DashboardRun();
         run.Prepare(arenaIntegration: false);
         run.StartUntilScreen("loginCanvas");
-        SignUp(run);
+        run.SignUpToMainMenu("ann", "Secret#123");
         Assert.Contains(Highlight, run.Commands("show"));
 
         string list = run.Commands("press CanvasMGR.NextCanvas whatsNewCanvas", "wait whatsNewCanvas 10", "show");
@@ -35,7 +35,7 @@ public class SmallScreensTests
         using var run = new DashboardRun();
         run.Prepare(arenaIntegration: false);
         run.StartUntilScreen("loginCanvas");
-        SignUp(run);
+        run.SignUpToMainMenu("ann", "Secret#123");
         string folder = Path.Combine(run.Root, "backend", "Feedback");
 
         string refused = run.Commands("press CanvasMGR.NextCanvas feedbackCanvas", "wait feedbackCanvas 10",
@@ -67,13 +67,5 @@ public class SmallScreensTests
 
         run.Commands("press ProgramMGR.ExitProgram");
         Assert.True(UnityEngine.StandIn.PlayerLoop.QuitRequested);
-    }
-
-    private static void SignUp(DashboardRun run)
-    {
-        run.Commands("press LoginCanvas.CreatePressed", "set LoginCanvas.userNameInput ann", "set LoginCanvas.passwordInput Secret#123",
-            "press LoginCanvas.CreatePressed", "wait nameSelectionCanvas 20", "press NameSelection.UseCredentialsPressed", "wait alphaScreening 20",
-            "set AlphaCanvas.alphaAcknowledgement on", "set AlphaCanvas.dataSharingAcknowledgement on", "set AlphaCanvas.ageVerification on",
-            "set AlphaCanvas.activePlayer on", "press AlphaCanvas.SetActivityLevel 0", "press AlphaCanvas.SubmitPressed", "wait mainMenuCanvas 20");
     }
 }
