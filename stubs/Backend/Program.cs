@@ -33,6 +33,7 @@ public static class BackendProgram
         Players.Map(app, players);
         Accounts.Map(app, storage, players);
         Cards.Map(app, storage, players);
+        Feedback.Map(app, storage, players);
 
         return app;
     }
