@@ -31,6 +31,7 @@ public static class BackendProgram
         app.MapPost("/api/submitTelemetry.php", telemetry.SubmitAsync);
         app.MapGet("/stub/telemetry", telemetry.List);
         Players.Map(app, players);
+        Membership.Map(app, storage, players);
 
         return app;
     }
