@@ -226,6 +226,28 @@ namespace FirstStrike.DashboardStart
             {
                 Fill(unfilled.Dequeue());
             }
+            PlaceProfileAndBadgeControls();
+        }
+
+        /// <summary>
+        /// Where the scene holds the profile and badge controls: ProfileMGR's profile dropdown is the
+        /// header's account dropdown (choosing calls SelectProfile); the badge screen's set-badge object
+        /// is a button, its already-set object a disabled one; the main menu's notice text is in its panel.
+        /// </summary>
+        private void PlaceProfileAndBadgeControls()
+        {
+            const BindingFlags fields = BindingFlags.Instance | BindingFlags.NonPublic;
+            var profiles = (ProfileMGR)singletons[typeof(ProfileMGR)];
+            var header = (GameObject)typeof(DefaultHeader).GetField("accountDropdown", fields).GetValue(singletons[typeof(DefaultHeader)]);
+            var dropdown = header.AddComponent<TMP_Dropdown>();
+            dropdown.onValueChanged.AddListener(profiles.SelectProfile);
+            typeof(ProfileMGR).GetField("accountDropdown", fields).SetValue(profiles, new[] { dropdown });
+            var badges = singletons[typeof(BadgesCanvas)];
+            ((GameObject)typeof(BadgesCanvas).GetField("setBadge", fields).GetValue(badges)).AddComponent<UnityEngine.UI.Button>();
+            ((GameObject)typeof(BadgesCanvas).GetField("alreadySet", fields).GetValue(badges)).AddComponent<UnityEngine.UI.Button>().interactable = false;
+            var menu = singletons[typeof(MainMenu)];
+            var notice = (Component)typeof(MainMenu).GetField("noticeMessage", fields).GetValue(menu);
+            notice.transform.SetParent(((GameObject)typeof(MainMenu).GetField("noticePanel", fields).GetValue(menu)).transform);
         }
 
         private CanvasHeader[] Headers(string list) =>
@@ -352,6 +374,18 @@ namespace FirstStrike.DashboardStart
                 {
                     var badge = (Badge)Control(Child(owner, "badge" + design), typeof(Badge));
                     badge.assignedBadge = design;
+                    // The badge's inspector texts: its name and what earns it.
+                    badge.displayedTitle = design.ToString().Replace("Rated", "Rated ");
+                    badge.displayedConditions = design switch
+                    {
+                        BadgeDesign.Verified => "Verify a recovery e-mail address.",
+                        BadgeDesign.Gold => "Hold a Gold membership.",
+                        BadgeDesign.Vanguard => "Be a Vanguard member.",
+                        BadgeDesign.RatedCommon => "Give 10 card ratings.",
+                        BadgeDesign.RatedUncommon => "Give 100 card ratings.",
+                        BadgeDesign.RatedRare => "Give 1000 card ratings.",
+                        _ => "Give 10000 card ratings."
+                    };
                     return (object)badge;
                 }).ToList();
             }
