@@ -313,15 +313,17 @@ namespace FirstStrike.DashboardStart
 
         private static Component Component(string target)
         {
-            string[] parts = target.Split('#', 2);
+            // Type#object#N takes the N-th of several objects of one name (instantiated prefabs): active ones first, in the order they were made.
+            string[] parts = target.Split('#', 3);
+            int nth = parts.Length == 3 ? int.Parse(parts[2], CultureInfo.InvariantCulture) : 1;
             Component[] found = PlayerLoop.SceneComponents()
                 .Where(c => c.GetType().Name == parts[0] && (parts.Length == 1 || string.Equals(c.name, parts[1], StringComparison.OrdinalIgnoreCase)))
                 .OrderByDescending(c => c.gameObject.activeInHierarchy).ToArray();
-            if (found.Length == 0)
+            if (found.Length < nth || nth < 1)
             {
                 throw new ArgumentException($"no {target} in the scene");
             }
-            return found[0];
+            return found[nth - 1];
         }
 
         /// <summary>An element by name or text (outer/inner, #N) in the component's panel; a type that is no component searches every shown panel.</summary>

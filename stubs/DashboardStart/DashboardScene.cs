@@ -232,7 +232,8 @@ namespace FirstStrike.DashboardStart
         /// <summary>
         /// Where the scene holds the profile and badge controls: ProfileMGR's profile dropdown is the
         /// header's account dropdown (choosing calls SelectProfile); the badge screen's set-badge object
-        /// is a button, its already-set object a disabled one; the main menu's notice text is in its panel.
+        /// is a button, its already-set object a disabled one, the data header's signature objects are
+        /// buttons; the main menu's notice text is in its panel.
         /// </summary>
         private void PlaceProfileAndBadgeControls()
         {
@@ -245,6 +246,11 @@ namespace FirstStrike.DashboardStart
             var badges = singletons[typeof(BadgesCanvas)];
             ((GameObject)typeof(BadgesCanvas).GetField("setBadge", fields).GetValue(badges)).AddComponent<UnityEngine.UI.Button>();
             ((GameObject)typeof(BadgesCanvas).GetField("alreadySet", fields).GetValue(badges)).AddComponent<UnityEngine.UI.Button>().interactable = false;
+            var dataHeader = singletons[typeof(DataHeader)];
+            foreach (string signature in new[] { "signatureBTN", "signatureMissingBTN" })
+            {
+                ((GameObject)typeof(DataHeader).GetField(signature, fields).GetValue(dataHeader)).AddComponent<UnityEngine.UI.Button>();
+            }
             var menu = singletons[typeof(MainMenu)];
             var notice = (Component)typeof(MainMenu).GetField("noticeMessage", fields).GetValue(menu);
             notice.transform.SetParent(((GameObject)typeof(MainMenu).GetField("noticePanel", fields).GetValue(menu)).transform);
