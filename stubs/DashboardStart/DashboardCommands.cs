@@ -19,7 +19,7 @@ namespace FirstStrike.DashboardStart
     /// <summary>
     /// The commands of DESIGN.md: press &lt;Type&gt;.&lt;Method&gt; [argument], set &lt;Type&gt;.&lt;field&gt; &lt;value&gt;,
     /// click &lt;Type&gt; &lt;element&gt;, set &lt;Type&gt; &lt;element&gt; &lt;value&gt;, show, wait &lt;canvas&gt; [seconds],
-    /// sleep &lt;seconds&gt;, quit. A Type may name one object as Type#objectName; an element is a name or a
+    /// sleep &lt;seconds&gt;, focus on|off, quit. A Type may name one object as Type#objectName; an element is a name or a
     /// text, outer/inner to look inside a named element, and #N for the N-th match. Arguments with spaces
     /// go in double quotes. Run on the main thread between frames; wait and sleep run frames themselves.
     /// </summary>
@@ -80,6 +80,10 @@ namespace FirstStrike.DashboardStart
                 case "sleep" when args.Count == 1:
                     Frames(Seconds(args[0]), () => false);
                     return "ok";
+                case "focus" when args.Count == 1:
+                    // The window loses (off) or regains (on) the focus, as when the user goes to the browser and back.
+                    PlayerLoop.SetFocus(Bool(args[0]));
+                    return "ok";
                 case "quit" when args.Count == 0:
                     Application.Quit();
                     return "ok: quitting";
@@ -126,6 +130,8 @@ namespace FirstStrike.DashboardStart
                 case TMP_InputField input:
                     input.text = value;
                     return $"ok: {fieldName} = \"{input.text}\"";
+                case UIToggle toggle when !toggle.interactable:
+                    throw new ArgumentException($"{fieldName} is disabled");
                 case UIToggle toggle:
                     toggle.isOn = Bool(value);
                     return $"ok: {fieldName} = {(toggle.isOn ? "on" : "off")}";
@@ -238,7 +244,7 @@ namespace FirstStrike.DashboardStart
                 string line = c switch
                 {
                     TMP_InputField input => $"input {go.name}: \"{input.text}\"",
-                    UIToggle toggle => $"toggle {go.name}: {(toggle.isOn ? "on" : "off")}",
+                    UIToggle toggle => $"toggle {go.name}: {(toggle.isOn ? "on" : "off")}{(toggle.interactable ? "" : " (disabled)")}",
                     TMP_Dropdown dropdown => $"dropdown {go.name}: {dropdown.value} \"{(dropdown.value < dropdown.options.Count ? dropdown.options[dropdown.value].text : "")}\" of [{string.Join(", ", dropdown.options.Select(o => o.text))}]",
                     UIButton button => $"button {go.name}{(button.interactable ? "" : " (disabled)")}",
                     TMP_Text label when !string.IsNullOrEmpty(label.text) => $"text {go.name}: \"{label.text}\"",
