@@ -1,0 +1,60 @@
+using System.Text.Json;
+using SQLite;
+
+/// <summary>Profiles, badges and membership through the start's commands.</summary>
+[Collection("Dashboard")]
+public class ProfileBadgeMembershipTests
+{
+    private const string Toggle = "ToggleControl#togglePrefab(Clone)#";
+
+    [Fact]
+    public void ProfilesAreCreatedRenamedLinkedSwitchedAndDeleted()
+    {
+        using var run = new DashboardRun();
+        run.Prepare(arenaIntegration: false);
+        // What the Analyzer found in the game's log: two Arena accounts, both kept in setup's review.
+        Directory.CreateDirectory(Path.Combine(run.DataPath, "Database"));
+        using (var arena = new SQLiteConnection(Path.Combine(run.DataPath, "Database", "FirstStrike.db")))
+        {
+            arena.Execute("CREATE TABLE Accounts (PlayerId TEXT NOT NULL, PlayerName TEXT)");
+            arena.Execute("INSERT INTO Accounts VALUES ('PLAYER-A', 'Main'), ('PLAYER-B', 'Alt')");
+        }
+        run.StartUntilScreen("loginCanvas");
+        SignUp(run, "ann", "wait arenaAccountsCanvas", "press ArenaAccounts.SubmitPressed");
+
+        // The current profile is Alt (PLAYER-B); toggles: Main, Alt, then Match History, Collections, Card Catalog.
+        string shown = run.Commands("set SettingsSwitcher.settingsOptions Profiles", "wait profileCanvas", "sleep 0.2", "show");
+        Assert.Contains("dropdown accountDropdown: 0 \"Alt\" of [Alt, Main]", shown);
+        // TemplateId 3 (Card Catalog) is always on.
+        Assert.Matches("toggle toggle: on \\(disabled\\)\\s+text label: \"Card Catalog\"", shown);
+        Assert.Contains("is disabled", run.Commands($"set {Toggle}5.toggle off"));
+
+        run.Commands($"set {Toggle}1.toggle on", $"set {Toggle}4.toggle off", "press ProfileCanvas.SaveProfile",
+            "press ProfileCanvas.AddNewProfile", "set ProfileCanvas.nameInput Ladder", "press ProfileCanvas.SaveProfile", "sleep 0.2");
+        Assert.Contains("dropdown accountDropdown: 1 \"Ladder\" of [Alt, Ladder, Main]", run.Commands("show"));
+        string database = Path.Combine(run.DataPath, "Database", "FirstStrikeUser.db");
+        Assert.Equal(["PLAYER-A", "PLAYER-B"], Read<string>(database,
+            "SELECT a.ArenaPlayerID FROM ProfileArenaAccounts a JOIN Profiles p ON p.ProfileID = a.ProfileID WHERE p.ProfileName = 'Alt' ORDER BY 1"));
+        Assert.Single(Read<string>(database,
+            "SELECT e.WorkspaceID FROM ProfileWorkspaceExclusions e JOIN Profiles p ON p.ProfileID = e.ProfileID WHERE p.ProfileName = 'Alt'"));
+
+        run.Commands("press ProfileMGR.SelectProfile 0", "press ProfileMGR.SelectProfile 1", "press ProfileCanvas.ConfirmDeleteProfile", "sleep 0.2");
+        Assert.Contains("dropdown accountDropdown: 0 \"Alt\" of [Alt, Main]", run.Commands("show"));
+        Assert.Equal(["Alt", "Main"], Read<string>(database, "SELECT ProfileName FROM Profiles ORDER BY 1"));
+    }
+
+    /// <summary>Signs up on the login screen and walks setup to the main menu (with the given steps before it).</summary>
+    private static void SignUp(DashboardRun run, string username, params string[] beforeMainMenu)
+    {
+        run.Commands(["press LoginCanvas.CreatePressed", $"set LoginCanvas.userNameInput {username}", "set LoginCanvas.passwordInput Secret#123",
+            "press LoginCanvas.CreatePressed", "wait nameSelectionCanvas", "press NameSelection.UseCredentialsPressed", "wait alphaScreening",
+            "set AlphaCanvas.alphaAcknowledgement on", "set AlphaCanvas.dataSharingAcknowledgement on", "set AlphaCanvas.ageVerification on",
+            "press AlphaCanvas.SetActivityLevel 0", "press AlphaCanvas.SubmitPressed", .. beforeMainMenu, "wait mainMenuCanvas"]);
+    }
+
+    private static List<T> Read<T>(string database, string sql)
+    {
+        using var connection = new SQLiteConnection(database, SQLiteOpenFlags.ReadOnly);
+        return connection.QueryScalars<T>(sql);
+    }
+}
