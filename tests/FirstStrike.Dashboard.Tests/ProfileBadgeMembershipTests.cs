@@ -43,6 +43,38 @@ public class ProfileBadgeMembershipTests
         Assert.Equal(["Alt", "Main"], Read<string>(database, "SELECT ProfileName FROM Profiles ORDER BY 1"));
     }
 
+    [Fact]
+    public void TenRatingsEarnTheFirstRatingBadgeWhoseNoticeIsDismissedAndTheBadgeSet()
+    {
+        using var run = new DashboardRun();
+        run.Prepare(arenaIntegration: false);
+        run.StartUntilScreen("loginCanvas");
+        SignUp(run, "ann");
+
+        // Three ratings on each of three cards, then one on a fourth: the tenth earns Rated Common.
+        string card = Card(ShowWhen(run, "image cardDisplay: ", notContaining: "CardBack"));
+        for (int i = 0; i < 3; i++)
+        {
+            Assert.DoesNotContain("noticeMessage", run.Commands("press RatingsBar#mechanicsRatings.RecordUserRating 3",
+                "press RatingsBar#favoriteRatings.RecordUserRating 4", "press RatingsBar#designRatings.RecordUserRating 5", "show"));
+            run.Commands("press CardOfTheDay.NextCardPressed");
+            card = Card(ShowWhen(run, "image cardDisplay: ", notContaining: card));
+        }
+        string noticed = run.Commands("press RatingsBar#mechanicsRatings.RecordUserRating 3", "show");
+        Assert.Contains("text noticeMessage: \"You've earned a new badge!\"", noticed);
+
+        Assert.DoesNotContain("noticeMessage", run.Commands("press MainMenu.DismissNewBadgeNotice", "show"));
+        string badge = run.Commands("set SettingsSwitcher.settingsOptions Badges", "wait badgesCanvas", "sleep 0.2",
+            "press BadgesCanvas.OpenWithBadge RatedCommon", "show");
+        Assert.Contains("text badgeTitleDisplay: \"Rated Common\"", badge);
+        Assert.Contains("button setBadge", badge);
+        string set = run.Commands("press BadgesCanvas.SetBadgePressed", "show");
+        Assert.Contains("button alreadySet (disabled)", set);
+        Assert.DoesNotContain("button setBadge", set);
+        Assert.Equal(["RatedCommon"], Read<string>(Path.Combine(run.DataPath, "Database", "FirstStrikeUser.db"),
+            "SELECT SettingValue FROM UserSettings WHERE SettingKey = 'SelectedBadgeDesign'"));
+    }
+
     /// <summary>Signs up on the login screen and walks setup to the main menu (with the given steps before it).</summary>
     private static void SignUp(DashboardRun run, string username, params string[] beforeMainMenu)
     {
@@ -51,6 +83,20 @@ public class ProfileBadgeMembershipTests
             "set AlphaCanvas.alphaAcknowledgement on", "set AlphaCanvas.dataSharingAcknowledgement on", "set AlphaCanvas.ageVerification on",
             "press AlphaCanvas.SetActivityLevel 0", "press AlphaCanvas.SubmitPressed", .. beforeMainMenu, "wait mainMenuCanvas"]);
     }
+
+    /// <summary>Lets the Dashboard run and shows the screen until it shows the text (and not the other), at most 30 s.</summary>
+    private static string ShowWhen(DashboardRun run, string text, string notContaining = null)
+    {
+        string shown = "";
+        for (int i = 0; i < 60 && !(shown.Contains(text) && (notContaining == null || !shown.Contains(notContaining))); i++)
+        {
+            shown = run.Commands("sleep 0.5", "show");
+        }
+        Assert.Contains(text, shown);
+        return shown;
+    }
+
+    private static string Card(string shown) => shown.Split("image cardDisplay: ")[1].Split('\n')[0].Trim();
 
     private static List<T> Read<T>(string database, string sql)
     {
