@@ -1,5 +1,7 @@
 using System.Text.Json;
+using System.Text.RegularExpressions;
 using SQLite;
+using UnityEngine.Networking;
 
 /// <summary>Profiles, badges and membership through the start's commands.</summary>
 [Collection("Dashboard")]
@@ -73,6 +75,43 @@ public class ProfileBadgeMembershipTests
         Assert.DoesNotContain("button setBadge", set);
         Assert.Equal(["RatedCommon"], Read<string>(Path.Combine(run.DataPath, "Database", "FirstStrikeUser.db"),
             "SELECT SettingValue FROM UserSettings WHERE SettingKey = 'SelectedBadgeDesign'"));
+    }
+
+    [Fact]
+    public void CheckoutOpensTheStandInsPageWhichTakesNoPaymentAndTheTierStaysFree()
+    {
+        using var run = new DashboardRun();
+        run.Prepare(arenaIntegration: false);
+        run.StartUntilScreen("loginCanvas");
+        SignUp(run, "ann");
+
+        TextWriter previous = Console.Out;
+        var console = new StringWriter();
+        Console.SetOut(console);
+        try
+        {
+            // To the browser and back: regaining the focus polls the membership.
+            run.Commands("press StripeCheckoutMGR.StartCheckout gold", "sleep 0.5", "focus off", "focus on");
+            for (int i = 0; i < 60 && !console.ToString().Contains("Membership loaded."); i++)
+            {
+                run.Commands("sleep 0.5");
+            }
+        }
+        finally
+        {
+            Console.SetOut(previous);
+        }
+
+        Assert.Contains("Membership loaded. Tier: Free, Vanguard: None, Custom Displays: False, Max Query Results: 20", console.ToString());
+        string url = Regex.Match(console.ToString(), @"OpenURL: (https://checkout\.stripe\.com/c/pay/\S+)").Groups[1].Value;
+        using var http = new HttpClient();
+        Assert.Contains("Payment can't be taken here", http.GetStringAsync(HostMap.Apply(url)).Result);
+        string player = Directory.GetFiles(Path.Combine(run.Root, "backend", "Players")).Single();
+        Assert.Equal("Free", JsonDocument.Parse(File.ReadAllText(player)).RootElement.GetProperty("Tier").GetString());
+        string gold = run.Commands("set SettingsSwitcher.settingsOptions Badges", "wait badgesCanvas", "sleep 0.2",
+            "press BadgesCanvas.OpenWithBadge Gold", "show");
+        Assert.Contains("text badgeTitleDisplay: \"Gold\"", gold);
+        Assert.DoesNotContain("button setBadge", gold);
     }
 
     /// <summary>Signs up on the login screen and walks setup to the main menu (with the given steps before it).</summary>
