@@ -34,7 +34,7 @@ public static class Accounts
     private const string PrivacyPolicyAccepted = "PrivacyPolicyAccepted";
     private const string AlphaQualificationsSubmitted = "AlphaQualificationsSubmitted";
 
-    public static void Map(WebApplication app, string storage, Players players)
+    public static void Map(WebApplication app, string storage, Players players, Func<string, Cards.Signature?> signatureOf)
     {
         string mails = Directory.CreateDirectory(Path.Combine(storage, "Mails")).FullName;
 
@@ -184,6 +184,7 @@ public static class Accounts
                 return Refuse(401, "A signed-in First Strike account is required.");
             }
             bool paid = player.Tier is "Gold" or "Vanguard";
+            Cards.Signature? signature = signatureOf(player.PlayerId);
             return Results.Json(new
             {
                 success = true,
@@ -191,7 +192,10 @@ public static class Accounts
                 vanguardStatus = player.Tier == "Vanguard" ? "Active" : "None",
                 canCreateCustomDisplays = paid,
                 maxTableRows = paid ? 100 : 20,
-                signatureIncluded = false,
+                // A Vanguard's signature card (blank until one is set), as setVanguardSignature.php stored it.
+                signatureIncluded = player.Tier == "Vanguard",
+                signatureOracleId = signature?.signatureOracleId ?? "",
+                signatureCatalogId = signature?.signatureCatalogId ?? "",
             });
         });
     }

@@ -31,9 +31,9 @@ public static class BackendProgram
         app.MapPost("/api/submitTelemetry.php", telemetry.SubmitAsync);
         app.MapGet("/stub/telemetry", telemetry.List);
         Players.Map(app, players);
-        Accounts.Map(app, storage, players);
+        Cards cards = Cards.Map(app, storage, players);
+        Accounts.Map(app, storage, players, cards.SignatureOf);
         Membership.Map(app, storage, players);
-        Cards.Map(app, storage, players);
 
         return app;
     }
