@@ -114,6 +114,41 @@ public class ProfileBadgeMembershipTests
         Assert.DoesNotContain("button setBadge", gold);
     }
 
+    [Fact]
+    public void TheSignatureCardIsRefusedForAFreeAccountAndStoredForAVanguardTheTestSet()
+    {
+        const string meadowSentry = "6255f526-a668-5bd3-a403-d98019e84585", meadowSentryOracle = "77757e52-5825-5789-8e92-38855820e1ca";
+        using var run = new DashboardRun();
+        run.Prepare(arenaIntegration: false);
+        string cards = Directory.CreateDirectory(Path.Combine(run.Root, "backend", "Cards")).FullName;
+        File.WriteAllText(Path.Combine(cards, "CardOfTheDay.json"),
+            JsonSerializer.Serialize(new { date = DateTime.UtcNow.ToString("yyyy-MM-dd"), catalogId = meadowSentry }));
+        run.StartUntilScreen("loginCanvas");
+        SignUp(run, "ann");
+
+        // Free: the card selected in the catalog offers no signature button, and pressing it does nothing.
+        ShowWhen(run, "image cardDisplay: " + meadowSentry);
+        run.Commands("press CardOfTheDay.OpenCatalogPressed", "wait dataCanvas");
+        string free = ShowWhen(run, "selected-card-name: \"Meadow Sentry\"");
+        Assert.DoesNotContain("signature", free);
+        Assert.DoesNotContain("notificationDisplay", run.Commands("press DataHeader.SignatureButtonPressed", "sleep 0.5", "show"));
+        Assert.False(File.Exists(Path.Combine(cards, "Signatures.json")));
+
+        // The test's own call makes ann a Vanguard; the Dashboard, started again, continues the session.
+        using var http = new HttpClient();
+        string backend = Environment.GetEnvironmentVariable(HostMap.Variable)[2..];
+        http.PostAsync(backend + "/stub/tier?username=ann&tier=Vanguard", null).Result.EnsureSuccessStatusCode();
+        run.StartUntilScreen("loginCanvas");
+        run.Commands("press LoginCanvas.ContinuePressed", "wait mainMenuCanvas");
+        ShowWhen(run, "image cardDisplay: " + meadowSentry);
+        run.Commands("press CardOfTheDay.OpenCatalogPressed", "wait dataCanvas");
+        ShowWhen(run, "button signatureMissingBTN");
+        string stored = ShowWhen(run, "is now your Vanguard Signature Card", before: "press DataHeader.SignatureButtonPressed");
+        Assert.Contains("text notificationDisplay: \"Meadow Sentry is now your Vanguard Signature Card!\"", stored);
+        Assert.Contains(meadowSentry, File.ReadAllText(Path.Combine(cards, "Signatures.json")));
+        Assert.Contains("\"signatureHolder\":\"ann\"", http.GetStringAsync(backend + "/api/getCardCommunityInfo.php?oracleId=" + meadowSentryOracle).Result);
+    }
+
     /// <summary>Signs up on the login screen and walks setup to the main menu (with the given steps before it).</summary>
     private static void SignUp(DashboardRun run, string username, params string[] beforeMainMenu)
     {
@@ -124,9 +159,9 @@ public class ProfileBadgeMembershipTests
     }
 
     /// <summary>Lets the Dashboard run and shows the screen until it shows the text (and not the other), at most 30 s.</summary>
-    private static string ShowWhen(DashboardRun run, string text, string notContaining = null)
+    private static string ShowWhen(DashboardRun run, string text, string notContaining = null, string before = null)
     {
-        string shown = "";
+        string shown = before == null ? "" : run.Commands(before);
         for (int i = 0; i < 60 && !(shown.Contains(text) && (notContaining == null || !shown.Contains(notContaining))); i++)
         {
             shown = run.Commands("sleep 0.5", "show");
