@@ -22,7 +22,7 @@ public class ProfileBadgeMembershipTests
             arena.Execute("INSERT INTO Accounts VALUES ('PLAYER-A', 'Main'), ('PLAYER-B', 'Alt')");
         }
         run.StartUntilScreen("loginCanvas");
-        SignUp(run, "ann", "wait arenaAccountsCanvas", "press ArenaAccounts.SubmitPressed");
+        run.SignUpToMainMenu("ann", "Secret#123");
 
         // The current profile is Alt (PLAYER-B); toggles: Main, Alt, then Match History, Collections, Card Catalog.
         string shown = run.Commands("set SettingsSwitcher.settingsOptions Profiles", "wait profileCanvas", "sleep 0.2", "show");
@@ -51,7 +51,7 @@ public class ProfileBadgeMembershipTests
         using var run = new DashboardRun();
         run.Prepare(arenaIntegration: false);
         run.StartUntilScreen("loginCanvas");
-        SignUp(run, "ann");
+        run.SignUpToMainMenu("ann", "Secret#123");
 
         // Three ratings on each of three cards, then one on a fourth: the tenth earns Rated Common.
         string card = Card(ShowWhen(run, "image cardDisplay: ", notContaining: "CardBack"));
@@ -83,7 +83,7 @@ public class ProfileBadgeMembershipTests
         using var run = new DashboardRun();
         run.Prepare(arenaIntegration: false);
         run.StartUntilScreen("loginCanvas");
-        SignUp(run, "ann");
+        run.SignUpToMainMenu("ann", "Secret#123");
 
         TextWriter previous = Console.Out;
         var console = new StringWriter();
@@ -124,7 +124,7 @@ public class ProfileBadgeMembershipTests
         File.WriteAllText(Path.Combine(cards, "CardOfTheDay.json"),
             JsonSerializer.Serialize(new { date = DateTime.UtcNow.ToString("yyyy-MM-dd"), catalogId = meadowSentry }));
         run.StartUntilScreen("loginCanvas");
-        SignUp(run, "ann");
+        run.SignUpToMainMenu("ann", "Secret#123");
 
         // Free: the card selected in the catalog offers no signature button, and pressing it does nothing.
         ShowWhen(run, "image cardDisplay: " + meadowSentry);
@@ -147,15 +147,6 @@ public class ProfileBadgeMembershipTests
         Assert.Contains("text notificationDisplay: \"Meadow Sentry is now your Vanguard Signature Card!\"", stored);
         Assert.Contains(meadowSentry, File.ReadAllText(Path.Combine(cards, "Signatures.json")));
         Assert.Contains("\"signatureHolder\":\"ann\"", http.GetStringAsync(backend + "/api/getCardCommunityInfo.php?oracleId=" + meadowSentryOracle).Result);
-    }
-
-    /// <summary>Signs up on the login screen and walks setup to the main menu (with the given steps before it).</summary>
-    private static void SignUp(DashboardRun run, string username, params string[] beforeMainMenu)
-    {
-        run.Commands(["press LoginCanvas.CreatePressed", $"set LoginCanvas.userNameInput {username}", "set LoginCanvas.passwordInput Secret#123",
-            "press LoginCanvas.CreatePressed", "wait nameSelectionCanvas", "press NameSelection.UseCredentialsPressed", "wait alphaScreening",
-            "set AlphaCanvas.alphaAcknowledgement on", "set AlphaCanvas.dataSharingAcknowledgement on", "set AlphaCanvas.ageVerification on",
-            "press AlphaCanvas.SetActivityLevel 0", "press AlphaCanvas.SubmitPressed", .. beforeMainMenu, "wait mainMenuCanvas"]);
     }
 
     /// <summary>Lets the Dashboard run and shows the screen until it shows the text (and not the other), at most 30 s.</summary>
