@@ -19,7 +19,7 @@ namespace FirstStrike.DashboardStart
     /// <summary>
     /// The commands of DESIGN.md: press &lt;Type&gt;.&lt;Method&gt; [argument], set &lt;Type&gt;.&lt;field&gt; &lt;value&gt;,
     /// click &lt;Type&gt; &lt;element&gt;, set &lt;Type&gt; &lt;element&gt; &lt;value&gt;, show, wait &lt;canvas&gt; [seconds],
-    /// sleep &lt;seconds&gt;, quit. A Type may name one object as Type#objectName; an element is a name or a
+    /// sleep &lt;seconds&gt;, focus on|off, quit. A Type may name one object as Type#objectName; an element is a name or a
     /// text, outer/inner to look inside a named element, and #N for the N-th match. Arguments with spaces
     /// go in double quotes. Run on the main thread between frames; wait and sleep run frames themselves.
     /// </summary>
@@ -80,6 +80,10 @@ namespace FirstStrike.DashboardStart
                 case "sleep" when args.Count == 1:
                     Frames(Seconds(args[0]), () => false);
                     return "ok";
+                case "focus" when args.Count == 1:
+                    // The window loses (off) or regains (on) the focus, as when the user goes to the browser and back.
+                    PlayerLoop.SetFocus(Bool(args[0]));
+                    return "ok";
                 case "quit" when args.Count == 0:
                     Application.Quit();
                     return "ok: quitting";
@@ -126,6 +130,8 @@ namespace FirstStrike.DashboardStart
                 case TMP_InputField input:
                     input.text = value;
                     return $"ok: {fieldName} = \"{input.text}\"";
+                case UIToggle toggle when !toggle.interactable:
+                    throw new ArgumentException($"{fieldName} is disabled");
                 case UIToggle toggle:
                     toggle.isOn = Bool(value);
                     return $"ok: {fieldName} = {(toggle.isOn ? "on" : "off")}";
@@ -238,7 +244,7 @@ namespace FirstStrike.DashboardStart
                 string line = c switch
                 {
                     TMP_InputField input => $"input {go.name}: \"{input.text}\"",
-                    UIToggle toggle => $"toggle {go.name}: {(toggle.isOn ? "on" : "off")}",
+                    UIToggle toggle => $"toggle {go.name}: {(toggle.isOn ? "on" : "off")}{(toggle.interactable ? "" : " (disabled)")}",
                     UnityEngine.UI.Image image when !image.color.Equals(Color.white) => $"image {go.name}: #{ColorUtilityHex(image.color)}",
                     TMP_Dropdown dropdown => $"dropdown {go.name}: {dropdown.value} \"{(dropdown.value < dropdown.options.Count ? dropdown.options[dropdown.value].text : "")}\" of [{string.Join(", ", dropdown.options.Select(o => o.text))}]",
                     UIButton button => $"button {go.name}{(button.interactable ? "" : " (disabled)")}",
@@ -314,15 +320,17 @@ namespace FirstStrike.DashboardStart
 
         private static Component Component(string target)
         {
-            string[] parts = target.Split('#', 2);
+            // Type#object#N takes the N-th of several objects of one name (instantiated prefabs): active ones first, in the order they were made.
+            string[] parts = target.Split('#', 3);
+            int nth = parts.Length == 3 ? int.Parse(parts[2], CultureInfo.InvariantCulture) : 1;
             Component[] found = PlayerLoop.SceneComponents()
                 .Where(c => c.GetType().Name == parts[0] && (parts.Length == 1 || string.Equals(c.name, parts[1], StringComparison.OrdinalIgnoreCase)))
                 .OrderByDescending(c => c.gameObject.activeInHierarchy).ToArray();
-            if (found.Length == 0)
+            if (found.Length < nth || nth < 1)
             {
                 throw new ArgumentException($"no {target} in the scene");
             }
-            return found[0];
+            return found[nth - 1];
         }
 
         /// <summary>An element by name or text (outer/inner, #N) in the component's panel; a type that is no component searches every shown panel.</summary>
