@@ -35,7 +35,7 @@ namespace FirstStrike.DashboardStart
             this.output = output;
         }
 
-        /// <summary>Echoes the line, carries it out, and prints its result or why it failed.</summary>
+        /// <summary>Echoes the line, carries it out, prints its result or why it failed, then lets a frame run.</summary>
         public void Execute(string line)
         {
             line = line?.Trim() ?? "";
@@ -57,6 +57,11 @@ namespace FirstStrike.DashboardStart
                 output.WriteLine("failed: " + e.Message);
             }
             output.Flush();
+            // A user's next action comes a frame later at the soonest.
+            if (!PlayerLoop.QuitRequested)
+            {
+                PlayerLoop.RunFrame();
+            }
         }
 
         private string Run(List<string> words)
