@@ -230,6 +230,8 @@ public class HistoricalDataUI : MonoBehaviour
 
         workspaceItems.Clear();
         emptyWorkspaceButton = null;
+        // A pass scheduled on a tree that was since replaced never runs, so it must not block this one.
+        workspaceLayoutScheduled = false;
 
         var workspace = ScriptMGR.Instance.workspaceMGR.CurrentWorkspace;
         foreach (var itemConfig in workspace.Items)
