@@ -19,8 +19,8 @@ namespace FirstStrike.DashboardStart
     /// <summary>
     /// The commands of DESIGN.md: press &lt;Type&gt;.&lt;Method&gt; [argument], set &lt;Type&gt;.&lt;field&gt; &lt;value&gt;,
     /// click &lt;Type&gt; &lt;element&gt;, set &lt;Type&gt; &lt;element&gt; &lt;value&gt;, show, wait &lt;canvas&gt; [seconds],
-    /// sleep &lt;seconds&gt;, quit. A Type may name one object as Type#objectName; an element is a name or a
-    /// text, outer/inner to look inside a named element, and #N for the N-th match. Arguments with spaces
+    /// sleep &lt;seconds&gt;, quit. A Type may name one object as Type#objectName; an element is a name, a text
+    /// (a field's label stands for the field) or .class, outer/inner to look inside a named element, and #N for the N-th match. Arguments with spaces
     /// go in double quotes. Run on the main thread between frames; wait and sleep run frames themselves.
     /// </summary>
     public sealed class DashboardCommands
@@ -347,7 +347,8 @@ namespace FirstStrike.DashboardStart
                 int nth = parts.Length == 2 ? int.Parse(parts[1], CultureInfo.InvariantCulture) : 1;
                 List<VisualElement> matches = scope.SelectMany(root => root.Query<VisualElement>().ToList())
                     .Where(e => e.resolvedStyle.display != DisplayStyle.None)
-                    .Where(e => e.name == parts[0] || (e is TextElement t && t.text == parts[0] && !(e.parent is Button)))
+                    .Where(e => e.name == parts[0] || (e is TextElement t && t.text == parts[0] && !(e.parent is Button))
+                        || (parts[0].StartsWith('.') && e.ClassListContains(parts[0].Substring(1))))
                     .Distinct().ToList();
                 if (matches.Count < nth || nth < 1)
                 {
@@ -355,7 +356,9 @@ namespace FirstStrike.DashboardStart
                 }
                 scope = new[] { matches[nth - 1] };
             }
-            return scope.First();
+            // A field's label or shown value stands for the field.
+            VisualElement found = scope.First();
+            return found.ClassListContains("unity-base-field__label") || found.ClassListContains("unity-base-popup-field__text") ? found.parent : found;
         }
 
         private static IEnumerable<PanelRenderer> Panels(Component owner)
