@@ -226,6 +226,9 @@ namespace FirstStrike.DashboardStart
             {
                 Fill(unfilled.Dequeue());
             }
+            // The workspace's display dropdown sits in the data header, beside the back button.
+            ((Component)typeof(WorkspaceMGR).GetField("displayDropdown", BindingFlags.Instance | BindingFlags.NonPublic)
+                .GetValue(singletons[typeof(WorkspaceMGR)])).transform.SetParent(headers["dataHeader"].transform);
         }
 
         private CanvasHeader[] Headers(string list) =>
