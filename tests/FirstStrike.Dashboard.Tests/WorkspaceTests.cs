@@ -67,7 +67,8 @@ public class WorkspaceTests
         // The grid placed the catalog's three widgets (4 + 3 + 5 columns) side by side in one row, centred below the top.
         JsonNode catalog = Workspace("Card Catalog");
         Assert.Equal([0, 4, 7], catalog["Items"].AsArray().Select(i => (int)i["Layout"]["Column"]));
-        Assert.Single(catalog["Items"].AsArray().Select(i => (int)i["Layout"]["Row"]).Distinct().Where(row => row > 0));
+        int[] rows = catalog["Items"].AsArray().Select(i => (int)i["Layout"]["Row"]).Distinct().ToArray();
+        Assert.True(rows.Length == 1 && rows[0] > 0, "rows: " + string.Join(", ", rows));
     }
 
     [Fact]
@@ -102,7 +103,8 @@ public class WorkspaceTests
         // One row, the oldest first: the Ladder match; then the filter keeps only Play.
         Assert.Contains("Ladder", Rows(shows[1]));
         Assert.DoesNotContain("Play", Rows(shows[1]));
-        Assert.Contains("FirstStrikeDropdownField = \"All Values\" of [All Values, Ladder, Play]", shows[1] + shows[2]);
+        // The filter's values are the events in the database.
+        Assert.Contains("FirstStrikeDropdownField = \"Play\" of [All Values, Ladder, Play]", shows[2]);
         Assert.Contains("Play", Rows(shows[2]));
         Assert.DoesNotContain("Ladder", Rows(shows[2]));
         JsonNode definition = Workspace("Match History")["Items"][0]["Settings"]["Definition"];
@@ -125,7 +127,7 @@ public class WorkspaceTests
 
         string output = run.Commands("press DataStateMGR.OpenHistoricalData", "wait dataCanvas",
             "click HistoricalDataUI widget-header-settings-button", "sleep 0.5", "click HistoricalDataUI delete-button",
-            "click HistoricalDataUI confirm-delete-button", "show", "click HistoricalDataUI \"Add First Widget\"",
+            "click HistoricalDataUI confirm-delete-button", "show", "click HistoricalDataUI .empty-workspace-button",
             "press WorkspaceMGR.AddMatchListWidget", "press WorkspaceMGR.AddDeckTableWidget", "press WorkspaceMGR.AddCardWidget",
             "press WorkspaceMGR.AddCardSearchWidget", "press WorkspaceMGR.AddCardInfoWidget", "press WorkspaceMGR.AddMultiCardViewerWidget",
             "sleep 0.5", "show");
