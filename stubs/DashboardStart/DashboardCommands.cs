@@ -179,6 +179,11 @@ namespace FirstStrike.DashboardStart
                     }
                     dropdown.value = value;
                     return $"ok: {elementName} = \"{dropdown.value}\"";
+                case ListView list:
+                    // A drag of the row at one index to another: value "from to".
+                    int[] move = value.Split(' ', StringSplitOptions.RemoveEmptyEntries).Select(v => int.Parse(v, CultureInfo.InvariantCulture)).ToArray();
+                    list.MoveItem(move[0], move[1]);
+                    return $"ok: {elementName} row {move[0]} dragged to {move[1]}";
                 case RadioButtonGroup group:
                     int choice = group.choices.ToList().IndexOf(value);
                     group.value = choice >= 0 ? choice : int.Parse(value, CultureInfo.InvariantCulture);

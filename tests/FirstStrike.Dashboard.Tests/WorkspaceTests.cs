@@ -95,7 +95,8 @@ public class WorkspaceTests
         string output = run.Commands("press DataStateMGR.OpenHistoricalData", "wait dataCanvas",
             "click HistoricalDataUI widget-header-settings-button", "sleep 0.5",
             "set HistoricalDataUI .record-limit-control/.widget-settings-record-limit 1",
-            "set HistoricalDataUI .widget-settings-sort-direction off", "show",
+            "set HistoricalDataUI .widget-settings-sort-direction off", "click HistoricalDataUI \"Show Advanced Column Settings\"",
+            "set HistoricalDataUI .advanced-column-settings-content \"8 0\"", "show",
             "click HistoricalDataUI \"Add Filter\"", "set HistoricalDataUI .widget-settings-filter-rows/.first-strike-dropdown \"Event Structure\"",
             "set HistoricalDataUI .widget-settings-filter-rows/.first-strike-dropdown#3 Play", "click HistoricalDataUI done-button", "show");
 
@@ -103,6 +104,8 @@ public class WorkspaceTests
         // One row, the oldest first: the Ladder match; then the filter keeps only Play.
         Assert.Contains("Ladder", Rows(shows[1]));
         Assert.DoesNotContain("Play", Rows(shows[1]));
+        // The result column, dragged to the front, comes first.
+        Assert.Contains("VisualElement column-header-row\n Label Result: \"Match Result\"\n Label Date:", Normalized(shows[1].Replace("\r", "")));
         // The filter's values are the events in the database.
         Assert.Contains("FirstStrikeDropdownField = \"Play\" of [All Values, Ladder, Play]", shows[2]);
         Assert.Contains("Play", Rows(shows[2]));
@@ -118,6 +121,7 @@ public class WorkspaceTests
         Assert.Contains("Play", Rows(output));
         Assert.DoesNotContain("Ladder", Rows(output));
         Assert.Contains("SliderInt = 1", output);
+        Assert.Contains("column-header-row\n Label Result:", Normalized(output.Replace("\r", "")));
     }
 
     [Fact]
