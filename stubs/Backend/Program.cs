@@ -32,6 +32,8 @@ public static class BackendProgram
         app.MapGet("/stub/telemetry", telemetry.List);
         Players.Map(app, players);
         Accounts.Map(app, storage, players);
+        Cards.Map(app, storage, players);
+        Feedback.Map(app, storage, players);
 
         return app;
     }

@@ -244,10 +244,12 @@ namespace FirstStrike.DashboardStart
                 {
                     TMP_InputField input => $"input {go.name}: \"{input.text}\"",
                     UIToggle toggle => $"toggle {go.name}: {(toggle.isOn ? "on" : "off")}",
+                    UnityEngine.UI.Image image when !image.color.Equals(Color.white) => $"image {go.name}: #{ColorUtilityHex(image.color)}",
                     TMP_Dropdown dropdown => $"dropdown {go.name}: {dropdown.value} \"{(dropdown.value < dropdown.options.Count ? dropdown.options[dropdown.value].text : "")}\" of [{string.Join(", ", dropdown.options.Select(o => o.text))}]",
                     UIButton button => $"button {go.name}{(button.interactable ? "" : " (disabled)")}",
                     TMP_Text label when !string.IsNullOrEmpty(label.text) => $"text {go.name}: \"{label.text}\"",
                     PanelRenderer panel when panel.rootVisualElement != null => $"panel {go.name}:",
+                    UnityEngine.UI.RawImage image when image.texture != null => $"image {go.name}: {image.texture.name}",
                     _ => null
                 };
                 if (line != null)
@@ -351,7 +353,7 @@ namespace FirstStrike.DashboardStart
                 string[] parts = step.Split('#', 2);
                 int nth = parts.Length == 2 ? int.Parse(parts[1], CultureInfo.InvariantCulture) : 1;
                 List<VisualElement> matches = scope.SelectMany(root => root.Query<VisualElement>().ToList())
-                    .Where(e => e.resolvedStyle.display != DisplayStyle.None)
+                    .Where(Shown)
                     .Where(e => e.name == parts[0] || (e is TextElement t && t.text == parts[0] && !(e.parent is Button))
                         || (parts[0].StartsWith('.') && e.ClassListContains(parts[0].Substring(1))))
                     .Distinct().ToList();
@@ -364,6 +366,19 @@ namespace FirstStrike.DashboardStart
             // A field's label or shown value stands for the field.
             VisualElement found = scope.First();
             return found.ClassListContains("unity-base-field__label") || found.ClassListContains("unity-base-popup-field__text") ? found.parent : found;
+        }
+
+        /// <summary>Neither the element nor any of its ancestors is hidden.</summary>
+        private static bool Shown(VisualElement element)
+        {
+            for (VisualElement e = element; e != null; e = e.parent)
+            {
+                if (e.resolvedStyle.display == DisplayStyle.None)
+                {
+                    return false;
+                }
+            }
+            return true;
         }
 
         private static IEnumerable<PanelRenderer> Panels(Component owner)
@@ -405,6 +420,11 @@ namespace FirstStrike.DashboardStart
             {
                 return Bool(value);
             }
+            if (type == typeof(GameObject))
+            {
+                return PlayerLoop.SceneComponents().Select(c => c.gameObject).FirstOrDefault(go => go.name == value)
+                    ?? throw new ArgumentException($"no object {value} in the scene");
+            }
             if (type.IsEnum)
             {
                 return Enum.Parse(type, value, true);
@@ -422,6 +442,13 @@ namespace FirstStrike.DashboardStart
             "false" or "off" or "0" or "no" => false,
             _ => throw new FormatException($"'{value}' is not on/off")
         };
+
+        /// <summary>A tint as RRGGBBAA.</summary>
+        private static string ColorUtilityHex(Color color)
+        {
+            Color32 c = color;
+            return $"{c.r:X2}{c.g:X2}{c.b:X2}{c.a:X2}";
+        }
 
         private static float Seconds(string value) => float.Parse(value, CultureInfo.InvariantCulture);
 

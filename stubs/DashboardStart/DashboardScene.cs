@@ -25,7 +25,7 @@ namespace FirstStrike.DashboardStart
         /// <summary>CanvasMGR field (or extra canvas), its screen component, and its settings/tutorial display name.</summary>
         private static readonly (string Name, Type Screen, string Display, string List)[] CanvasTable =
         {
-            ("aboutPage", typeof(AboutPage), "About", Settings),
+            ("aboutPage", typeof(AboutPage), "About", Tutorials),
             ("accountSettings", typeof(AccountSettingsCanvas), "Account", Settings),
             ("alphaScreening", typeof(AlphaCanvas), null, null),
             ("arenaAccountsCanvas", typeof(ArenaAccounts), null, null),
@@ -226,10 +226,23 @@ namespace FirstStrike.DashboardStart
             {
                 Fill(unfilled.Dequeue());
             }
-            // The workspace's display dropdown sits in the data header, beside the back button.
-            ((Component)typeof(WorkspaceMGR).GetField("displayDropdown", BindingFlags.Instance | BindingFlags.NonPublic)
-                .GetValue(singletons[typeof(WorkspaceMGR)])).transform.SetParent(headers["dataHeader"].transform);
+
+            // The pickers sit on their menu headers, the monitor button and its note on the display screen.
+            foreach ((Type owner, string control, string parent) in Placements)
+            {
+                var placed = (Component)owner.GetField(control, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(singletons[owner]);
+                placed.transform.SetParent((headers.TryGetValue(parent, out GameObject header) ? header : canvases[parent]).transform);
+            }
         }
+
+        private static readonly (Type Owner, string Control, string Parent)[] Placements =
+        {
+            (typeof(SettingsSwitcher), "settingsOptions", "settingsHeader"),
+            (typeof(TutorialMGR), "tutorialOptions", "tutorialsHeader"),
+            (typeof(DisplayMGR), "switchMonitorButton", "displaySettings"),
+            (typeof(DisplayMGR), "singleMonitorMessage", "displaySettings"),
+            (typeof(WorkspaceMGR), "displayDropdown", "dataHeader")
+        };
 
         private CanvasHeader[] Headers(string list) =>
             CanvasTable.Where(c => c.List == list).Select(c => canvases[c.Name].GetComponent<CanvasHeader>()).ToArray();
@@ -293,11 +306,54 @@ namespace FirstStrike.DashboardStart
                 string kind = bar.name.Replace("Ratings", "");
                 typeof(RatingsBar).GetField("ratingType", BindingFlags.Instance | BindingFlags.NonPublic)
                     ?.SetValue(bar, Enum.Parse(typeof(RatingType), kind, true));
+                // Its average text is named after the bar (designRatingsDisplay...), so show tells the three apart.
+                ((Component)typeof(RatingsBar).GetField("ratingDisplay", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(bar)).gameObject.name = bar.name + "Display";
             }
             if (owner is CardOfTheDay)
             {
                 var languages = (TMP_Dropdown)typeof(CardOfTheDay).GetField("languages", BindingFlags.Instance | BindingFlags.NonPublic)?.GetValue(owner);
                 languages?.options.AddRange(Enum.GetNames(typeof(LanguageVersion)).Select(n => new TMP_Dropdown.OptionData(n)));
+            }
+            if (owner is WhatsNewCanvas)
+            {
+                // The section headers sit among the items with their titles; the filter toggles form one group.
+                var content = (Transform)typeof(WhatsNewCanvas).GetField("itemContent", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(owner);
+                var group = owner.gameObject.AddComponent<UnityEngine.UI.ToggleGroup>();
+                foreach ((string field, string title) in new[] { ("sectionHeaderCurrent", "In this version"), ("sectionHeaderUnseen", "Not seen yet"), ("sectionHeaderPrevious", "Seen before"),
+                    ("featuresToggle", null), ("significantToggle", null), ("allToggle", null) })
+                {
+                    object value = typeof(WhatsNewCanvas).GetField(field, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(owner);
+                    if (value is GameObject header)
+                    {
+                        header.transform.SetParent(content);
+                        header.AddComponent<TextMeshProUGUI>().text = title;
+                    }
+                    else
+                    {
+                        ((UnityEngine.UI.Toggle)value).group = group;
+                    }
+                }
+            }
+            if (owner is DisplayMGR)
+            {
+                ((TMP_Text)typeof(DisplayMGR).GetField("singleMonitorMessage", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(owner)).text = "Only one monitor is connected.";
+            }
+            if (owner is DefaultHeader)
+            {
+                // The header's controls are buttons.
+                foreach (FieldInfo f in typeof(DefaultHeader).GetFields(BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                {
+                    foreach (GameObject control in f.GetValue(owner) as GameObject[] ?? new[] { (GameObject)f.GetValue(owner) })
+                    {
+                        control.AddComponent<UnityEngine.UI.Button>();
+                    }
+                }
+            }
+            if (owner is ResourceMGR resources)
+            {
+                // The main menu buttons' cover: plain, or gold while it has something new.
+                resources.highlightOff = new Color32(255, 255, 255, 255);
+                resources.highlightOn = new Color32(255, 200, 60, 255);
             }
         }
 
@@ -402,11 +458,11 @@ namespace FirstStrike.DashboardStart
             return prefab;
         }
 
-        /// <summary>An asset field gets its file by name (a suffix such as Asset, Json, Texture or Image aside).</summary>
+        /// <summary>An asset field gets its file by name (a suffix such as Asset, Json, Texture or Image aside), else by its type's name.</summary>
         private Object Asset(string name, Type type)
         {
             string key = name.ToLowerInvariant();
-            string file = new[] { key, Strip(key, "asset"), Strip(key, "json"), Strip(key, "texture"), Strip(key, "image"), key.Replace("default", "") }
+            string file = new[] { key, Strip(key, "asset"), Strip(key, "json"), Strip(key, "texture"), Strip(key, "image"), key.Replace("default", ""), type.Name.ToLowerInvariant() }
                 .Select(k => assetFiles.TryGetValue(k, out string f) ? f : null).FirstOrDefault(f => f != null);
             if (type == typeof(Material))
             {

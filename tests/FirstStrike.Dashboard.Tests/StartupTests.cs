@@ -23,7 +23,7 @@ public class StartupTests
     public void TheStartsCommandsPressSetAndShowAndRefuseWhatTheSceneLacks()
     {
         using var run = new DashboardRun();
-        run.Prepare();
+        run.Prepare(arenaIntegration: false);
         run.StartUntilScreen("loginCanvas");
 
         string output = run.Commands("press LoginCanvas.LoginPressed", "show", "set LoginCanvas.userNameInput \"a player\"",
