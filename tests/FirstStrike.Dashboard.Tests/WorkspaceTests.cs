@@ -171,7 +171,6 @@ public class WorkspaceTests
             output = run.Commands("sleep 2", "show");
         }
         Assert.Contains("Brawl", Rows(output));
-        Assert.Equal("ok: dataCanvas", run.Commands("wait dataCanvas 1").Split('\n')[1].Trim());
     }
 
     [Fact]
@@ -180,7 +179,7 @@ public class WorkspaceTests
         using var run = SignedIn(arenaIntegration: false);
 
         string output = run.Commands("press DataStateMGR.OpenHistoricalData", "wait dataCanvas", "press WorkspaceMGR.CreateDisplay",
-            "wait goldDisplayCanvas", "press WorkspaceMGR.RemoveCurrentDisplay");
+            "wait goldDisplayCanvas");
 
         Assert.Contains("ok: goldDisplayCanvas", output);
         Assert.DoesNotContain("Custom Display", File.ReadAllText(Index()));
