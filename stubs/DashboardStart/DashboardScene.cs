@@ -268,7 +268,8 @@ namespace FirstStrike.DashboardStart
             (typeof(SettingsSwitcher), "settingsOptions", "settingsHeader"),
             (typeof(TutorialMGR), "tutorialOptions", "tutorialsHeader"),
             (typeof(DisplayMGR), "switchMonitorButton", "displaySettings"),
-            (typeof(DisplayMGR), "singleMonitorMessage", "displaySettings")
+            (typeof(DisplayMGR), "singleMonitorMessage", "displaySettings"),
+            (typeof(WorkspaceMGR), "displayDropdown", "dataHeader")
         };
 
         private CanvasHeader[] Headers(string list) =>
