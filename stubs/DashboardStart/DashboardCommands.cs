@@ -166,6 +166,11 @@ namespace FirstStrike.DashboardStart
         private string SetElement(string target, string elementName, string value)
         {
             VisualElement element = Element(target, elementName);
+            // A field without a name is found by the text it shows (its label or its value).
+            if (element is TextElement && !(element is Button) && element.parent?.GetType().GetProperty("value") != null)
+            {
+                element = element.parent;
+            }
             switch (element)
             {
                 case DropdownField dropdown:
@@ -275,6 +280,7 @@ namespace FirstStrike.DashboardStart
                 TextField field => $" = \"{field.value}\"",
                 Toggle toggle => $" = {(toggle.value ? "on" : "off")}" + (string.IsNullOrEmpty(toggle.label) ? "" : $" \"{toggle.label}\""),
                 TextElement label when !string.IsNullOrEmpty(label.text) => $": \"{label.text}\"",
+                Image image when image.image != null => $" = image \"{image.image.name}\" {image.image.width}x{image.image.height}",
                 _ => ValueOf(element)
             };
             bool shown = !string.IsNullOrEmpty(element.name) || value != null;

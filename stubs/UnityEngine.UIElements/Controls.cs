@@ -175,7 +175,23 @@ namespace UnityEngine.UIElements
             });
         }
 
-        public string text { get; set; }
+        private Label textElement;
+
+        /// <summary>The text beside the check mark, a Label inside the toggle (as in Unity).</summary>
+        public string text
+        {
+            get => textElement?.text;
+            set
+            {
+                if (textElement == null)
+                {
+                    textElement = new Label();
+                    textElement.AddToClassList("unity-toggle__text");
+                    HierarchyAdd(textElement);
+                }
+                textElement.text = value;
+            }
+        }
 
         internal virtual void OnClicked() => value = !value;
     }
