@@ -353,7 +353,7 @@ namespace FirstStrike.DashboardStart
                 int nth = parts.Length == 2 ? int.Parse(parts[1], CultureInfo.InvariantCulture) : 1;
                 List<VisualElement> matches = scope.SelectMany(root => root.Query<VisualElement>().ToList())
                     .Where(e => e.resolvedStyle.display != DisplayStyle.None)
-                    .Where(e => e.name == parts[0] || (e is TextElement t && t.text == parts[0] && !(e.parent is Button)))
+                    .Where(e => e.name == parts[0] || (e is TextElement t && t.text == parts[0] && !(e.parent is Button b && b.text.Length > 0)))
                     .Distinct().ToList();
                 if (matches.Count < nth || nth < 1)
                 {
