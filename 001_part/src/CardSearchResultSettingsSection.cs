@@ -1,7 +1,7 @@
 public class CardSearchResultSettingsSection : ListDisplaySettingsSection
 {
     /// <summary>
-    /// Spacing starts at 6 and ranges 0 to 16. The Gold hint shows only while the caller's maximum
+    /// Spacing starts at 2 (the widget's default) and ranges 0 to 16. The Gold hint shows only while the caller's maximum
     /// is below 100; pass 100 or more to hide it.
     /// </summary>
     public CardSearchResultSettingsSection(
@@ -15,7 +15,7 @@ public class CardSearchResultSettingsSection : ListDisplaySettingsSection
             minimum,
             maximum,
             settings.ResultSpacingOverride,
-            UnityEngine.Mathf.RoundToInt(6f),
+            UnityEngine.Mathf.RoundToInt(2f),
             UnityEngine.Mathf.CeilToInt(0f),
             UnityEngine.Mathf.FloorToInt(16f),
             maximum < 100 ? "Gold access allows up to 100 results" : null,
