@@ -37,6 +37,12 @@ public class CardWidgetTests
         {
             Assert.Contains($"\"{text}\"", info);
         }
+
+        // Clear resets the filters and takes the selection back from the linked widgets.
+        string cleared = run.Commands("click HistoricalDataUI reset-search-button", "show");
+        Assert.Contains("format-filter = \"All Formats\"", cleared);
+        Assert.Contains("card-image = image \"CardViewerDefault\"", cleared);
+        Assert.Contains("card-info-empty: \"Select a card to see its details.\"", cleared);
     }
 
     [Fact]
