@@ -348,7 +348,7 @@ namespace FirstStrike.DashboardStart
                 string[] parts = step.Split('#', 2);
                 int nth = parts.Length == 2 ? int.Parse(parts[1], CultureInfo.InvariantCulture) : 1;
                 List<VisualElement> matches = scope.SelectMany(root => root.Query<VisualElement>().ToList())
-                    .Where(e => e.resolvedStyle.display != DisplayStyle.None)
+                    .Where(Shown)
                     .Where(e => e.name == parts[0] || (e is TextElement t && t.text == parts[0] && !(e.parent is Button b && b.text.Length > 0))
                         || (parts[0].StartsWith('.') && e.ClassListContains(parts[0].Substring(1))))
                     .Distinct().ToList();
@@ -361,6 +361,19 @@ namespace FirstStrike.DashboardStart
             // A field's label or shown value stands for the field.
             VisualElement found = scope.First();
             return found.ClassListContains("unity-base-field__label") || found.ClassListContains("unity-base-popup-field__text") ? found.parent : found;
+        }
+
+        /// <summary>Neither the element nor any of its ancestors is hidden.</summary>
+        private static bool Shown(VisualElement element)
+        {
+            for (VisualElement e = element; e != null; e = e.parent)
+            {
+                if (e.resolvedStyle.display == DisplayStyle.None)
+                {
+                    return false;
+                }
+            }
+            return true;
         }
 
         private static IEnumerable<PanelRenderer> Panels(Component owner)
