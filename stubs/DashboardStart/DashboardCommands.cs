@@ -294,6 +294,7 @@ namespace FirstStrike.DashboardStart
                 TextField field => $" = \"{field.value}\"",
                 Toggle toggle => $" = {(toggle.value ? "on" : "off")}" + (string.IsNullOrEmpty(toggle.label) ? "" : $" \"{toggle.label}\""),
                 TextElement label when !string.IsNullOrEmpty(label.text) => $": \"{label.text}\"",
+                Image image when image.image != null => $" = image \"{image.image.name}\" {image.image.width}x{image.image.height}",
                 _ => ValueOf(element)
             };
             bool shown = !string.IsNullOrEmpty(element.name) || value != null;
@@ -368,7 +369,7 @@ namespace FirstStrike.DashboardStart
                 int nth = parts.Length == 2 ? int.Parse(parts[1], CultureInfo.InvariantCulture) : 1;
                 List<VisualElement> matches = scope.SelectMany(root => root.Query<VisualElement>().ToList())
                     .Where(Shown)
-                    .Where(e => e.name == parts[0] || (e is TextElement t && t.text == parts[0] && !(e.parent is Button))
+                    .Where(e => e.name == parts[0] || (e is TextElement t && t.text == parts[0] && !(e.parent is Button b && b.text.Length > 0))
                         || (parts[0].StartsWith('.') && e.ClassListContains(parts[0].Substring(1))))
                     .Distinct().ToList();
                 if (matches.Count < nth || nth < 1)
