@@ -76,7 +76,7 @@ public class AccountTests
         run.StartUntilScreen("loginCanvas");
         run.SignUpToMainMenu("ann", "Secret#123");
 
-        run.Commands("press SettingsSwitcher.SettingsOptionSelected 1", "wait accountSettings",
+        run.Commands("press SettingsSwitcher.SettingsOptionSelected 0", "wait accountSettings",
             "set AccountSettingsCanvas.recoveryEmailInput ann@example.org", "press AccountSettingsCanvas.RecoveryEmailPressed");
         string mails = Path.Combine(run.Root, "backend", "Mails");
         Until(() => Directory.GetFiles(mails).Length == 1);
@@ -84,8 +84,8 @@ public class AccountTests
         Task.Run(() => new HttpClient().GetStringAsync(link)).GetAwaiter().GetResult();
         run.Commands("press AccountSettingsCanvas.RefreshRecoveryEmailPressed");
         Until(() => run.Scene.Scripts.accountMGR.RecoveryEmailVerified);
-        string output = run.Commands("press SettingsSwitcher.SettingsOptionSelected 0", "wait aboutPage",
-            "press SettingsSwitcher.SettingsOptionSelected 1", "wait accountSettings", "show");
+        string output = run.Commands("set SettingsSwitcher.settingsOptions Badges", "wait badgesCanvas",
+            "press SettingsSwitcher.SettingsOptionSelected 0", "wait accountSettings", "show");
 
         Assert.Contains("This email has been verified", output);
         Assert.Contains("input recoveryEmailInput: \"ann@example.org\"", output);
@@ -100,7 +100,7 @@ public class AccountTests
         run.StartUntilScreen("loginCanvas");
         run.SignUpToMainMenu("ann", "Secret#123");
 
-        run.Commands("press SettingsSwitcher.SettingsOptionSelected 1", "wait accountSettings",
+        run.Commands("press SettingsSwitcher.SettingsOptionSelected 0", "wait accountSettings",
             "set AccountSettingsCanvas.currentPasswordInput Secret#123", "set AccountSettingsCanvas.newPasswordInput Newer#456",
             "set AccountSettingsCanvas.confirmPasswordInput Newer#456", "press AccountSettingsCanvas.ChangePasswordPressed");
         Until(() => run.Commands("show").Contains("Your password has been changed."));
