@@ -76,7 +76,8 @@ public class AccountTests
         run.StartUntilScreen("loginCanvas");
         run.SignUpToMainMenu("ann", "Secret#123");
 
-        run.Commands("press SettingsSwitcher.SettingsOptionSelected 0", "wait accountSettings",
+        // The screen refreshes the recovery address when it opens; typing waits for that.
+        run.Commands("press SettingsSwitcher.SettingsOptionSelected 0", "wait accountSettings", "sleep 1",
             "set AccountSettingsCanvas.recoveryEmailInput ann@example.org", "press AccountSettingsCanvas.RecoveryEmailPressed");
         string mails = Path.Combine(run.Root, "backend", "Mails");
         Until(() => Directory.GetFiles(mails).Length == 1);

@@ -98,7 +98,7 @@ public class WorkspaceTests
             "set HistoricalDataUI .widget-settings-sort-direction off", "click HistoricalDataUI \"Show Advanced Column Settings\"",
             "set HistoricalDataUI .advanced-column-settings-content \"8 0\"", "show",
             "click HistoricalDataUI \"Add Filter\"", "set HistoricalDataUI .widget-settings-filter-rows/.first-strike-dropdown \"Event Structure\"",
-            "set HistoricalDataUI .widget-settings-filter-rows/.first-strike-dropdown#3 Play", "click HistoricalDataUI done-button", "show");
+            "set HistoricalDataUI .widget-settings-filter-rows/.first-strike-dropdown#3 Play", "show", "click HistoricalDataUI done-button");
 
         string[] shows = output.Split("> show");
         // One row, the oldest first: the Ladder match; then the filter keeps only Play.
