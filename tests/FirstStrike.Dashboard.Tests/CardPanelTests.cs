@@ -34,7 +34,8 @@ public class CardPanelTests
         Assert.Contains("text mechanicsRatingsDisplay: \"4.0\"", german);
 
         run.Commands("press CardOfTheDay.OracleVersionPressed");
-        string latest = ShowWhen(run, "image cardDisplay: " + MeadowSentryLatest);
+        // The button goes once the flip to the latest version is complete.
+        string latest = ShowWhen(run, "image cardDisplay: " + MeadowSentryLatest, notContaining: "oracleVersionBTN");
         Assert.DoesNotContain("oracleVersionBTN", latest);
     }
 
