@@ -113,6 +113,8 @@ public class AnalyzerTests
         using var analyzer = home.Start("MTGAAnalyzer", "--test-data-path", home.DataPath);
 
         Assert.True(analyzer.Process.WaitForExit(90_000));
+        // Only the wait without a limit waits for the redirected output to be read to its end.
+        analyzer.Process.WaitForExit();
         Assert.Contains("Test DataPath cannot match the production DataPath", analyzer.Output);
         Assert.False(File.Exists(DatabasePath(home.DataPath)));
     }
