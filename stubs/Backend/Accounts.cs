@@ -228,7 +228,8 @@ public static class Accounts
         });
     }
 
-    private static IResult Refuse(int status, string message)
+    /// <summary>A refusal in the shape the Dashboard's managers read (success false, error).</summary>
+    internal static IResult Refuse(int status, string message)
     {
         return Results.Json(new { success = false, error = message }, statusCode: status);
     }

@@ -74,7 +74,7 @@ public sealed class Cards
                     "WHERE av.IsDefault = 1 AND s.SetType <> 'token' ORDER BY av.CatalogID");
                 if (candidates.Count == 0)
                 {
-                    return Refuse(500, "The card catalog has no card to show.");
+                    return Accounts.Refuse(500, "The card catalog has no card to show.");
                 }
                 int days = (int)(day - DateTime.UnixEpoch).TotalDays;
                 pick = new DayPick { date = today, catalogId = candidates[days % candidates.Count] };
@@ -89,7 +89,7 @@ public sealed class Cards
     {
         if (!Guid.TryParse(oracleId, out Guid id))
         {
-            return Refuse(400, "An oracleId is required.");
+            return Accounts.Refuse(400, "An oracleId is required.");
         }
         List<string> holders;
         lock (gate)
@@ -109,13 +109,13 @@ public sealed class Cards
         Player? player = players.FromBearer(request);
         if (player == null)
         {
-            return Refuse(401, "Not signed in.");
+            return Accounts.Refuse(401, "Not signed in.");
         }
         RatingSubmission? submission = await ReadAsync<RatingSubmission>(request);
         if (submission == null || !RatingTypes.Contains(submission.ratingType) || !Guid.TryParse(submission.targetID, out Guid target)
             || submission.rating < 1 || submission.rating > 5 || !Guid.TryParse(submission.operationID, out Guid operation))
         {
-            return Refuse(400, "A rating needs a ratingType, targetID, rating (1 to 5) and operationID.");
+            return Accounts.Refuse(400, "A rating needs a ratingType, targetID, rating (1 to 5) and operationID.");
         }
         lock (gate)
         {
@@ -138,12 +138,12 @@ public sealed class Cards
     {
         if (players.FromBearer(request) == null)
         {
-            return Refuse(401, "Not signed in.");
+            return Accounts.Refuse(401, "Not signed in.");
         }
         RatingsRequest? query = await ReadAsync<RatingsRequest>(request);
         if (query == null || !Guid.TryParse(query.oracleID, out Guid oracle) || !Guid.TryParse(query.catalogID, out Guid printing))
         {
-            return Refuse(400, "An oracleID and a catalogID are required.");
+            return Accounts.Refuse(400, "An oracleID and a catalogID are required.");
         }
         lock (gate)
         {
@@ -165,21 +165,21 @@ public sealed class Cards
         Player? player = players.FromBearer(request);
         if (player == null)
         {
-            return Refuse(401, "Not signed in.");
+            return Accounts.Refuse(401, "Not signed in.");
         }
         if (player.Tier != "Vanguard")
         {
-            return Refuse(403, "Only a Vanguard member can set a signature card.");
+            return Accounts.Refuse(403, "Only a Vanguard member can set a signature card.");
         }
         SignatureRequest? body = await ReadAsync<SignatureRequest>(request);
         if (body == null || !Guid.TryParse(body.catalogId, out Guid printing))
         {
-            return Refuse(400, "A catalogId is required.");
+            return Accounts.Refuse(400, "A catalogId is required.");
         }
         string? oracle = Query("SELECT OracleID FROM AllVersions WHERE CatalogID = $id", printing.ToString()).FirstOrDefault();
         if (oracle == null)
         {
-            return Refuse(404, "The card is not in the catalog.");
+            return Accounts.Refuse(404, "The card is not in the catalog.");
         }
         Signature signature = new() { signatureOracleId = oracle, signatureCatalogId = printing.ToString() };
         lock (gate)
@@ -218,11 +218,6 @@ public sealed class Cards
     private void Save(string name, object value)
     {
         File.WriteAllText(Path.Combine(folder, name), JsonSerializer.Serialize(value, Indented));
-    }
-
-    private static IResult Refuse(int status, string message)
-    {
-        return Results.Json(new { success = false, error = message }, statusCode: status);
     }
 
     private static async Task<T?> ReadAsync<T>(HttpRequest request) where T : class

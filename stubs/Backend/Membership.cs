@@ -20,7 +20,7 @@ public static class Membership
             Player? player = players.FromBearer(request);
             if (player == null)
             {
-                return Results.Json(new { success = false, error = "Not signed in." }, statusCode: 401);
+                return Accounts.Refuse(401, "Not signed in.");
             }
             CheckoutRequest? body = null;
             try

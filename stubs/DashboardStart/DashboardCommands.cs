@@ -250,7 +250,7 @@ namespace FirstStrike.DashboardStart
         private static void ShowObject(GameObject go, int depth, StringBuilder text)
         {
             string indent = new string(' ', depth * 2);
-            foreach (Component c in PlayerLoop.SceneComponents().Where(c => c.gameObject == go))
+            foreach (Component c in go.GetComponents<Component>())
             {
                 string line = c switch
                 {

@@ -207,6 +207,20 @@ namespace UnityEngine
             return default;
         }
 
+        /// <summary>Every component of the type.</summary>
+        public T[] GetComponents<T>()
+        {
+            var found = new List<T>();
+            foreach (Component c in components)
+            {
+                if (c is T t && !c.destroyed)
+                {
+                    found.Add(t);
+                }
+            }
+            return found.ToArray();
+        }
+
         /// <summary>First component of the type.</summary>
         public Component GetComponent(Type type)
         {
