@@ -20,22 +20,22 @@ public class CardPanelTests
         using var run = Start(MeadowSentry);
         using HttpClient bob = SignUpElsewhere("bob");
         Assert.Equal(403, (int)bob.PostAsJsonAsync("api/setVanguardSignature.php", new { catalogId = MeadowSentry }).Result.StatusCode);
-        bob.PostAsync("stub/tier?username=bob&tier=Vanguard", null).Result.EnsureSuccessStatusCode();
+        run.SetTier("bob", "Vanguard");
         bob.PostAsJsonAsync("api/setVanguardSignature.php", new { catalogId = MeadowSentry }).Result.EnsureSuccessStatusCode();
         run.SignUpToMainMenu("ann", "Secret#123");
 
         // The oracle button shows once the flip is complete: a newer printing exists.
-        string revealed = ShowWhen(run, "button oracleVersionBTN");
+        string revealed = run.ShowWhen("button oracleVersionBTN");
         Assert.Contains("image cardDisplay: " + MeadowSentry, revealed);
         Assert.Contains("text signatureHolder: \"bob\"", revealed);
 
         run.Commands("press RatingsBar#mechanicsRatings.RecordUserRating 4", "set CardOfTheDay.languages de");
-        string german = ShowWhen(run, "image cardDisplay: " + MeadowSentryGerman);
+        string german = run.ShowWhen("image cardDisplay: " + MeadowSentryGerman);
         Assert.Contains("text mechanicsRatingsDisplay: \"4.0\"", german);
 
         run.Commands("press CardOfTheDay.OracleVersionPressed");
         // The button goes once the flip to the latest version is complete.
-        string latest = ShowWhen(run, "image cardDisplay: " + MeadowSentryLatest, notContaining: "oracleVersionBTN");
+        string latest = run.ShowWhen("image cardDisplay: " + MeadowSentryLatest, notContaining: "oracleVersionBTN");
         Assert.DoesNotContain("oracleVersionBTN", latest);
     }
 
@@ -44,12 +44,12 @@ public class CardPanelTests
     {
         using var run = Start(MeadowSentry);
         run.SignUpToMainMenu("ann", "Secret#123");
-        ShowWhen(run, "image cardDisplay: " + MeadowSentry);
+        run.ShowWhen("image cardDisplay: " + MeadowSentry);
 
         run.Commands("press CardOfTheDay.NextCardPressed");
-        string next = ShowWhen(run, "image cardDisplay: ", notContaining: MeadowSentry);
+        string next = run.ShowWhen("image cardDisplay: ", notContaining: MeadowSentry);
 
-        List<string> history = Read<string>(UserDatabase(run), "SELECT CatalogID FROM RandomCardHistory");
+        List<string> history = DashboardRun.Read<string>(UserDatabase(run), "SELECT CatalogID FROM RandomCardHistory");
         Assert.Single(history);
         Assert.Contains("image cardDisplay: " + history[0], next);
     }
@@ -62,20 +62,20 @@ public class CardPanelTests
         bob.PostAsJsonAsync("api/submitRating.php", new { ratingType = "Mechanics", targetID = MeadowSentryOracle, rating = 2, operationID = Guid.NewGuid().ToString() })
             .Result.EnsureSuccessStatusCode();
         run.SignUpToMainMenu("ann", "Secret#123");
-        Assert.DoesNotContain("RatingsDisplay", ShowWhen(run, "image cardDisplay: " + MeadowSentry));
+        Assert.DoesNotContain("RatingsDisplay", run.ShowWhen("image cardDisplay: " + MeadowSentry));
 
         run.Commands("press RatingsBar#mechanicsRatings.RecordUserRating 4", "press RatingsBar#favoriteRatings.RecordUserRating 5",
             "press RatingsBar#designRatings.RecordUserRating 3");
-        string rated = ShowWhen(run, "text designRatingsDisplay: \"3.0\"");
+        string rated = run.ShowWhen("text designRatingsDisplay: \"3.0\"");
 
         // Mechanics shows the average of both users.
         Assert.Contains("text mechanicsRatingsDisplay: \"3.0\"", rated);
         Assert.Contains("text favoriteRatingsDisplay: \"5.0\"", rated);
         string database = UserDatabase(run);
-        Assert.Equal([4], Read<int>(database, "SELECT MechanicsRating FROM OracleRatings"));
-        Assert.Equal([5], Read<int>(database, "SELECT FavoriteRating FROM OracleRatings"));
-        Assert.Equal([3], Read<int>(database, "SELECT DesignRating FROM VersionRatings"));
-        Assert.Equal([0], Read<int>(database, "SELECT COUNT(*) FROM RatingsSyncQueue"));
+        Assert.Equal([4], DashboardRun.Read<int>(database, "SELECT MechanicsRating FROM OracleRatings"));
+        Assert.Equal([5], DashboardRun.Read<int>(database, "SELECT FavoriteRating FROM OracleRatings"));
+        Assert.Equal([3], DashboardRun.Read<int>(database, "SELECT DesignRating FROM VersionRatings"));
+        Assert.Equal([0], DashboardRun.Read<int>(database, "SELECT COUNT(*) FROM RatingsSyncQueue"));
         Assert.Equal(4, StoredRatings(run).Count);
     }
 
@@ -84,19 +84,19 @@ public class CardPanelTests
     {
         using var run = Start(MeadowSentry);
         run.SignUpToMainMenu("ann", "Secret#123");
-        ShowWhen(run, "image cardDisplay: " + MeadowSentry);
+        run.ShowWhen("image cardDisplay: " + MeadowSentry);
         string hostMap = Environment.GetEnvironmentVariable(HostMap.Variable);
 
         // The web API's host answers nothing (a closed port); the rest stays mapped.
         Environment.SetEnvironmentVariable(HostMap.Variable, "firststrike.example=http://127.0.0.1:9," + hostMap);
         run.Commands("press RatingsBar#mechanicsRatings.RecordUserRating 4", "sleep 2");
-        Assert.Equal(["Mechanics"], Read<string>(UserDatabase(run), "SELECT RatingType FROM RatingsSyncQueue"));
+        Assert.Equal(["Mechanics"], DashboardRun.Read<string>(UserDatabase(run), "SELECT RatingType FROM RatingsSyncQueue"));
         Assert.Empty(StoredRatings(run));
 
         Environment.SetEnvironmentVariable(HostMap.Variable, hostMap);
         run.Commands("press RatingsBar#favoriteRatings.RecordUserRating 5");
-        ShowWhen(run, "text favoriteRatingsDisplay: \"5.0\"");
-        Assert.Empty(Read<string>(UserDatabase(run), "SELECT RatingType FROM RatingsSyncQueue"));
+        run.ShowWhen("text favoriteRatingsDisplay: \"5.0\"");
+        Assert.Empty(DashboardRun.Read<string>(UserDatabase(run), "SELECT RatingType FROM RatingsSyncQueue"));
         Assert.Equal(["Favorite", "Mechanics"], StoredRatings(run).Select(r => r.GetProperty("ratingType").GetString()).Order());
     }
 
@@ -122,18 +122,6 @@ public class CardPanelTests
         return client;
     }
 
-    /// <summary>Lets the Dashboard run and shows the screen until it shows the text (and not the other), at most 30 s.</summary>
-    private static string ShowWhen(DashboardRun run, string text, string notContaining = null)
-    {
-        string shown = "";
-        for (int i = 0; i < 60 && !(shown.Contains(text) && (notContaining == null || !shown.Contains(notContaining))); i++)
-        {
-            shown = run.Commands("sleep 0.5", "show");
-        }
-        Assert.Contains(text, shown);
-        return shown;
-    }
-
     private static string UserDatabase(DashboardRun run) => Path.Combine(run.DataPath, "Database", "FirstStrikeUser.db");
 
     private static List<JsonElement> StoredRatings(DashboardRun run)
@@ -142,9 +130,4 @@ public class CardPanelTests
         return File.Exists(path) ? JsonSerializer.Deserialize<List<JsonElement>>(File.ReadAllText(path)) : [];
     }
 
-    private static List<T> Read<T>(string database, string sql)
-    {
-        using var connection = new SQLiteConnection(database, SQLiteOpenFlags.ReadOnly);
-        return connection.QueryScalars<T>(sql);
-    }
 }

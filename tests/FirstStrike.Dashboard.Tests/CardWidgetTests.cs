@@ -29,7 +29,7 @@ public class CardWidgetTests
         Assert.Equal(["Ember Whelp", "Harbor Lookout", "Lantern Keeper // Lantern Wraith"], Buttons(results));
 
         run.Commands("click HistoricalDataUI \"Harbor Lookout\"");
-        string shown = ShowWhen(run, "image \"" + HarborLookout + "\"");
+        string shown = run.ShowWhen("image \"" + HarborLookout + "\"");
         Assert.Contains("selected-card-name: \"Harbor Lookout\"", shown);
         Assert.Contains("card-image = image \"" + HarborLookout + "\"", Between(shown, "card-widget", "card-info-widget"));
         string info = Between(shown, "card-info-items", "focus-layer");
@@ -67,7 +67,7 @@ public class CardWidgetTests
             "click HistoricalDataUI deck-widget/widget-header-settings-button", "sleep 1", "click HistoricalDataUI \"View cards from a deck\"",
             "set HistoricalDataUI \"Select a deck\" \"Red Sparks\"", "click HistoricalDataUI done-button");
         // Each card's placeholder gives way to its image once the image has come.
-        string deck = Between(ShowWhen(run, shown => shown.Contains("deck-widget") && Images(Between(shown, "deck-widget", "focus-layer")).Count == 11), "deck-widget", "focus-layer");
+        string deck = Between(run.ShowWhen(shown => shown.Contains("deck-widget") && Images(Between(shown, "deck-widget", "focus-layer")).Count == 11), "deck-widget", "focus-layer");
         Assert.Contains("Main Deck (10)", deck);
         Assert.Contains("Sideboard (1)", deck);
         Assert.Equal([AshenRaider, AshenRaider, EmberWhelp, EmberWhelp, EmberWhelp, EmberWhelp, SparkVolley, SparkVolley, SparkVolley, SparkVolley, IronLantern],
@@ -87,10 +87,10 @@ public class CardWidgetTests
     public void OpenInCatalogFromTheMainMenuSelectsTheCardOfTheDayInTheSearch()
     {
         using var run = Start(EmberWhelp);
-        ShowWhen(run, "image cardDisplay: " + EmberWhelp);
+        run.ShowWhen("image cardDisplay: " + EmberWhelp);
 
         run.Commands("press CardOfTheDay.OpenCatalogPressed");
-        string shown = ShowWhen(run, "card-image = image \"" + EmberWhelp + "\"");
+        string shown = run.ShowWhen("card-image = image \"" + EmberWhelp + "\"");
         Assert.StartsWith("screen: dataCanvas", shown.Split("> show")[1].Trim());
         Assert.Contains("selected-card-name: \"Ember Whelp\"", shown);
         Assert.Contains("\"Flying, haste\"", Between(shown, "card-info-items", "focus-layer"));
@@ -110,25 +110,6 @@ public class CardWidgetTests
         run.StartUntilScreen("loginCanvas");
         run.SignUpToMainMenu("ann", "Secret#123");
         return run;
-    }
-
-    /// <summary>Lets the Dashboard run and shows the screen until it shows the text, at most 30 s.</summary>
-    private static string ShowWhen(DashboardRun run, string text)
-    {
-        string shown = ShowWhen(run, s => s.Contains(text));
-        Assert.Contains(text, shown);
-        return shown;
-    }
-
-    private static string ShowWhen(DashboardRun run, Func<string, bool> done)
-    {
-        string shown = "";
-        for (int i = 0; i < 60 && !done(shown); i++)
-        {
-            shown = run.Commands("sleep 0.5", "show");
-        }
-        Assert.True(done(shown), shown);
-        return shown;
     }
 
     /// <summary>The texture names of the shown images, in order.</summary>

@@ -1,4 +1,5 @@
 using Microsoft.AspNetCore.Builder;
+using SQLite;
 using FirstStrike.Backend;
 using FirstStrike.DashboardStart;
 using UnityEngine.Networking;
@@ -101,6 +102,46 @@ public sealed class DashboardRun : IDisposable
         }
         output += Commands("wait mainMenuCanvas");
         return output.Contains("ok: mainMenuCanvas") ? output : throw new InvalidOperationException("Setup did not reach the main menu:\n" + output);
+    }
+
+    /// <summary>Lets the Dashboard run and shows the screen until it shows the text (and not the other), at most 30 s.</summary>
+    public string ShowWhen(string text, string notContaining = null)
+    {
+        string shown = Showing(s => s.Contains(text) && (notContaining == null || !s.Contains(notContaining)));
+        Assert.Contains(text, shown);
+        return shown;
+    }
+
+    /// <summary>Lets the Dashboard run and shows the screen until what it shows passes the check, at most 30 s.</summary>
+    public string ShowWhen(Func<string, bool> done)
+    {
+        string shown = Showing(done);
+        Assert.True(done(shown), shown);
+        return shown;
+    }
+
+    /// <summary>A test's own call to the backend stand-in: gives the player a tier.</summary>
+    public void SetTier(string username, string tier)
+    {
+        var form = new FormUrlEncodedContent(new Dictionary<string, string> { ["username"] = username, ["tier"] = tier });
+        Task.Run(async () => (await new HttpClient().PostAsync(backend.Urls.First() + "/stub/tier", form)).EnsureSuccessStatusCode()).GetAwaiter().GetResult();
+    }
+
+    /// <summary>The first column of a query's rows, read from the database file.</summary>
+    public static List<T> Read<T>(string database, string sql)
+    {
+        using var connection = new SQLiteConnection(database, SQLiteOpenFlags.ReadOnly);
+        return connection.QueryScalars<T>(sql);
+    }
+
+    private string Showing(Func<string, bool> done)
+    {
+        string shown = "";
+        for (int i = 0; i < 60 && !done(shown); i++)
+        {
+            shown = Commands("sleep 0.5", "show");
+        }
+        return shown;
     }
 
     /// <summary>The helper programs (by name) running from this run's install folder.</summary>

@@ -1,5 +1,4 @@
 using SQLite;
-using UnityEngine.Networking;
 using UnityEngine.StandIn;
 
 /// <summary>The data management screen (DataManagementUI), opened from the settings picker, through the start's commands.</summary>
@@ -61,14 +60,6 @@ public class DataManagementTests
     private static void OpenScreen(DashboardRun run) =>
         Assert.Contains("ok: dataManagementCanvas", run.Commands("set SettingsSwitcher.settingsOptions \"Data Management\"", "wait dataManagementCanvas"));
 
-    /// <summary>The stand-in's test-only route that sets a player's tier.</summary>
-    private static void SetTier(string username, string tier)
-    {
-        string backend = Environment.GetEnvironmentVariable(HostMap.Variable).Split('=', 2)[1];
-        using var http = new HttpClient();
-        var form = new FormUrlEncodedContent(new Dictionary<string, string> { ["username"] = username, ["tier"] = tier });
-        Task.Run(() => http.PostAsync(backend + "/stub/tier", form)).Result.EnsureSuccessStatusCode();
-    }
 
     private static List<T> Query<T>(DashboardRun run, string sql) where T : new()
     {
@@ -130,7 +121,7 @@ public class DataManagementTests
     public void WithGoldSetByTheTestAnotherSourceIsCreatedRenamedAndArchived()
     {
         using var run = SignUp("dm-gold");
-        SetTier("dm-gold", "Gold");
+        run.SetTier("dm-gold", "Gold");
         // Membership is read at sign-in: a second start continues the session.
         run.StartUntilScreen("loginCanvas");
         run.Commands("press LoginCanvas.ContinuePressed", "wait mainMenuCanvas");

@@ -35,14 +35,14 @@ public class ProfileBadgeMembershipTests
             "press ProfileCanvas.AddNewProfile", "set ProfileCanvas.nameInput Ladder", "press ProfileCanvas.SaveProfile", "sleep 0.2");
         Assert.Contains("dropdown accountDropdown: 1 \"Ladder\" of [Alt, Ladder, Main]", run.Commands("show"));
         string database = Path.Combine(run.DataPath, "Database", "FirstStrikeUser.db");
-        Assert.Equal(["PLAYER-A", "PLAYER-B"], Read<string>(database,
+        Assert.Equal(["PLAYER-A", "PLAYER-B"], DashboardRun.Read<string>(database,
             "SELECT a.ArenaPlayerID FROM ProfileArenaAccounts a JOIN Profiles p ON p.ProfileID = a.ProfileID WHERE p.ProfileName = 'Alt' ORDER BY 1"));
-        Assert.Single(Read<string>(database,
+        Assert.Single(DashboardRun.Read<string>(database,
             "SELECT e.WorkspaceID FROM ProfileWorkspaceExclusions e JOIN Profiles p ON p.ProfileID = e.ProfileID WHERE p.ProfileName = 'Alt'"));
 
         run.Commands("press ProfileMGR.SelectProfile 0", "press ProfileMGR.SelectProfile 1", "press ProfileCanvas.ConfirmDeleteProfile", "sleep 0.2");
         Assert.Contains("dropdown accountDropdown: 0 \"Alt\" of [Alt, Main]", run.Commands("show"));
-        Assert.Equal(["Alt", "Main"], Read<string>(database, "SELECT ProfileName FROM Profiles ORDER BY 1"));
+        Assert.Equal(["Alt", "Main"], DashboardRun.Read<string>(database, "SELECT ProfileName FROM Profiles ORDER BY 1"));
     }
 
     [Fact]
@@ -54,13 +54,13 @@ public class ProfileBadgeMembershipTests
         run.SignUpToMainMenu("ann", "Secret#123");
 
         // Three ratings on each of three cards, then one on a fourth: the tenth earns Rated Common.
-        string card = Card(ShowWhen(run, "image cardDisplay: ", notContaining: "CardBack"));
+        string card = Card(run.ShowWhen("image cardDisplay: ", notContaining: "CardBack"));
         for (int i = 0; i < 3; i++)
         {
             Assert.DoesNotContain("noticeMessage", run.Commands("press RatingsBar#mechanicsRatings.RecordUserRating 3",
                 "press RatingsBar#favoriteRatings.RecordUserRating 4", "press RatingsBar#designRatings.RecordUserRating 5", "show"));
             run.Commands("press CardOfTheDay.NextCardPressed");
-            card = Card(ShowWhen(run, "image cardDisplay: ", notContaining: card));
+            card = Card(run.ShowWhen("image cardDisplay: ", notContaining: card));
         }
         string noticed = run.Commands("press RatingsBar#mechanicsRatings.RecordUserRating 3", "show");
         Assert.Contains("text noticeMessage: \"You've earned a new badge!\"", noticed);
@@ -73,7 +73,7 @@ public class ProfileBadgeMembershipTests
         string set = run.Commands("press BadgesCanvas.SetBadgePressed", "show");
         Assert.Contains("button alreadySet (disabled)", set);
         Assert.DoesNotContain("button setBadge", set);
-        Assert.Equal(["RatedCommon"], Read<string>(Path.Combine(run.DataPath, "Database", "FirstStrikeUser.db"),
+        Assert.Equal(["RatedCommon"], DashboardRun.Read<string>(Path.Combine(run.DataPath, "Database", "FirstStrikeUser.db"),
             "SELECT SettingValue FROM UserSettings WHERE SettingKey = 'SelectedBadgeDesign'"));
     }
 
@@ -127,9 +127,9 @@ public class ProfileBadgeMembershipTests
         run.SignUpToMainMenu("ann", "Secret#123");
 
         // Free: the card selected in the catalog offers no signature button, and pressing it does nothing.
-        ShowWhen(run, "image cardDisplay: " + meadowSentry);
+        run.ShowWhen("image cardDisplay: " + meadowSentry);
         run.Commands("press CardOfTheDay.OpenCatalogPressed", "wait dataCanvas");
-        string free = ShowWhen(run, "selected-card-name: \"Meadow Sentry\"");
+        string free = run.ShowWhen("selected-card-name: \"Meadow Sentry\"");
         Assert.DoesNotContain("signature", free);
         Assert.DoesNotContain("notificationDisplay", run.Commands("press DataHeader.SignatureButtonPressed", "sleep 0.5", "show"));
         Assert.False(File.Exists(Path.Combine(cards, "Signatures.json")));
@@ -137,35 +137,19 @@ public class ProfileBadgeMembershipTests
         // The test's own call makes ann a Vanguard; the Dashboard, started again, continues the session.
         using var http = new HttpClient();
         string backend = Environment.GetEnvironmentVariable(HostMap.Variable)[2..];
-        http.PostAsync(backend + "/stub/tier?username=ann&tier=Vanguard", null).Result.EnsureSuccessStatusCode();
+        run.SetTier("ann", "Vanguard");
         run.StartUntilScreen("loginCanvas");
         run.Commands("press LoginCanvas.ContinuePressed", "wait mainMenuCanvas");
-        ShowWhen(run, "image cardDisplay: " + meadowSentry);
+        run.ShowWhen("image cardDisplay: " + meadowSentry);
         run.Commands("press CardOfTheDay.OpenCatalogPressed", "wait dataCanvas");
-        ShowWhen(run, "button signatureMissingBTN");
-        string stored = ShowWhen(run, "is now your Vanguard Signature Card", before: "press DataHeader.SignatureButtonPressed");
+        run.ShowWhen("button signatureMissingBTN");
+        run.Commands("press DataHeader.SignatureButtonPressed");
+        string stored = run.ShowWhen("is now your Vanguard Signature Card");
         Assert.Contains("text notificationDisplay: \"Meadow Sentry is now your Vanguard Signature Card!\"", stored);
         Assert.Contains(meadowSentry, File.ReadAllText(Path.Combine(cards, "Signatures.json")));
         Assert.Contains("\"signatureHolder\":\"ann\"", http.GetStringAsync(backend + "/api/getCardCommunityInfo.php?oracleId=" + meadowSentryOracle).Result);
     }
 
-    /// <summary>Lets the Dashboard run and shows the screen until it shows the text (and not the other), at most 30 s.</summary>
-    private static string ShowWhen(DashboardRun run, string text, string notContaining = null, string before = null)
-    {
-        string shown = before == null ? "" : run.Commands(before);
-        for (int i = 0; i < 60 && !(shown.Contains(text) && (notContaining == null || !shown.Contains(notContaining))); i++)
-        {
-            shown = run.Commands("sleep 0.5", "show");
-        }
-        Assert.Contains(text, shown);
-        return shown;
-    }
-
     private static string Card(string shown) => shown.Split("image cardDisplay: ")[1].Split('\n')[0].Trim();
 
-    private static List<T> Read<T>(string database, string sql)
-    {
-        using var connection = new SQLiteConnection(database, SQLiteOpenFlags.ReadOnly);
-        return connection.QueryScalars<T>(sql);
-    }
 }

@@ -12,7 +12,7 @@ public class StartupTests
         run.StartUntilScreen("loginCanvas");
 
         string outbox = Path.Combine(run.DataPath, "Telemetry", "TelemetryOutbox.db");
-        Assert.Contains("DashboardStartup", ReadColumn(outbox, "SELECT EventType FROM ApplicationEvents"));
+        Assert.Contains("DashboardStartup", DashboardRun.Read<string>(outbox, "SELECT EventType FROM ApplicationEvents"));
         Assert.True(File.Exists(Path.Combine(run.DataPath, "Database", "FirstStrikeUser.db")));
         Assert.True(File.Exists(Path.Combine(SettingsStore.DefaultDataPath, "FirstStrikeCardCatalog.db")));
         Assert.True(CollectorStatusManager.Load().DetailedLogsEnabled);
@@ -62,11 +62,5 @@ public class StartupTests
 
         Assert.False(CollectorStatusManager.Load().DetailedLogsEnabled);
         Assert.DoesNotContain("MTGAAnalyzer", run.Helpers());
-    }
-
-    private static List<string> ReadColumn(string database, string sql)
-    {
-        using var connection = new SQLiteConnection(database, SQLiteOpenFlags.ReadOnly);
-        return connection.QueryScalars<string>(sql);
     }
 }

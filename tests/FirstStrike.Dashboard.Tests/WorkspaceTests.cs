@@ -1,6 +1,5 @@
 using System.Text.Json.Nodes;
 using SQLite;
-using UnityEngine.Networking;
 using UnityEngine.StandIn;
 
 [Collection("Dashboard")]
@@ -184,7 +183,7 @@ public class WorkspaceTests
         Assert.Contains("ok: goldDisplayCanvas", output);
         Assert.DoesNotContain("Custom Display", File.ReadAllText(Index()));
 
-        SetTier("ann", "Gold");
+        run.SetTier("ann", "Gold");
         run.StartUntilScreen("loginCanvas");
         output = run.Commands("press LoginCanvas.ContinuePressed", "wait mainMenuCanvas", "press DataStateMGR.OpenHistoricalData",
             "wait dataCanvas", "press WorkspaceMGR.CreateDisplay", "sleep 0.5", "show", "press WorkspaceMGR.RemoveCurrentDisplay",
@@ -243,12 +242,4 @@ public class WorkspaceTests
     /// <summary>The signed-in account's workspace file of that title.</summary>
     private static JsonNode Workspace(string title) => Directory.GetFiles(Path.GetDirectoryName(Index()), "*.json")
         .Where(f => !f.EndsWith("WorkspaceIndex.json")).Select(f => JsonNode.Parse(File.ReadAllText(f))).Single(w => (string)w["Title"] == title);
-
-    /// <summary>A test's own call to the backend stand-in: gives the player a tier.</summary>
-    private static void SetTier(string username, string tier)
-    {
-        string backend = Environment.GetEnvironmentVariable(HostMap.Variable)[2..];
-        var form = new FormUrlEncodedContent(new Dictionary<string, string> { ["username"] = username, ["tier"] = tier });
-        Task.Run(async () => (await new HttpClient().PostAsync(backend + "/stub/tier", form)).EnsureSuccessStatusCode()).GetAwaiter().GetResult();
-    }
 }
