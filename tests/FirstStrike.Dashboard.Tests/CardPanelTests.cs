@@ -47,11 +47,9 @@ public class CardPanelTests
         run.ShowWhen("image cardDisplay: " + MeadowSentry);
 
         run.Commands("press CardOfTheDay.NextCardPressed");
-        string next = run.ShowWhen("image cardDisplay: ", notContaining: MeadowSentry);
-
         List<string> history = DashboardRun.Read<string>(UserDatabase(run), "SELECT CatalogID FROM RandomCardHistory");
         Assert.Single(history);
-        Assert.Contains("image cardDisplay: " + history[0], next);
+        run.ShowWhen("image cardDisplay: " + history[0]);
     }
 
     [Fact]
@@ -105,9 +103,7 @@ public class CardPanelTests
     {
         var run = new DashboardRun();
         run.Prepare(arenaIntegration: false);
-        string cards = Directory.CreateDirectory(Path.Combine(run.Root, "backend", "Cards")).FullName;
-        File.WriteAllText(Path.Combine(cards, "CardOfTheDay.json"),
-            JsonSerializer.Serialize(new { date = DateTime.UtcNow.ToString("yyyy-MM-dd"), catalogId = cardOfTheDay }));
+        run.FixCardOfTheDay(cardOfTheDay);
         run.StartUntilScreen("loginCanvas");
         return run;
     }

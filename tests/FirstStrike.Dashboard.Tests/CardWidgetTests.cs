@@ -1,4 +1,3 @@
-using System.Text.Json;
 using SQLite;
 
 /// <summary>The workspace's card widgets: card search, card info, card viewer, multi-card viewer, and "open in catalog".</summary>
@@ -103,9 +102,7 @@ public class CardWidgetTests
         run.Prepare(arenaIntegration: false);
         if (cardOfTheDay != null)
         {
-            string folder = Directory.CreateDirectory(Path.Combine(run.Root, "backend", "Cards")).FullName;
-            File.WriteAllText(Path.Combine(folder, "CardOfTheDay.json"),
-                JsonSerializer.Serialize(new { date = DateTime.UtcNow.ToString("yyyy-MM-dd"), catalogId = cardOfTheDay }));
+            run.FixCardOfTheDay(cardOfTheDay);
         }
         run.StartUntilScreen("loginCanvas");
         run.SignUpToMainMenu("ann", "Secret#123");

@@ -1,3 +1,4 @@
+using System.Text.Json;
 using Microsoft.AspNetCore.Builder;
 using SQLite;
 using FirstStrike.Backend;
@@ -107,9 +108,7 @@ public sealed class DashboardRun : IDisposable
     /// <summary>Lets the Dashboard run and shows the screen until it shows the text (and not the other), at most 30 s.</summary>
     public string ShowWhen(string text, string notContaining = null)
     {
-        string shown = Showing(s => s.Contains(text) && (notContaining == null || !s.Contains(notContaining)));
-        Assert.Contains(text, shown);
-        return shown;
+        return ShowWhen(s => s.Contains(text) && (notContaining == null || !s.Contains(notContaining)));
     }
 
     /// <summary>Lets the Dashboard run and shows the screen until what it shows passes the check, at most 30 s.</summary>
@@ -118,6 +117,15 @@ public sealed class DashboardRun : IDisposable
         string shown = Showing(done);
         Assert.True(done(shown), shown);
         return shown;
+    }
+
+    /// <summary>Makes the catalog ID today's card of the day in the backend stand-in's storage; answers that folder.</summary>
+    public string FixCardOfTheDay(string catalogId)
+    {
+        string cards = Directory.CreateDirectory(Path.Combine(Root, "backend", "Cards")).FullName;
+        File.WriteAllText(Path.Combine(cards, "CardOfTheDay.json"),
+            JsonSerializer.Serialize(new { date = DateTime.UtcNow.ToString("yyyy-MM-dd"), catalogId }));
+        return cards;
     }
 
     /// <summary>A test's own call to the backend stand-in: gives the player a tier.</summary>

@@ -8,6 +8,7 @@ using UnityEngine.Networking;
 public class ProfileBadgeMembershipTests
 {
     private const string Toggle = "ToggleControl#togglePrefab(Clone)#";
+    private const string MeadowSentry = "6255f526-a668-5bd3-a403-d98019e84585";
 
     [Fact]
     public void ProfilesAreCreatedRenamedLinkedSwitchedAndDeleted()
@@ -50,19 +51,36 @@ public class ProfileBadgeMembershipTests
     {
         using var run = new DashboardRun();
         run.Prepare(arenaIntegration: false);
+        run.FixCardOfTheDay(MeadowSentry);
         run.StartUntilScreen("loginCanvas");
         run.SignUpToMainMenu("ann", "Secret#123");
+        string database = Path.Combine(run.DataPath, "Database", "FirstStrikeUser.db");
+        run.ShowWhen("image cardDisplay: " + MeadowSentry);
 
-        // Three ratings on each of three cards, then one on a fourth: the tenth earns Rated Common.
-        string card = Card(run.ShowWhen("image cardDisplay: ", notContaining: "CardBack"));
-        for (int i = 0; i < 3; i++)
+        // Each card is rated on all three bars; the next random card may repeat a rated one, so the
+        // count is read back after each press: no notice before the tenth new rating, the notice right after it.
+        string noticed = "";
+        for (int cards = 0; cards < 20 && noticed == ""; cards++)
         {
-            Assert.DoesNotContain("noticeMessage", run.Commands("press RatingsBar#mechanicsRatings.RecordUserRating 3",
-                "press RatingsBar#favoriteRatings.RecordUserRating 4", "press RatingsBar#designRatings.RecordUserRating 5", "show"));
-            run.Commands("press CardOfTheDay.NextCardPressed");
-            card = Card(run.ShowWhen("image cardDisplay: ", notContaining: card));
+            foreach (string bar in new[] { "mechanicsRatings", "favoriteRatings", "designRatings" })
+            {
+                string shown = run.Commands($"press RatingsBar#{bar}.RecordUserRating 3", "show");
+                if (StoredRatingCount(database) == 10)
+                {
+                    noticed = shown;
+                    break;
+                }
+                Assert.DoesNotContain("noticeMessage", shown);
+            }
+            if (noticed == "")
+            {
+                run.Commands("press CardOfTheDay.NextCardPressed");
+                List<string> drawn = DashboardRun.Read<string>(database, "SELECT CatalogID FROM RandomCardHistory ORDER BY HistoryID DESC LIMIT 1");
+                run.ShowWhen("image cardDisplay: " + drawn.Single());
+                // The flip binds the bars to the card halfway and ends 0.25 s later.
+                run.Commands("sleep 0.5");
+            }
         }
-        string noticed = run.Commands("press RatingsBar#mechanicsRatings.RecordUserRating 3", "show");
         Assert.Contains("text noticeMessage: \"You've earned a new badge!\"", noticed);
 
         Assert.DoesNotContain("noticeMessage", run.Commands("press MainMenu.DismissNewBadgeNotice", "show"));
@@ -117,17 +135,15 @@ public class ProfileBadgeMembershipTests
     [Fact]
     public void TheSignatureCardIsRefusedForAFreeAccountAndStoredForAVanguardTheTestSet()
     {
-        const string meadowSentry = "6255f526-a668-5bd3-a403-d98019e84585", meadowSentryOracle = "77757e52-5825-5789-8e92-38855820e1ca";
+        const string MeadowSentryOracle = "77757e52-5825-5789-8e92-38855820e1ca";
         using var run = new DashboardRun();
         run.Prepare(arenaIntegration: false);
-        string cards = Directory.CreateDirectory(Path.Combine(run.Root, "backend", "Cards")).FullName;
-        File.WriteAllText(Path.Combine(cards, "CardOfTheDay.json"),
-            JsonSerializer.Serialize(new { date = DateTime.UtcNow.ToString("yyyy-MM-dd"), catalogId = meadowSentry }));
+        string cards = run.FixCardOfTheDay(MeadowSentry);
         run.StartUntilScreen("loginCanvas");
         run.SignUpToMainMenu("ann", "Secret#123");
 
         // Free: the card selected in the catalog offers no signature button, and pressing it does nothing.
-        run.ShowWhen("image cardDisplay: " + meadowSentry);
+        run.ShowWhen("image cardDisplay: " + MeadowSentry);
         run.Commands("press CardOfTheDay.OpenCatalogPressed", "wait dataCanvas");
         string free = run.ShowWhen("selected-card-name: \"Meadow Sentry\"");
         Assert.DoesNotContain("signature", free);
@@ -140,16 +156,17 @@ public class ProfileBadgeMembershipTests
         run.SetTier("ann", "Vanguard");
         run.StartUntilScreen("loginCanvas");
         run.Commands("press LoginCanvas.ContinuePressed", "wait mainMenuCanvas");
-        run.ShowWhen("image cardDisplay: " + meadowSentry);
+        run.ShowWhen("image cardDisplay: " + MeadowSentry);
         run.Commands("press CardOfTheDay.OpenCatalogPressed", "wait dataCanvas");
         run.ShowWhen("button signatureMissingBTN");
         run.Commands("press DataHeader.SignatureButtonPressed");
         string stored = run.ShowWhen("is now your Vanguard Signature Card");
         Assert.Contains("text notificationDisplay: \"Meadow Sentry is now your Vanguard Signature Card!\"", stored);
-        Assert.Contains(meadowSentry, File.ReadAllText(Path.Combine(cards, "Signatures.json")));
-        Assert.Contains("\"signatureHolder\":\"ann\"", http.GetStringAsync(backend + "/api/getCardCommunityInfo.php?oracleId=" + meadowSentryOracle).Result);
+        Assert.Contains(MeadowSentry, File.ReadAllText(Path.Combine(cards, "Signatures.json")));
+        Assert.Contains("\"signatureHolder\":\"ann\"", http.GetStringAsync(backend + "/api/getCardCommunityInfo.php?oracleId=" + MeadowSentryOracle).Result);
     }
 
-    private static string Card(string shown) => shown.Split("image cardDisplay: ")[1].Split('\n')[0].Trim();
+    private static int StoredRatingCount(string database) => DashboardRun.Read<int>(database,
+        "SELECT (SELECT COUNT(MechanicsRating) + COUNT(FavoriteRating) FROM OracleRatings) + (SELECT COUNT(DesignRating) FROM VersionRatings)").Single();
 
 }
