@@ -471,7 +471,7 @@ namespace FirstStrike.DashboardStart
 
         private static string Format(object value) => value is IFormattable f ? f.ToString(null, CultureInfo.InvariantCulture) : value?.ToString() ?? "null";
 
-        /// <summary>Words separated by spaces; "double quotes" keep spaces.</summary>
+        /// <summary>Words separated by spaces; "double quotes" keep spaces; a word starting with # begins a comment.</summary>
         private static List<string> Split(string line)
         {
             var words = new List<string>();
@@ -479,6 +479,10 @@ namespace FirstStrike.DashboardStart
             bool quoted = false, any = false;
             foreach (char ch in line)
             {
+                if (ch == '#' && !quoted && !any)
+                {
+                    break;
+                }
                 if (ch == '"')
                 {
                     quoted = !quoted;

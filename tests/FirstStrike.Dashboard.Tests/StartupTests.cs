@@ -26,7 +26,7 @@ public class StartupTests
         run.Prepare(arenaIntegration: false);
         run.StartUntilScreen("loginCanvas");
 
-        string output = run.Commands("press LoginCanvas.LoginPressed", "show", "set LoginCanvas.userNameInput \"a player\"",
+        string output = run.Commands("press LoginCanvas.LoginPressed", "show", "set LoginCanvas.userNameInput \"a player\"  # after a word, # begins a comment",
             "set LoginCanvas.passwordInput secret", "show", "press NoSuch.Thing", "press LoginCanvas.Nothing", "set LoginCanvas.errorMessage x");
 
         string[] shows = output.Split("> show");
