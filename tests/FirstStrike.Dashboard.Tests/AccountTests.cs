@@ -25,7 +25,7 @@ public class AccountTests
         Assert.Equal("AlphaAccess", (string)account["AccessGroup"]);
         string userId = (string)account["FirstStrikeUserId"];
         Assert.Contains(userId, File.ReadAllText(Path.Combine(SettingsStore.SettingsFolder, "SetupState.json")));
-        using (var user = new SQLiteConnection(Path.Combine(run.DataPath, "Database", "FirstStrikeUser.db"), SQLiteOpenFlags.ReadOnly))
+        using (var user = new SQLiteConnection(run.UserDatabase, SQLiteOpenFlags.ReadOnly))
         {
             Assert.Equal(["TestPlayer#12345"], user.QueryScalars<string>("SELECT ProfileName FROM Profiles WHERE FirstStrikeUserID = ?", userId));
         }

@@ -47,7 +47,7 @@ public class CardPanelTests
         run.ShowWhen("image cardDisplay: " + MeadowSentry);
 
         run.Commands("press CardOfTheDay.NextCardPressed");
-        List<string> history = DashboardRun.Read<string>(UserDatabase(run), "SELECT CatalogID FROM RandomCardHistory");
+        List<string> history = DashboardRun.Read<string>(run.UserDatabase, "SELECT CatalogID FROM RandomCardHistory");
         Assert.Single(history);
         run.ShowWhen("image cardDisplay: " + history[0]);
     }
@@ -69,11 +69,10 @@ public class CardPanelTests
         // Mechanics shows the average of both users.
         Assert.Contains("text mechanicsRatingsDisplay: \"3.0\"", rated);
         Assert.Contains("text favoriteRatingsDisplay: \"5.0\"", rated);
-        string database = UserDatabase(run);
-        Assert.Equal([4], DashboardRun.Read<int>(database, "SELECT MechanicsRating FROM OracleRatings"));
-        Assert.Equal([5], DashboardRun.Read<int>(database, "SELECT FavoriteRating FROM OracleRatings"));
-        Assert.Equal([3], DashboardRun.Read<int>(database, "SELECT DesignRating FROM VersionRatings"));
-        Assert.Equal([0], DashboardRun.Read<int>(database, "SELECT COUNT(*) FROM RatingsSyncQueue"));
+        Assert.Equal([4], DashboardRun.Read<int>(run.UserDatabase, "SELECT MechanicsRating FROM OracleRatings"));
+        Assert.Equal([5], DashboardRun.Read<int>(run.UserDatabase, "SELECT FavoriteRating FROM OracleRatings"));
+        Assert.Equal([3], DashboardRun.Read<int>(run.UserDatabase, "SELECT DesignRating FROM VersionRatings"));
+        Assert.Equal([0], DashboardRun.Read<int>(run.UserDatabase, "SELECT COUNT(*) FROM RatingsSyncQueue"));
         Assert.Equal(4, StoredRatings(run).Count);
     }
 
@@ -88,13 +87,13 @@ public class CardPanelTests
         // The web API's host answers nothing (a closed port); the rest stays mapped.
         Environment.SetEnvironmentVariable(HostMap.Variable, "firststrike.example=http://127.0.0.1:9," + hostMap);
         run.Commands("press RatingsBar#mechanicsRatings.RecordUserRating 4", "sleep 2");
-        Assert.Equal(["Mechanics"], DashboardRun.Read<string>(UserDatabase(run), "SELECT RatingType FROM RatingsSyncQueue"));
+        Assert.Equal(["Mechanics"], DashboardRun.Read<string>(run.UserDatabase, "SELECT RatingType FROM RatingsSyncQueue"));
         Assert.Empty(StoredRatings(run));
 
         Environment.SetEnvironmentVariable(HostMap.Variable, hostMap);
         run.Commands("press RatingsBar#favoriteRatings.RecordUserRating 5");
         run.ShowWhen("text favoriteRatingsDisplay: \"5.0\"");
-        Assert.Empty(DashboardRun.Read<string>(UserDatabase(run), "SELECT RatingType FROM RatingsSyncQueue"));
+        Assert.Empty(DashboardRun.Read<string>(run.UserDatabase, "SELECT RatingType FROM RatingsSyncQueue"));
         Assert.Equal(["Favorite", "Mechanics"], StoredRatings(run).Select(r => r.GetProperty("ratingType").GetString()).Order());
     }
 
@@ -117,8 +116,6 @@ public class CardPanelTests
         client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", token);
         return client;
     }
-
-    private static string UserDatabase(DashboardRun run) => Path.Combine(run.DataPath, "Database", "FirstStrikeUser.db");
 
     private static List<JsonElement> StoredRatings(DashboardRun run)
     {

@@ -36,6 +36,9 @@ public sealed class DashboardRun : IDisposable
 
     public string ArenaLog => Path.Combine(Root, "arena", "Player.log");
 
+    /// <summary>The Dashboard's user database (accounts, profiles, ratings, settings).</summary>
+    public string UserDatabase => Path.Combine(DataPath, "Database", "FirstStrikeUser.db");
+
     public DashboardScene Scene { get; private set; }
 
     /// <summary>Writes the settings and the game's log (with detailed logs on or off) as a user's machine would hold them.</summary>

@@ -63,7 +63,7 @@ public class DataManagementTests
 
     private static List<T> Query<T>(DashboardRun run, string sql) where T : new()
     {
-        using var connection = new SQLiteConnection(Path.Combine(run.DataPath, "Database", "FirstStrikeUser.db"), SQLiteOpenFlags.ReadOnly);
+        using var connection = new SQLiteConnection(run.UserDatabase, SQLiteOpenFlags.ReadOnly);
         return connection.Query<T>(sql);
     }
 

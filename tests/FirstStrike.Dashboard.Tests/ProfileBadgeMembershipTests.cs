@@ -35,15 +35,14 @@ public class ProfileBadgeMembershipTests
         run.Commands($"set {Toggle}1.toggle on", $"set {Toggle}4.toggle off", "press ProfileCanvas.SaveProfile",
             "press ProfileCanvas.AddNewProfile", "set ProfileCanvas.nameInput Ladder", "press ProfileCanvas.SaveProfile", "sleep 0.2");
         Assert.Contains("dropdown accountDropdown: 1 \"Ladder\" of [Alt, Ladder, Main]", run.Commands("show"));
-        string database = Path.Combine(run.DataPath, "Database", "FirstStrikeUser.db");
-        Assert.Equal(["PLAYER-A", "PLAYER-B"], DashboardRun.Read<string>(database,
+        Assert.Equal(["PLAYER-A", "PLAYER-B"], DashboardRun.Read<string>(run.UserDatabase,
             "SELECT a.ArenaPlayerID FROM ProfileArenaAccounts a JOIN Profiles p ON p.ProfileID = a.ProfileID WHERE p.ProfileName = 'Alt' ORDER BY 1"));
-        Assert.Single(DashboardRun.Read<string>(database,
+        Assert.Single(DashboardRun.Read<string>(run.UserDatabase,
             "SELECT e.WorkspaceID FROM ProfileWorkspaceExclusions e JOIN Profiles p ON p.ProfileID = e.ProfileID WHERE p.ProfileName = 'Alt'"));
 
         run.Commands("press ProfileMGR.SelectProfile 0", "press ProfileMGR.SelectProfile 1", "press ProfileCanvas.ConfirmDeleteProfile", "sleep 0.2");
         Assert.Contains("dropdown accountDropdown: 0 \"Alt\" of [Alt, Main]", run.Commands("show"));
-        Assert.Equal(["Alt", "Main"], DashboardRun.Read<string>(database, "SELECT ProfileName FROM Profiles ORDER BY 1"));
+        Assert.Equal(["Alt", "Main"], DashboardRun.Read<string>(run.UserDatabase, "SELECT ProfileName FROM Profiles ORDER BY 1"));
     }
 
     [Fact]
@@ -54,7 +53,6 @@ public class ProfileBadgeMembershipTests
         run.FixCardOfTheDay(MeadowSentry);
         run.StartUntilScreen("loginCanvas");
         run.SignUpToMainMenu("ann", "Secret#123");
-        string database = Path.Combine(run.DataPath, "Database", "FirstStrikeUser.db");
         run.ShowWhen("image cardDisplay: " + MeadowSentry);
 
         // Each card is rated on all three bars; the next random card may repeat a rated one, so the
@@ -65,7 +63,7 @@ public class ProfileBadgeMembershipTests
             foreach (string bar in new[] { "mechanicsRatings", "favoriteRatings", "designRatings" })
             {
                 string shown = run.Commands($"press RatingsBar#{bar}.RecordUserRating 3", "show");
-                if (StoredRatingCount(database) == 10)
+                if (StoredRatingCount(run) == 10)
                 {
                     noticed = shown;
                     break;
@@ -75,7 +73,7 @@ public class ProfileBadgeMembershipTests
             if (noticed == "")
             {
                 run.Commands("press CardOfTheDay.NextCardPressed");
-                List<string> drawn = DashboardRun.Read<string>(database, "SELECT CatalogID FROM RandomCardHistory ORDER BY HistoryID DESC LIMIT 1");
+                List<string> drawn = DashboardRun.Read<string>(run.UserDatabase, "SELECT CatalogID FROM RandomCardHistory ORDER BY HistoryID DESC LIMIT 1");
                 run.ShowWhen("image cardDisplay: " + drawn.Single());
                 // The flip binds the bars to the card halfway and ends 0.25 s later.
                 run.Commands("sleep 0.5");
@@ -91,7 +89,7 @@ public class ProfileBadgeMembershipTests
         string set = run.Commands("press BadgesCanvas.SetBadgePressed", "show");
         Assert.Contains("button alreadySet (disabled)", set);
         Assert.DoesNotContain("button setBadge", set);
-        Assert.Equal(["RatedCommon"], DashboardRun.Read<string>(Path.Combine(run.DataPath, "Database", "FirstStrikeUser.db"),
+        Assert.Equal(["RatedCommon"], DashboardRun.Read<string>(run.UserDatabase,
             "SELECT SettingValue FROM UserSettings WHERE SettingKey = 'SelectedBadgeDesign'"));
     }
 
@@ -166,7 +164,7 @@ public class ProfileBadgeMembershipTests
         Assert.Contains("\"signatureHolder\":\"ann\"", http.GetStringAsync(backend + "/api/getCardCommunityInfo.php?oracleId=" + MeadowSentryOracle).Result);
     }
 
-    private static int StoredRatingCount(string database) => DashboardRun.Read<int>(database,
+    private static int StoredRatingCount(DashboardRun run) => DashboardRun.Read<int>(run.UserDatabase,
         "SELECT (SELECT COUNT(MechanicsRating) + COUNT(FavoriteRating) FROM OracleRatings) + (SELECT COUNT(DesignRating) FROM VersionRatings)").Single();
 
 }

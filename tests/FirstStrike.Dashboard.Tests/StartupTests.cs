@@ -13,7 +13,7 @@ public class StartupTests
 
         string outbox = Path.Combine(run.DataPath, "Telemetry", "TelemetryOutbox.db");
         Assert.Contains("DashboardStartup", DashboardRun.Read<string>(outbox, "SELECT EventType FROM ApplicationEvents"));
-        Assert.True(File.Exists(Path.Combine(run.DataPath, "Database", "FirstStrikeUser.db")));
+        Assert.True(File.Exists(run.UserDatabase));
         Assert.True(File.Exists(Path.Combine(SettingsStore.DefaultDataPath, "FirstStrikeCardCatalog.db")));
         Assert.True(CollectorStatusManager.Load().DetailedLogsEnabled);
         Assert.Equal(["FirstStrikeCollector", "FirstStrikeTelemetryManager", "MTGAAnalyzer"], run.Helpers());
