@@ -27,14 +27,14 @@ public class AutoSize : MonoBehaviour
         // Right Adjustment
         if (rightPercentage > 0)
         {
-            // Percentages are 0 to 100; with a 400-wide parent and 25, the offset is 400 * 0.75 =
-            // 300. A value of 0 or less leaves that offset at 0.
-            leftAdjustment = parentElement.rect.width * (1 - rightPercentage * 0.01f);
+            // Percentages are 0 to 100; with a 400-wide parent and 25, the offset is -(400 * 0.75) =
+            // -300. A value of 0 or less leaves that offset at 0.
+            leftAdjustment = parentElement.rect.width * (1 - rightPercentage * 0.01f) * -1;
         }
         // Left Adjsutment
         if (leftPercentage > 0)
         {
-            rightAdjustment = parentElement.rect.width * (1 - leftPercentage * 0.01f) * -1;
+            rightAdjustment = parentElement.rect.width * (1 - leftPercentage * 0.01f);
         }
         // Bottom Adjustment
         if (bottomPercentage > 0)
