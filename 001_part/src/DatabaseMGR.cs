@@ -211,7 +211,17 @@ public class DatabaseMGR : MonoBehaviour
             // The wait comes before the first read, so the first check happens one interval after
             // Initialize.
             yield return new WaitForSeconds(pollSeconds);
-            DatabaseUpdateType updates = ReadAndClearUpdates();
+            DatabaseUpdateType updates;
+            try
+            {
+                updates = ReadAndClearUpdates();
+            }
+            catch (Exception e) when (e is IOException || e is UnauthorizedAccessException || e is JsonException)
+            {
+                Debug.LogWarning($"DatabaseMGR could not read the database state: {e.Message}");
+                updates = DatabaseUpdateType.None;
+            }
+
             if (updates != DatabaseUpdateType.None)
             {
                 NotifyDatabaseUpdated(updates);
