@@ -783,7 +783,11 @@ public class HistoricalDataUI : MonoBehaviour
         // Sizing runs now with the measurements available and once more a frame later, after the
         // new rows have laid out. Column content widths are only correct on the second pass.
         ApplyTableWidgetSizing(widget);
-        widget.WorkspaceItem.schedule.Execute(() => ApplyTableWidgetSizing(widget))
+        widget.WorkspaceItem.schedule.Execute(() =>
+            {
+                ApplyTableWidgetSizing(widget);
+                ApplyWorkspaceLayout();
+            })
             .ExecuteLater(1);
         // The preview is rebuilt with the table only while that table's settings are open.
         if (widget == activeSettingsWidget)
