@@ -57,6 +57,7 @@ public class MembershipMGR : MonoBehaviour
     private const int membershipPollIntervalMilliseconds = 3000;
     private const int membershipPollMaximumAttempts = 20;
     private int membershipPollVersion;
+    private int membershipClearVersion;
     public bool IsSignatureAssignmentPending { get; private set; }
     public string SignatureOracleID { get; private set; }
     public string SignatureCatalogID { get; private set; }
@@ -117,12 +118,20 @@ public class MembershipMGR : MonoBehaviour
         using var request = new UnityWebRequest(requestUrl, UnityWebRequest.kHttpVerbPOST);
         request.downloadHandler = new DownloadHandlerBuffer();
         request.SetRequestHeader("Authorization", $"Bearer {authenticationMGR.AccessToken}");
+        var clearVersion = membershipClearVersion;
 
         var operation = request.SendWebRequest();
 
         while (!operation.isDone)
         {
             await Task.Yield();
+        }
+
+        // A reply that arrives after membership was cleared belongs to the previous session.
+        if (clearVersion != membershipClearVersion)
+        {
+            LastError = "Membership was cleared while the request was in progress.";
+            return false;
         }
 
         MembershipStatusResponse response = null;
@@ -276,6 +285,7 @@ public class MembershipMGR : MonoBehaviour
             || SignatureLookupComplete;
 
         membershipPollVersion++;
+        membershipClearVersion++;
         lastVerifiedResponse = null;
         CurrentMembershipTier = MembershipTier.Free;
         CurrentVanguardStatus = VanguardStatus.None;
