@@ -100,29 +100,36 @@ public class ProgramMGR : MonoBehaviour
     {
         ScriptMGR.Instance.updateCanvas.ChangeMessage("Setting Up Account");
 
-        // Reuses the startup task so authentication is not initialized twice.
-        if (authenticationInitializationTask != null)
+        try
         {
-            await authenticationInitializationTask;
-        }
-        else
-        {
-            await ScriptMGR.Instance.authenticationMGR.Initialize();
-        }
+            // Reuses the startup task so authentication is not initialized twice.
+            if (authenticationInitializationTask != null)
+            {
+                await authenticationInitializationTask;
+            }
+            else
+            {
+                await ScriptMGR.Instance.authenticationMGR.Initialize();
+            }
 
-        // The login canvas opens whether or not sign-in or account resolution succeeded.
-        if (ScriptMGR.Instance.authenticationMGR.IsSignedIn)
+            // The login canvas opens whether or not sign-in or account resolution succeeded.
+            if (ScriptMGR.Instance.authenticationMGR.IsSignedIn)
+            {
+                var resolveAccountTask = ScriptMGR.Instance.accountMGR.ResolveAccount();
+                bool accountResolved = await resolveAccountTask;
+                if (accountResolved)
+                {
+                    accountResolved = await LoginCompleted();
+                }
+                if (accountResolved)
+                {
+                    ScriptMGR.Instance.nameSelection.SetAccountName(ScriptMGR.Instance.accountMGR.FirstStrikeName);
+                }
+            }
+        }
+        catch (Exception ex)
         {
-            var resolveAccountTask = ScriptMGR.Instance.accountMGR.ResolveAccount();
-            bool accountResolved = await resolveAccountTask;
-            if (accountResolved)
-            {
-                accountResolved = await LoginCompleted();
-            }
-            if (accountResolved)
-            {
-                ScriptMGR.Instance.nameSelection.SetAccountName(ScriptMGR.Instance.accountMGR.FirstStrikeName);
-            }
+            Debug.LogError($"ProgramMGR: Account setup failed: {ex}");
         }
 
         ScriptMGR.Instance.canvasMGR.NextCanvas(ScriptMGR.Instance.canvasMGR.loginCanvas);
