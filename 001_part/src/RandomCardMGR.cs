@@ -443,7 +443,7 @@ public class RandomCardMGR : MonoBehaviour
 			// True only when none of mechanics, favorite or design is set; the count ranges 0 to
 			// 3.
 			bool fewRatingsAssigned = assignedRatingCount == 0;
-			bool designAndFavoriteNotAssigned = !mechanicsAssigned && !favoriteAssigned;
+			bool designAndFavoriteNotAssigned = !favoriteAssigned && assignedRatingCount == (mechanicsAssigned ? 1 : 0);
 			bool atMostOneRatingAssigned = assignedRatingCount <= 1;
 			// With at most three possible ratings this fails only when all three are set.
 			bool fewerThanThreeRatingsAssigned = assignedRatingCount < 3;
