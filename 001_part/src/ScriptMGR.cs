@@ -58,9 +58,17 @@ public class ScriptMGR : MonoBehaviour
     public WorkspaceMGR workspaceMGR;
 
     /// <summary>
-    /// Instance is set in Start, so other scripts' Awake, and any Start running earlier, see it as
-    /// null.
+    /// Instance is first set in Awake, so every Start sees it; other scripts' Awake may still see it
+    /// as null.
     /// </summary>
+    private void Awake()
+    {
+        if (Instance == null)
+        {
+            Instance = this;
+        }
+    }
+
     private void Start()
     {
         // Any duplicate found is destroyed.
