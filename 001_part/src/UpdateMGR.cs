@@ -40,10 +40,23 @@ public class UpdateMGR : MonoBehaviour
 
             string content = web.downloadHandler.text;
             var sourceVer = ReadVariable(content, "Version=");
+            if (sourceVer == null)
+            {
+                ScriptMGR.Instance.telemetryDatabaseMGR.RecordApplicationEvent("UpdateCheckFailed");
+                ScriptMGR.Instance.updateCanvas.ChangeMessage("Unable to Confirm Version");
+                StartCoroutine(SkipUpdate());
+                yield break;
+            }
             if (Application.version != sourceVer)
             {
                 ScriptMGR.Instance.telemetryDatabaseMGR.RecordApplicationEvent("UpdateAvailable");
                 var downloadURL = ReadVariable(content, "URL=");
+                if (downloadURL == null)
+                {
+                    ScriptMGR.Instance.updateCanvas.ChangeMessage("Unable to Confirm Version");
+                    StartCoroutine(SkipUpdate());
+                    yield break;
+                }
                 DownloadNewVersion(downloadURL, ScriptMGR.Instance.settingsMGR.applicationFolder);
             }
             else
@@ -55,7 +68,8 @@ public class UpdateMGR : MonoBehaviour
     }
     private string ReadVariable(string content, string parameter)
     {
-        return content.Split(parameter)[1].Split(";")[0].Trim();
+        var parts = content.Split(parameter);
+        return parts.Length > 1 ? parts[1].Split(";")[0].Trim() : null;
     }
 
     private void DownloadNewVersion(string url, string dataPath)
