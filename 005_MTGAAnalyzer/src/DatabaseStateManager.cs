@@ -31,7 +31,14 @@ public class DatabaseStateManager
     private void EnsureStateFileExists()
     {
         using var mutex = new Mutex(false, MutexName);
-        mutex.WaitOne();
+        try
+        {
+            mutex.WaitOne();
+        }
+        catch (AbandonedMutexException)
+        {
+            // Ownership passes to this thread when the previous holder exited without releasing.
+        }
 
         try
         {
@@ -74,7 +81,14 @@ public class DatabaseStateManager
             return;
 
         using var mutex = new Mutex(false, MutexName);
-        mutex.WaitOne();
+        try
+        {
+            mutex.WaitOne();
+        }
+        catch (AbandonedMutexException)
+        {
+            // Ownership passes to this thread when the previous holder exited without releasing.
+        }
 
         try
         {
