@@ -256,11 +256,13 @@ public class LogScanner
             }
         }
 
-        // A block at the physical end of the file is still ambiguous while
-        // Arena may be writing, even if the file has not been written today.
-        // We still attempt it at EOF because a corrupt block should not block
+        // A block at the physical end of today's active log is still ambiguous
+        // while Arena may be writing, so until its JSON payload is complete it
+        // waits for more lines or the next block header. In a finished log we
+        // still attempt it at EOF because a corrupt block should not block
         // forever, but only save the position if the block truly completes.
-        if (builder.Length > 0 && !hitEof && !processFailed)
+        if (builder.Length > 0 && !hitEof && !processFailed &&
+            (allowUnterminatedFinalLine || ExtractJson(builder.ToString()).Length > 0))
         {
             processFailed = !ProcessBlock(builder.ToString());
             // On failure the checkpoint goes back to the start of this block, which can undo
@@ -398,7 +400,7 @@ public class LogScanner
 
     /// <summary>
     /// Replays each file up to its legacy line checkpoint without writing to the database, only to
-    /// rebuild PreMatchInfo. It throws if a checkpoint is past the end of its file.
+    /// rebuild PreMatchInfo. It skips a file whose checkpoint is past the end of that file.
     /// </summary>
     private void RecoverLegacyMatchContext(string[] files)
     {
@@ -443,9 +445,10 @@ public class LogScanner
 
             if (linesRead < linePosition)
             {
-                throw new InvalidDataException(
+                Console.WriteLine(
                     "Cannot recover context from " + fileName + ": " +
                     "legacy checkpoint exceeds file length.");
+                continue;
             }
 
             if (builder.Length > 0)
@@ -530,8 +533,8 @@ public class LogScanner
     }
 
     /// <summary>
-    /// Returns false only when a payload looks like JSON but cannot be extracted, parsed or
-    /// handled. The caller then keeps the checkpoint before this block.
+    /// Returns false only when a payload cannot be handled. The caller then keeps the checkpoint
+    /// before this block. A payload that cannot be extracted or parsed is logged and committed.
     /// </summary>
     private bool ProcessBlock(string block)
     {
@@ -542,12 +545,21 @@ public class LogScanner
             if (string.IsNullOrWhiteSpace(jsonString))
             {
                 // Some log events have no JSON payload. Those blocks are
-                // committed. A malformed JSON payload still returns false.
-                return block.IndexOf('{') < 0;
+                // committed. A malformed JSON payload is logged and committed too.
+                if (block.IndexOf('{') >= 0)
+                {
+                    Console.WriteLine("Skipped log block with unreadable JSON payload.");
+                }
+                return true;
             }
 
             using var doc = JsonDocument.Parse(jsonString);
             DispatchJson(doc.RootElement, block);
+            return true;
+        }
+        catch (JsonException ex)
+        {
+            Console.WriteLine("Skipped log block with unreadable JSON payload: " + ex.Message);
             return true;
         }
         catch (Exception ex)
