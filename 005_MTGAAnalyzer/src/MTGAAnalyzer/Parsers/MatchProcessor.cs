@@ -46,7 +46,12 @@ public class MatchProcessor
         {
             foreach (var game in games)
             {
-                game.StartTime = preMatchInfo.StartTime;
+                // A start time with no match ID recorded is still used; one recorded for another
+                // match is not.
+                if (preMatchInfo.MatchId == null || game.MatchId == preMatchInfo.MatchId)
+                {
+                    game.StartTime = preMatchInfo.StartTime;
+                }
 
                 // StartTime is NOT NULL in the Matches table, so games without it are logged and
                 // not saved.
