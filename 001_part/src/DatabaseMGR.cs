@@ -116,7 +116,14 @@ public class DatabaseMGR : MonoBehaviour
     public DatabaseUpdateType ReadAndClearUpdates()
     {
         using Mutex databaseStateMutex = new Mutex(false, DatabaseStateMutexName);
-        databaseStateMutex.WaitOne();
+        try
+        {
+            databaseStateMutex.WaitOne();
+        }
+        catch (AbandonedMutexException)
+        {
+            // Ownership passes to this thread when the previous holder exited without releasing.
+        }
 
         try
         {
