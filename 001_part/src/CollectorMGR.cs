@@ -103,7 +103,16 @@ public class CollectorMGR : MonoBehaviour
             float elapsedSeconds = 0f;
             while (elapsedSeconds < 60f)
             {
-                CollectorStatus status = CollectorStatusManager.Load();
+                CollectorStatus status;
+                try
+                {
+                    status = CollectorStatusManager.Load();
+                }
+                catch (Exception e) when (e is IOException || e is UnauthorizedAccessException || e is System.Text.Json.JsonException)
+                {
+                    // Read while the Collector writes it; the next step reads it again.
+                    status = new CollectorStatus();
+                }
                 // Rejects a ready flag left from an earlier run by requiring the status to be
                 // updated since this start.
                 bool completedThisRun = !collectorStartedAtUtc.HasValue ||
