@@ -104,6 +104,28 @@ public class AnalyzerTests
     }
 
     [Fact]
+    public void AnUnreadableBlockIsSkippedAndTheLastBlockWaitsForItsPayload()
+    {
+        using var home = new TempHome();
+        home.WriteSettings();
+        using var environment = new LocalAppData(home);
+        string archive = Path.Combine(home.DataPath, "RawLogs", "2025-01-15_Player.log");
+        Directory.CreateDirectory(Path.GetDirectoryName(archive)!);
+        // A block whose text holds an unmatched brace comes first; the file, written today as by a
+        // game still running, ends on the header of the match's last block.
+        string[] lines = SessionLog.Split('\n');
+        string[] unreadable = ["[UnityCrossThreadLogger]<== Note(0003)", "{\"text\":\"{\"}"];
+        int lastPayload = lines.Length - 2;
+        File.WriteAllText(archive, string.Join("\n", lines[..1].Concat(unreadable).Concat(lines[1..lastPayload])) + "\n");
+        var scanner = new LogScanner(new AppSettings { DataPath = home.DataPath });
+        Assert.Equal(0, scanner.Scan().MatchRecordsAddedCount);
+
+        File.AppendAllText(archive, lines[lastPayload] + "\n");
+
+        Assert.Equal(2, scanner.Scan().MatchRecordsAddedCount);
+    }
+
+    [Fact]
     public void TestDataPathMustNotBeTheProductionDataPath()
     {
         using var home = new TempHome();
