@@ -53,6 +53,22 @@ public class StartupTests
     }
 
     [Fact]
+    public void AnUpdateAnswerWithoutAVersionGoesOnToTheLoginCanvas()
+    {
+        using var run = new DashboardRun();
+        run.Prepare(arenaIntegration: false);
+        // The backend stand-in answers this address with a JSON list, which holds no "Version=".
+        AppSettings settings = SettingsStore.LoadOrCreate();
+        settings.UpdateVersionUrl = "https://updates.example/stub/telemetry";
+        SettingsStore.Save(settings);
+
+        run.StartUntilScreen("loginCanvas");
+
+        string outbox = Path.Combine(run.DataPath, "Telemetry", "TelemetryOutbox.db");
+        Assert.Contains("UpdateCheckFailed", DashboardRun.Read<string>(outbox, "SELECT EventType FROM ApplicationEvents"));
+    }
+
+    [Fact]
     public void WithDetailedLogsDisabledItStopsOnTheArenaSetupCanvas()
     {
         using var run = new DashboardRun();
