@@ -11,8 +11,8 @@ public class AutoSize : MonoBehaviour
     public float rightPercentage;
 
     // Offset amounts applied to the width and length of this elements' dimensions
-    private float leftAdjustment;
     private float rightAdjustment;
+    private float leftAdjustment;
     private float bottomAdjustment;
     private float topAdjustment;
 
@@ -29,12 +29,12 @@ public class AutoSize : MonoBehaviour
         {
             // Percentages are 0 to 100; with a 400-wide parent and 25, the offset is -(400 * 0.75) =
             // -300. A value of 0 or less leaves that offset at 0.
-            leftAdjustment = parentElement.rect.width * (1 - rightPercentage * 0.01f) * -1;
+            rightAdjustment = parentElement.rect.width * (1 - rightPercentage * 0.01f) * -1;
         }
         // Left Adjsutment
         if (leftPercentage > 0)
         {
-            rightAdjustment = parentElement.rect.width * (1 - leftPercentage * 0.01f);
+            leftAdjustment = parentElement.rect.width * (1 - leftPercentage * 0.01f);
         }
         // Bottom Adjustment
         if (bottomPercentage > 0)
@@ -48,7 +48,7 @@ public class AutoSize : MonoBehaviour
         }
 
         // Set distance between edges of element and parent offsets
-        GetComponent<RectTransform>().offsetMax = new Vector2(leftAdjustment, topAdjustment);
-        GetComponent<RectTransform>().offsetMin = new Vector2(rightAdjustment, bottomAdjustment);
+        GetComponent<RectTransform>().offsetMax = new Vector2(rightAdjustment, topAdjustment);
+        GetComponent<RectTransform>().offsetMin = new Vector2(leftAdjustment, bottomAdjustment);
     }
 }
