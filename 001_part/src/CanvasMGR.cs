@@ -154,12 +154,12 @@ public class CanvasMGR : MonoBehaviour
 
     private void SetBasicControls()
     {
-        CanvasHeader currentHeader = currentCanvas.GetComponent<CanvasHeader>();
-        backgroundControls.SetBackButton(currentHeader.showBackButton);
-        backgroundControls.SetMenuButton(currentHeader.showMenuButton);
-        backgroundControls.SetAccountDropdown(currentHeader.showAccountDropdown);
-        backgroundControls.SetSettingsButton(currentHeader.showSettingsButton);
-        backgroundControls.SetAppControls(currentHeader.showAppControls);
+        CanvasHeader canvasHeader = currentCanvas.GetComponent<CanvasHeader>();
+        backgroundControls.SetBackButton(canvasHeader.showBackButton);
+        backgroundControls.SetMenuButton(canvasHeader.showMenuButton);
+        backgroundControls.SetAccountDropdown(canvasHeader.showAccountDropdown);
+        backgroundControls.SetSettingsButton(canvasHeader.showSettingsButton);
+        backgroundControls.SetAppControls(canvasHeader.showAppControls);
     }
 
     public void BackButtonPressed()
