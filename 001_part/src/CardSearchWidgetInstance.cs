@@ -524,9 +524,9 @@ public class CardSearchWidgetInstance : IWorkspaceLayoutItem, ICardGroupReferenc
                 {
                     if (color == "C")
                     {
-                        foreach (string colorless in ColorCodes)
+                        foreach (string otherColor in ColorCodes)
                         {
-                            if (colorless != "C") colorToggles[colorless].SetValueWithoutNotify(false);
+                            if (otherColor != "C") colorToggles[otherColor].SetValueWithoutNotify(false);
                         }
                     }
                     else
@@ -730,8 +730,7 @@ public class CardSearchWidgetInstance : IWorkspaceLayoutItem, ICardGroupReferenc
 
         // The popup spans from the top of the body row down to the bottom of the widget, minus an
         // 8-pixel gap. Both values are clamped at zero while the layout is not yet resolved.
-        float top = Mathf.Max(0f, bodyRow.worldBound.yMin - Root.worldBound.yMin);
-        popup.style.top = top;
+        popup.style.top = Mathf.Max(0f, bodyRow.worldBound.yMin - Root.worldBound.yMin);
         popup.style.height = Mathf.Max(0f, Root.worldBound.yMax - bodyRow.worldBound.yMin - 8f);
     }
 
@@ -1078,8 +1077,8 @@ public class CardSearchWidgetInstance : IWorkspaceLayoutItem, ICardGroupReferenc
             selectedKeywords.Count > 0;
         // Clear stays enabled while results are shown, after a failed search, or while a card is
         // selected, even if all filters are at their defaults.
-        bool resultsCleared = activeSearchQuery != null || searchResultsCount.text == "Search Failed";
-        resetSearchButton.SetEnabled(filtersChanged || resultsCleared || SelectedCardVersion != null);
+        bool hasResultsToClear = activeSearchQuery != null || searchResultsCount.text == "Search Failed";
+        resetSearchButton.SetEnabled(filtersChanged || hasResultsToClear || SelectedCardVersion != null);
         clearNameButton.EnableInClassList("card-search-widget__clear-name--empty", string.IsNullOrWhiteSpace(searchField.value));
     }
 
@@ -1103,7 +1102,7 @@ public class CardSearchWidgetInstance : IWorkspaceLayoutItem, ICardGroupReferenc
 
         // Captured before the reset clears the flag. A reset that keeps the selection uses it to
         // switch linked viewers from the matches page back to the selected card's printings.
-        bool wasDisplayingCollection = displayingSearchMatches;
+        bool wasDisplayingSearchMatches = displayingSearchMatches;
         searchField.SetValueWithoutNotify(string.Empty);
         searchField.EnableInClassList("first-strike-text-field--empty", true);
         selectedSetIndex = 0;
@@ -1158,7 +1157,7 @@ public class CardSearchWidgetInstance : IWorkspaceLayoutItem, ICardGroupReferenc
                 CardGroupReferenceChanged?.Invoke(null);
             }
         }
-        else if (wasDisplayingCollection)
+        else if (wasDisplayingSearchMatches)
         {
             CurrentCardGroupReference = SelectedCardSource != null ? BuildPrintingGroup(SelectedCardSource) : null;
             CardGroupReferenceChanged?.Invoke(CurrentCardGroupReference);
