@@ -59,10 +59,9 @@ public class CardInfoWidgetInstance : IWorkspaceLayoutItem, ICardInteractionSour
             return false;
         }
 
-        CardInfoWorkspaceSettings settings = Settings;
         // Settings sub-objects are created on demand so older saved settings without them still
         // work.
-        settings.WorkspaceSources ??= new WorkspaceSourceSettings();
+        Settings.WorkspaceSources ??= new WorkspaceSourceSettings();
         return Settings.WorkspaceSources.IsEnabled(source.SourceId);
     }
 
@@ -315,8 +314,7 @@ public class CardInfoWidgetInstance : IWorkspaceLayoutItem, ICardInteractionSour
             return;
         }
 
-        CardInfoWorkspaceSettings settings = Settings;
-        settings.Header ??= new WidgetHeaderSettings();
+        Settings.Header ??= new WidgetHeaderSettings();
         widgetHeader.ApplySettings(Settings.Header);
         RefreshDisplay();
     }

@@ -188,8 +188,7 @@ public class CardOfTheDay : MonoBehaviour
         return;
       }
 
-      CardCommunityInfo communityInfo = await communityInfoTask;
-      pendingCommunityInfo = communityInfo;
+      pendingCommunityInfo = await communityInfoTask;
       cardShown = displayedNextCard;
       TriggerCardTurn();
     });
@@ -238,8 +237,7 @@ public class CardOfTheDay : MonoBehaviour
         return;
       }
 
-      CardCommunityInfo communityInfo = await communityInfoTask;
-      pendingCommunityInfo = communityInfo;
+      pendingCommunityInfo = await communityInfoTask;
       cardShown = oracleVersion;
       TriggerCardTurn();
     });
@@ -448,8 +446,7 @@ public class CardOfTheDay : MonoBehaviour
         return;
       }
 
-      CardCommunityInfo communityInfo = await communityInfoTask;
-      pendingCommunityInfo = communityInfo;
+      pendingCommunityInfo = await communityInfoTask;
       cardShown = preferredVersion;
       TriggerCardTurn();
     });

@@ -564,8 +564,7 @@ public class DataManagementUI : MonoBehaviour
             // is added back so the current value can be shown.
             if (!sourceDropdown.choices.Contains(sourceOption.SourceName))
             {
-                var choices = new List<string>(sourceDropdown.choices) { sourceOption.SourceName };
-                sourceDropdown.choices = choices;
+                sourceDropdown.choices = new List<string>(sourceDropdown.choices) { sourceOption.SourceName };
             }
 
             sourceDropdown.SetValueWithoutNotify(sourceOption.SourceName);
