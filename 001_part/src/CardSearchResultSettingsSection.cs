@@ -18,7 +18,7 @@ public class CardSearchResultSettingsSection : ListDisplaySettingsSection
             UnityEngine.Mathf.RoundToInt(2f),
             UnityEngine.Mathf.CeilToInt(0f),
             UnityEngine.Mathf.FloorToInt(16f),
-            maximum < 100 ? "Gold access allows up to 100 results" : null,
+            maximum < MembershipMGR.MaximumQueryResults ? "Gold access allows up to 100 results" : null,
             value => settings.RecordLimit = value,
             value => settings.ResultSpacingOverride = value,
             onChanged)

@@ -436,9 +436,9 @@ public class ColumnSettingsSection : WidgetSettingsSection {
 			return GetDisplayedSpacing();
 		}
 
-		int minimumSpacing = Mathf.CeilToInt(0f);
-		int maximumSpacing = Mathf.FloorToInt(40f);
-		int inheritedSpacing = Mathf.RoundToInt(12f);
+		int minimumSpacing = Mathf.CeilToInt(DataTableDefinitionMGR.MinimumTableSpacing);
+		int maximumSpacing = Mathf.FloorToInt(DataTableDefinitionMGR.MaximumTableSpacing);
+		int inheritedSpacing = Mathf.RoundToInt(DataTableDefinitionMGR.DefaultTableSpacing);
 		enteredSpacing = Mathf.Clamp(enteredSpacing, minimumSpacing, maximumSpacing);
 		definition.Layout.SpacingOverride = enteredSpacing == inheritedSpacing ? null : enteredSpacing;
 		onChanged?.Invoke();
@@ -450,7 +450,7 @@ public class ColumnSettingsSection : WidgetSettingsSection {
 	/// </summary>
 	private static List<string> CreatePercentageDecimalPlaceChoices() {
 		var choices = new List<string>();
-		for (int decimalPlaces = 0; decimalPlaces <= 2; decimalPlaces++) {
+		for (int decimalPlaces = FieldDisplayConfig.MinimumPercentageDecimalPlaces; decimalPlaces <= FieldDisplayConfig.MaximumPercentageDecimalPlaces; decimalPlaces++) {
 			choices.Add(decimalPlaces.ToString());
 		}
 		return choices;

@@ -574,7 +574,7 @@ public class DataTableDefinitionMGR : MonoBehaviour
     {
         MembershipMGR membershipMGR = ScriptMGR.Instance?.membershipMGR;
         // When no membership manager is available, the cap is 20.
-        return membershipMGR == null ? 20 : membershipMGR.ResolveMaximumQueryResults();
+        return membershipMGR == null ? MembershipMGR.FailClosedMaximumQueryResults : membershipMGR.ResolveMaximumQueryResults();
     }
 
     /// <summary>

@@ -32,10 +32,10 @@ public class FieldDisplayConfig
         {
             // Clamps into 0..2 on every assignment, including during deserialization, so 5 becomes
             // 2 and -1 becomes 0.
-            percentageDecimalPlaces = value < 0
-                ? 0
-                : value > 2
-                    ? 2
+            percentageDecimalPlaces = value < MinimumPercentageDecimalPlaces
+                ? MinimumPercentageDecimalPlaces
+                : value > MaximumPercentageDecimalPlaces
+                    ? MaximumPercentageDecimalPlaces
                     : value;
         }
     }

@@ -247,10 +247,10 @@ public class RecordLimitSettingsSection : ListDisplaySettingsSection
             minimum,
             maximum,
             GetSpacingOverride(definition),
-            Mathf.RoundToInt(6f),
-            Mathf.CeilToInt(0f),
-            Mathf.FloorToInt(16f),
-            maximum < 100 ? "Gold access allows up to 100 rows" : null,
+            Mathf.RoundToInt(DataTableDefinitionMGR.DefaultTableRowSpacing),
+            Mathf.CeilToInt(DataTableDefinitionMGR.MinimumTableRowSpacing),
+            Mathf.FloorToInt(DataTableDefinitionMGR.MaximumTableRowSpacing),
+            maximum < MembershipMGR.MaximumQueryResults ? "Gold access allows up to 100 rows" : null,
             value => definition.RecordLimit = value,
             value =>
             {
