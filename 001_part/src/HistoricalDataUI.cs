@@ -896,8 +896,8 @@ public class HistoricalDataUI : MonoBehaviour
         // Twelve columns have 11 gaps between them. Example: a viewport 1200 px wide gives (1200 −
         // 132) / 12 = 89 px per column. Rows are worked out the same way from the viewport height.
         const float totalGap = GridGap * 11f;
-        var columnWidth = (viewportWidth - totalGap) / 12f;
-        var rowHeight = (viewportHeight - totalGap) / 12f;
+        var columnWidth = (viewportWidth - totalGap) / WorkspaceGridLayoutEngine.ColumnCount;
+        var rowHeight = (viewportHeight - totalGap) / WorkspaceGridLayoutEngine.VisibleRowCount;
 
         // A viewport too small to fit the gaps gives a zero or negative cell size. Layout is
         // skipped instead of writing negative sizes.
@@ -928,7 +928,7 @@ public class HistoricalDataUI : MonoBehaviour
 
         // The content is always at least twelve rows tall, so a sparse workspace still fills the
         // viewport. More occupied rows make the content taller and let it scroll.
-        occupiedRowCount = Mathf.Max(12, occupiedRowCount);
+        occupiedRowCount = Mathf.Max(WorkspaceGridLayoutEngine.VisibleRowCount, occupiedRowCount);
         // The content height counts gaps only between rows. Example: 12 rows of 50 px give 600 +
         // 11 × 12 = 732 px.
         var contentHeight = rowHeight * occupiedRowCount + GridGap * Mathf.Max(0, occupiedRowCount - 1);
@@ -940,19 +940,19 @@ public class HistoricalDataUI : MonoBehaviour
 
         if (emptyWorkspaceButton != null)
         {
-            const float emptyButtonWidth = 2f;
-            const int emptyButtonHeight = 4;
+            const float emptyButtonColumnSpan = 2f;
+            const int emptyButtonRowSpan = 4;
             // The add button is two columns wide and four rows tall, centred horizontally.
             // Example: (12 − 2) × 0.5 = 5, so it starts at column 5.
-            var buttonLeftColumn = Mathf.FloorToInt((12 - emptyButtonWidth) * 0.5f);
-            var buttonHeight = emptyButtonHeight * rowHeight + GridGap * (emptyButtonHeight - 1);
-            var buttonRowOffset = CalculateCenteredRowOffset(emptyButtonHeight, viewportHeight, rowHeight);
+            var buttonLeftColumn = Mathf.FloorToInt((WorkspaceGridLayoutEngine.ColumnCount - emptyButtonColumnSpan) * 0.5f);
+            var buttonHeight = emptyButtonRowSpan * rowHeight + GridGap * (emptyButtonRowSpan - 1);
+            var buttonRowOffset = CalculateCenteredRowOffset(emptyButtonRowSpan, viewportHeight, rowHeight);
 
             emptyWorkspaceButton.style.position = Position.Absolute;
             emptyWorkspaceButton.style.left = buttonLeftColumn * (columnWidth + GridGap);
             emptyWorkspaceButton.style.top = buttonRowOffset * (rowHeight + GridGap);
             // A span of two columns includes the one gap between them.
-            emptyWorkspaceButton.style.width = emptyButtonWidth * columnWidth + GridGap;
+            emptyWorkspaceButton.style.width = emptyButtonColumnSpan * columnWidth + GridGap;
             emptyWorkspaceButton.style.height = buttonHeight;
         }
 
@@ -1121,7 +1121,7 @@ public class HistoricalDataUI : MonoBehaviour
         float rowHeight)
     {
         // With no rows, or with twelve or more rows, there is nothing to centre.
-        if (occupiedRows <= 0 || occupiedRows >= 12)
+        if (occupiedRows <= 0 || occupiedRows >= WorkspaceGridLayoutEngine.VisibleRowCount)
             return 0;
 
         var rowStride = rowHeight + GridGap;
@@ -1134,7 +1134,7 @@ public class HistoricalDataUI : MonoBehaviour
 
         var contentTop = CalculateScreenCenteredTop(contentHeight, viewportHeight);
 
-        var maximumRowOffset = 12 - occupiedRows;
+        var maximumRowOffset = WorkspaceGridLayoutEngine.VisibleRowCount - occupiedRows;
         // Rounds to the nearest row and limits the offset so the last occupied row stays within
         // row 11. Example: a top of 180 px with a 62 px row step rounds to 3 rows.
         return Mathf.Clamp(Mathf.RoundToInt(contentTop / rowStride), 0, maximumRowOffset);
@@ -1668,10 +1668,10 @@ public class HistoricalDataUI : MonoBehaviour
 
     private void RemoveButtonListeners()
     {
-        foreach (var w in dataTableWidgets)
+        foreach (var widget in dataTableWidgets)
         {
-            if (w.InfoPanel?.SettingsButton != null && w.SettingsButtonClicked != null)
-                w.InfoPanel.SettingsButton.clicked -= w.SettingsButtonClicked;
+            if (widget.InfoPanel?.SettingsButton != null && widget.SettingsButtonClicked != null)
+                widget.InfoPanel.SettingsButton.clicked -= widget.SettingsButtonClicked;
         }
 
         if (widgetSettingsPanel != null)
@@ -1877,11 +1877,10 @@ public class HistoricalDataUI : MonoBehaviour
         if (cardPreviewIsVisible &&
             TryGetWorkspaceViewportSize(out _, out var viewportHeight))
         {
-            const float rowStride = GridGap;
             // The deck preview is as tall as a four-row grid item. Example: a 732 px viewport
             // gives (732 − 132) / 12 = 50 px rows, so 200 + 36 = 236 px.
-            var cardRowHeight = (viewportHeight - GridGap * 11f) / 12f;
-            var cardWidgetHeight = cardRowHeight * 4f + rowStride * 3f;
+            var cardRowHeight = (viewportHeight - GridGap * 11f) / WorkspaceGridLayoutEngine.VisibleRowCount;
+            var cardWidgetHeight = cardRowHeight * 4f + GridGap * 3f;
             fullWidthPreviewExpandedHeight = Mathf.Max(0f, cardWidgetHeight);
         }
     }
@@ -2592,10 +2591,10 @@ public class HistoricalDataUI : MonoBehaviour
 
         // Before the header has been laid out its height is 0 or NaN. 48 px is used in its place.
         if (headerHeight <= 0f || float.IsNaN(headerHeight) || float.IsInfinity(headerHeight))
-            headerHeight = 48f;
+            headerHeight = DataTableDefinitionMGR.DefaultTableHeaderHeight;
 
         const float scrollContentPadding = 32f;
-        const float rowHeight = 30f;
+        const float rowHeight = DataTableDefinitionMGR.DefaultTableRowHeight;
         var rowHeights = rowCount > 0 ? rowCount * rowHeight : 0f;
         var spacingHeights = rowCount > 0 ? rowCount * rowSpacing : 0f;
 
