@@ -71,11 +71,11 @@ public class WorkspaceGridLayoutEngine
         float gridGap)
     {
         // Twelve tracks have eleven gaps between them; the same gap is subtracted vertically.
-        float gapCount = gridGap * 11f;
-        float usableWidth = viewportWidth - gapCount;
-        float usableHeight = viewportHeight - gapCount;
-        float columnWidth = usableWidth / 12f;
-        float rowHeight = usableHeight / 12f;
+        float totalGap = gridGap * 11f;
+        float usableWidth = viewportWidth - totalGap;
+        float usableHeight = viewportHeight - totalGap;
+        float columnWidth = usableWidth / ColumnCount;
+        float rowHeight = usableHeight / VisibleRowCount;
 
         // A viewport too small to hold the gaps yields no placements rather than zero or negative
         // spans.
@@ -232,9 +232,9 @@ public class WorkspaceGridLayoutEngine
         float viewportHeight,
         float gridGap)
     {
-        float gapCount = gridGap * 11f;
-        float usableWidth = viewportWidth - gapCount;
-        float usableHeight = viewportHeight - gapCount;
+        float totalGap = gridGap * 11f;
+        float usableWidth = viewportWidth - totalGap;
+        float usableHeight = viewportHeight - totalGap;
 
         float columnWidth = usableWidth / ColumnCount;
         float rowHeight = usableHeight / VisibleRowCount;
