@@ -72,10 +72,10 @@ public class UpdateMGR : MonoBehaviour
         return parts.Length > 1 ? parts[1].Split(";")[0].Trim() : null;
     }
 
-    private void DownloadNewVersion(string url, string dataPath)
+    private void DownloadNewVersion(string url, string applicationFolder)
     {
-        Debug.LogWarning($"Download url: {url} - dataPath: {dataPath}");
-        string updatesFolder = Path.Combine(dataPath, "Updates");
+        Debug.LogWarning($"Download url: {url} - applicationFolder: {applicationFolder}");
+        string updatesFolder = Path.Combine(applicationFolder, "Updates");
         Directory.CreateDirectory(updatesFolder);
 
         string fileName = Path.GetFileName(new Uri(url).LocalPath);
@@ -102,8 +102,7 @@ public class UpdateMGR : MonoBehaviour
             var operation = web.SendWebRequest();
             while (!operation.isDone)
             {
-                float uploadProgress = web.downloadProgress;
-                ScriptMGR.Instance.downloadCanvas.SetDownloadProgress(uploadProgress);
+                ScriptMGR.Instance.downloadCanvas.SetDownloadProgress(web.downloadProgress);
                 yield return null;
             }
 
