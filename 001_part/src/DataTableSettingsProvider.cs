@@ -51,7 +51,7 @@ public class DataTableSettingsProvider : IWidgetSettingsProvider
         ColumnOrderChanged += sortSection.RefreshFieldOrder;
         ColumnOrderChanged += filterSection.RefreshFieldOrder;
 
-        WidgetSettingsDefinition settings = new WidgetSettingsDefinition
+        return new WidgetSettingsDefinition
         {
             Title = "Widget Settings",
             Sections =
@@ -85,8 +85,6 @@ public class DataTableSettingsProvider : IWidgetSettingsProvider
                 filterSection
             }
         };
-
-        return settings;
     }
 
     /// <summary>

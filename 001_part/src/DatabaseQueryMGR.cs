@@ -349,7 +349,7 @@ public class DatabaseQueryMGR : MonoBehaviour
     /// </summary>
     private string GetResultExpression(string playerIdParameters)
     {
-        string winningTeamExpression = $@"CASE
+        return $@"CASE
         WHEN Player1Id IN ({playerIdParameters}) THEN
             CASE
                 WHEN MatchWinningTeamId IS NULL OR MatchWinningTeamId = '' THEN ''
@@ -364,8 +364,6 @@ public class DatabaseQueryMGR : MonoBehaviour
             END
         ELSE ''
     END";
-
-        return winningTeamExpression;
     }
 
     /// <summary>

@@ -120,7 +120,7 @@ public class TelemetryDatabaseMGR : MonoBehaviour
         try
         {
             DateTimeOffset now = DateTimeOffset.UtcNow;
-            DateTimeOffset busyPeriod = GetPeriodStartUtc(now);
+            DateTimeOffset periodStart = GetPeriodStartUtc(now);
 
             using SQLite.SQLiteConnection connection = new(
                 databasePath,
@@ -141,7 +141,7 @@ public class TelemetryDatabaseMGR : MonoBehaviour
                     DashboardVersion = excluded.DashboardVersion,
                     LastVisitUtc = excluded.LastVisitUtc,
                     VisitCount = VisitCount + 1;",
-                busyPeriod.ToString("O"),
+                periodStart.ToString("O"),
                 canvasName,
                 Application.version,
                 now.ToString("O"),
