@@ -32,7 +32,7 @@ public class DeckTableFieldCatalog
                 FieldId = DeckField.DeckName.ToString(),
                 Descending = false
             },
-            RecordLimit = 10
+            RecordLimit = DataTableDefinitionMGR.DefaultTableRecordLimit
         };
     }
 

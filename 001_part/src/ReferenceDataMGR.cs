@@ -168,7 +168,7 @@ public class ReferenceDataMGR : MonoBehaviour
 
             // Any bit outside the five colors is rejected, which keeps the mask among the 32
             // expected ones.
-            if ((combination.Colors & ~(MagicColor.White | MagicColor.Blue | MagicColor.Black | MagicColor.Red | MagicColor.Green)) != 0)
+            if ((combination.Colors & ~MagicColor.All) != 0)
             {
                 throw new InvalidOperationException(
                     $"Color combination '{combination.Id}' contains an unsupported color value.");
