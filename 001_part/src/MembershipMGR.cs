@@ -209,7 +209,7 @@ public class MembershipMGR : MonoBehaviour
         var becameGold = wasLoaded
             && CurrentMembershipTier != MembershipTier.Gold
             && membershipTier == MembershipTier.Gold;
-        var becamePro = wasLoaded
+        var becameVanguard = wasLoaded
             && CurrentVanguardStatus == VanguardStatus.None
             && vanguardStatus != VanguardStatus.None;
 
@@ -247,10 +247,10 @@ public class MembershipMGR : MonoBehaviour
             $"Membership loaded. Tier: {CurrentMembershipTier}, Vanguard: {CurrentVanguardStatus}, Custom Displays: {CanCreateCustomDisplays}, Max Query Results: {MaxQueryResults}"
         );
 
-        if (becameGold || becamePro)
+        if (becameGold || becameVanguard)
         {
-            // Pro takes priority when both transitions happen in the same refresh.
-            var badgeDesign = becamePro
+            // Vanguard takes priority when both transitions happen in the same refresh.
+            var badgeDesign = becameVanguard
                 ? BadgeDesign.Vanguard
                 : BadgeDesign.Gold;
 

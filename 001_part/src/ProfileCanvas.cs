@@ -302,13 +302,13 @@ public class ProfileCanvas : MonoBehaviour
             return;
         }
 
-        bool toggleChanges = !GetArenaAccountDraft(profile).SetEquals(profile.ArenaPlayerIds);
+        bool accountChanges = !GetArenaAccountDraft(profile).SetEquals(profile.ArenaPlayerIds);
         // The name counts as changed only while the field is open; comparison is case-sensitive,
         // so changing only letter case still counts as a rename.
         bool nameChanges = nameInput.gameObject.activeSelf && !string.Equals(nameInput.text.Trim(), profile.Name,
             StringComparison.Ordinal);
         bool workspaceChanges = HasWorkspaceChanges(profile.ProfileID);
-        saveBTN.SetActive((toggleChanges || nameChanges || workspaceChanges) && IsEditedNameValid(profile));
+        saveBTN.SetActive((accountChanges || nameChanges || workspaceChanges) && IsEditedNameValid(profile));
     }
 
     public void SaveProfile()
@@ -320,10 +320,10 @@ public class ProfileCanvas : MonoBehaviour
         string newName = nameInput.text.Trim();
         bool nameChanges = nameInput.gameObject.activeSelf && !string.Equals(newName, profile.Name,
             StringComparison.Ordinal);
-        bool toggleChanges = !draft.SetEquals(profile.ArenaPlayerIds);
+        bool accountChanges = !draft.SetEquals(profile.ArenaPlayerIds);
         bool workspaceChanges = HasWorkspaceChanges(profile.ProfileID);
         // Nothing differs from storage, so no write happens and the button state is just resynced.
-        if (!nameChanges && !toggleChanges && !workspaceChanges)
+        if (!nameChanges && !accountChanges && !workspaceChanges)
         {
             UpdateSaveButton();
             return;
@@ -351,7 +351,7 @@ public class ProfileCanvas : MonoBehaviour
             nameCommitted = true;
         }
 
-        if (toggleChanges)
+        if (accountChanges)
         {
             if (!ScriptMGR.Instance.userDatabaseMGR.TrySetProfileArenaAccounts(userID, profile.ProfileID, new List<string>(draft)))
             {
@@ -367,16 +367,16 @@ public class ProfileCanvas : MonoBehaviour
         {
             // Every known workspace ID is sent with the exclusions, plus the TemplateId 3 one as
             // required; requiredID stays empty when none exists.
-            List<string> subscriptions = new();
+            List<string> allWorkspaceIDs = new();
             string requiredID = "";
             foreach (WorkspaceIndexEntry workspace in ScriptMGR.Instance.workspaceMGR.Workspaces)
             {
-                subscriptions.Add(workspace.WorkspaceId);
+                allWorkspaceIDs.Add(workspace.WorkspaceId);
                 if (workspace.TemplateId == 3) requiredID = workspace.WorkspaceId;
             }
 
             if (!ScriptMGR.Instance.userDatabaseMGR.TrySetProfileWorkspaceExclusions(userID, profile.ProfileID,
-                new List<string>(workspaceExclusionDrafts[profile.ProfileID]), subscriptions, requiredID))
+                new List<string>(workspaceExclusionDrafts[profile.ProfileID]), allWorkspaceIDs, requiredID))
             {
                 Debug.LogWarning(ScriptMGR.Instance.userDatabaseMGR.LastError, this);
                 // Accounts are already stored, so their draft is dropped to restart from the

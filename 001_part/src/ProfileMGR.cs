@@ -82,15 +82,15 @@ public class ProfileMGR : MonoBehaviour
         currentOption = index;
         CurrentProfile = Profiles[index];
 
-        foreach (var mapDropdown in accountDropdown)
+        foreach (var profileDropdown in accountDropdown)
         {
-            if (mapDropdown == null)
+            if (profileDropdown == null)
             {
                 continue;
             }
 
-            mapDropdown.SetValueWithoutNotify(currentOption);
-            mapDropdown.RefreshShownValue();
+            profileDropdown.SetValueWithoutNotify(currentOption);
+            profileDropdown.RefreshShownValue();
         }
 
         ProfileChanged?.Invoke();
@@ -133,20 +133,20 @@ public class ProfileMGR : MonoBehaviour
 
     private void PopulateProfileDropdown()
     {
-        foreach (var mapDropdown in accountDropdown)
+        foreach (var profileDropdown in accountDropdown)
         {
             // Unlike SelectProfile, this loop assumes every dropdown entry is non-null.
-            mapDropdown.ClearOptions();
+            profileDropdown.ClearOptions();
 
             if (Profiles.Count > 0)
             {
                 foreach (var profile in Profiles)
                 {
-                    mapDropdown.options.Add(new TMP_Dropdown.OptionData(profile.Name));
+                    profileDropdown.options.Add(new TMP_Dropdown.OptionData(profile.Name));
                 }
 
-                mapDropdown.SetValueWithoutNotify(currentOption);
-                mapDropdown.RefreshShownValue();
+                profileDropdown.SetValueWithoutNotify(currentOption);
+                profileDropdown.RefreshShownValue();
             }
             else
             {

@@ -6,7 +6,7 @@ using SQLite;
 using UnityEngine;
 
 /// <summary>
-/// RandomCardMGR — minimal local random-card selection for Iteration 2.
+/// Local random-card selection.
 /// Owns per-account local history and eligibility gates.
 /// Does not own source listing, card resolution, or interface action.
 /// </summary>
@@ -442,7 +442,7 @@ public class RandomCardMGR : MonoBehaviour
 				out bool mechanicsAssigned, out bool favoriteAssigned);
 			// True only when none of mechanics, favorite or design is set; the count ranges 0 to
 			// 3.
-			bool fewRatingsAssigned = assignedRatingCount == 0;
+			bool noRatingsAssigned = assignedRatingCount == 0;
 			bool designAndFavoriteNotAssigned = !favoriteAssigned && assignedRatingCount == (mechanicsAssigned ? 1 : 0);
 			bool atMostOneRatingAssigned = assignedRatingCount <= 1;
 			// With at most three possible ratings this fails only when all three are set.
@@ -468,7 +468,7 @@ public class RandomCardMGR : MonoBehaviour
 				// Before gate 1 contract.
 				case 1:
 					// After gate 1 contract.
-					return notRecentOracle && fewRatingsAssigned && lf1;
+					return notRecentOracle && noRatingsAssigned && lf1;
 				// Before gate 2 contract.
 				case 2:
 					// After gate 2 contract.

@@ -406,12 +406,12 @@ public class RatingsMGR : MonoBehaviour
             return null;
         }
 
-        var submission = new CommunityRatingsRequest
+        var requestBody = new CommunityRatingsRequest
         {
             oracleID = cardVersion.CardSource.OracleID,
             catalogID = printingCatalogID
         };
-        string json = JsonUtility.ToJson(submission);
+        string json = JsonUtility.ToJson(requestBody);
 
         using var request = new UnityWebRequest(CommunityRatingsUrl, UnityWebRequest.kHttpVerbPOST);
         request.uploadHandler = new UploadHandlerRaw(System.Text.Encoding.UTF8.GetBytes(json));
