@@ -115,8 +115,7 @@ public class ProgramMGR : MonoBehaviour
             // The login canvas opens whether or not sign-in or account resolution succeeded.
             if (ScriptMGR.Instance.authenticationMGR.IsSignedIn)
             {
-                var resolveAccountTask = ScriptMGR.Instance.accountMGR.ResolveAccount();
-                bool accountResolved = await resolveAccountTask;
+                bool accountResolved = await ScriptMGR.Instance.accountMGR.ResolveAccount();
                 if (accountResolved)
                 {
                     accountResolved = await LoginCompleted();
