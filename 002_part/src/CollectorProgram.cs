@@ -636,7 +636,7 @@ internal static class CollectorProgram
 }
 public static class CollectorStartup
 {
-    private const string TaskName = "First Strike Collector";
+    private const string RunValueName = "First Strike Collector";
 
     public static bool ConfigureAndRegister(
         CollectorConfig config,
@@ -709,7 +709,7 @@ public static class CollectorStartup
 
         CollectorStatusManager.Save(status);
 
-        RegisterScheduledTask();
+        RegisterStartupRunEntry();
 
         return true;
     }
@@ -771,17 +771,10 @@ public static class CollectorStartup
             }
         }
 
-        var discovered = SearchAppDataForArenaLog();
-
-        if (discovered is not null)
-        {
-            return discovered;
-        }
-
-        return null;
+        return SearchAppDataForArenaLog();
     }
 
-    private static void RegisterScheduledTask()
+    private static void RegisterStartupRunEntry()
     {
         var executablePath =
             Environment.ProcessPath
@@ -808,7 +801,7 @@ public static class CollectorStartup
             return;
         }
 
-        var current = key.GetValue(TaskName) as string;
+        var current = key.GetValue(RunValueName) as string;
 
         // Writes the Run value only when it differs, which avoids a registry write and log line on
         // every start.
@@ -817,7 +810,7 @@ public static class CollectorStartup
             return;
         }
 
-        key.SetValue(TaskName, command);
+        key.SetValue(RunValueName, command);
 
         CollectorLogger.WriteLine(
             "Collector registered to start with Windows."

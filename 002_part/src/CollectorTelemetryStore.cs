@@ -229,8 +229,8 @@ public sealed class CollectorTelemetryStore : IDisposable
 
             command.Parameters.AddWithValue("$periodStartUtc", FormatDateTime(this.currentSummary.PeriodStartUtc));
             command.Parameters.AddWithValue("$collectorVersion", this.currentSummary.CollectorVersion);
-            command.Parameters.AddWithValue("$firstScanUtc", (object?)FormatNullableDateTime(this.currentSummary.FirstScanUtc));
-            command.Parameters.AddWithValue("$lastScanUtc", (object?)FormatNullableDateTime(this.currentSummary.LastScanUtc));
+            command.Parameters.AddWithValue("$firstScanUtc", FormatNullableDateTime(this.currentSummary.FirstScanUtc));
+            command.Parameters.AddWithValue("$lastScanUtc", FormatNullableDateTime(this.currentSummary.LastScanUtc));
             command.Parameters.AddWithValue("$scanCount", this.currentSummary.ScanCount);
             command.Parameters.AddWithValue("$logWriteCount", this.currentSummary.LogWriteCount);
             command.Parameters.AddWithValue("$copyFailureCount", this.currentSummary.CopyFailureCount);
