@@ -7,7 +7,7 @@ public static class TelemetrySchedule
     /// Summary periods run from 10:00 UTC to 10:00 UTC the next day.
     /// </summary>
     private static readonly TimeSpan PeriodBoundaryUtc = TimeSpan.FromHours(10);
-    private static readonly TimeSpan TransmissionWindowStartUtc = TimeSpan.FromHours(10).Add(TimeSpan.FromMinutes(7));
+    private static readonly TimeSpan TransmissionWindowStartUtc = PeriodBoundaryUtc.Add(TimeSpan.FromMinutes(7));
     private static readonly TimeSpan TransmissionWindowEndUtc = TimeSpan.FromHours(13);
 
     /// <summary>
@@ -20,13 +20,13 @@ public static class TelemetrySchedule
         // The hour maps to 7..168 minutes. The seconds round to a bucket of 0..6, where 45 s
         // rounds to 5 and 59 s rounds to 6. The day maps to 1..59 seconds, and day 31 maps to 0.
         // The result always falls between 10:07:00 and 12:54:59.
-        int hour = (installation.Hour + 1) * 7;
+        int hourOffsetMinutes = (installation.Hour + 1) * 7;
         int tenSecondBucket = (int)Math.Round(installation.Second / 10.0, MidpointRounding.AwayFromZero);
         int secondOffset = installation.Day == 31 ? 0 : (installation.Day * 2) - 1;
         // For example, installation at 14:23:45 UTC on day 12 gives 105 + 5 = 110 min and 23 s, so
         // transmission is at 11:50:23 UTC.
         TimeSpan transmissionTime = PeriodBoundaryUtc
-            .Add(TimeSpan.FromMinutes(hour + tenSecondBucket))
+            .Add(TimeSpan.FromMinutes(hourOffsetMinutes + tenSecondBucket))
             .Add(TimeSpan.FromSeconds(secondOffset));
         if (!IsTransmissionTimeValid(transmissionTime))
         {
