@@ -11,7 +11,7 @@ namespace FirstStrike.Shared
         /// Defaults to the current version, so a fresh instance, or a JSON file without this field,
         /// needs no migration.
         /// </summary>
-        public int SettingsVersion { get; set; } = 2;
+        public int SettingsVersion { get; set; } = SettingsStore.CurrentSettingsVersion;
 
         public bool CollectorEnabled { get; set; } = true;
 
