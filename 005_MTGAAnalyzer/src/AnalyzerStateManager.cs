@@ -10,11 +10,11 @@ public class AnalyzerStateManager
 
     public AnalyzerStateManager(string dataPath)
     {
-        string databasePath = Path.Combine(dataPath, "Database");
+        string databaseFolder = Path.Combine(dataPath, "Database");
 
-        Directory.CreateDirectory(databasePath);
+        Directory.CreateDirectory(databaseFolder);
 
-        statePath = Path.Combine(databasePath, "AnalyzerState.json");
+        statePath = Path.Combine(databaseFolder, "AnalyzerState.json");
     }
 
     /// <summary>

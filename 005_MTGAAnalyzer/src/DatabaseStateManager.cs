@@ -15,11 +15,11 @@ public class DatabaseStateManager
 
     public DatabaseStateManager(string dataPath)
     {
-        string databasePath = Path.Combine(dataPath, "Database");
+        string databaseFolder = Path.Combine(dataPath, "Database");
 
-        Directory.CreateDirectory(databasePath);
+        Directory.CreateDirectory(databaseFolder);
 
-        statePath = Path.Combine(databasePath, "DatabaseState.json");
+        statePath = Path.Combine(databaseFolder, "DatabaseState.json");
 
         EnsureStateFileExists();
     }
@@ -45,8 +45,7 @@ public class DatabaseStateManager
             if (File.Exists(statePath))
                 return;
 
-            var state = new DatabaseState();
-            SaveInternal(state);
+            SaveInternal(new DatabaseState());
         }
         finally
         {

@@ -840,8 +840,7 @@ public class LogScanner
             return;
         }
 
-        stage = gameInfo.GetProperty("matchID");
-        string matchId = stage.GetString();
+        string matchId = gameInfo.GetProperty("matchID").GetString();
         if (string.IsNullOrWhiteSpace(matchId))
         {
             return;
@@ -969,9 +968,9 @@ public class LogScanner
     /// Returns the first balanced {...} span, or "" when there is none. Braces inside JSON strings
     /// are counted too, so such a string can end the span early or leave it unbalanced.
     /// </summary>
-    private string ExtractJson(string json)
+    private string ExtractJson(string block)
     {
-        int start = json.IndexOf('{');
+        int start = block.IndexOf('{');
         if (start < 0)
         {
             return "";
@@ -981,9 +980,9 @@ public class LogScanner
         bool started = false;
         int end = -1;
 
-        for (int i = start; i < json.Length; i++)
+        for (int i = start; i < block.Length; i++)
         {
-            char c = json[i];
+            char c = block[i];
 
             if (c == '{')
             {
@@ -1007,7 +1006,7 @@ public class LogScanner
             return "";
         }
 
-        return json.Substring(
+        return block.Substring(
             start,
             end - start + 1
         );

@@ -30,7 +30,7 @@ public class MatchRepository
         return true;
     }
 
-    public void InsertGame(GameResult match)
+    public void InsertGame(GameResult game)
     {
         using var connection =
             new SqliteConnection(connectionString);
@@ -87,84 +87,84 @@ VALUES
 
         command.Parameters.AddWithValue(
             "$matchId",
-            match.MatchId);
+            game.MatchId);
 
         command.Parameters.AddWithValue(
             "$gameNumber",
-            match.GameNumber);
+            game.GameNumber);
 
         // Times are written as text in this fixed form so they sort in time order; a missing time
         // is stored as NULL.
         command.Parameters.AddWithValue(
             "$startTime",
-            (object?)match.StartTime
+            (object?)game.StartTime
                 ?.ToString("yyyy-MM-dd HH:mm:ss")
             ?? DBNull.Value);
 
         command.Parameters.AddWithValue(
             "$endTime",
-            (object?)match.EndTime
+            (object?)game.EndTime
                 ?.ToString("yyyy-MM-dd HH:mm:ss")
             ?? DBNull.Value);
 
         command.Parameters.AddWithValue(
             "$arenaEvent",
-            match.ArenaEvent);
+            game.ArenaEvent);
 
         // A blank or whitespace DeckId is stored as NULL, not as an empty string.
         command.Parameters.AddWithValue(
             "$deckId",
-            string.IsNullOrWhiteSpace(match.DeckId)
+            string.IsNullOrWhiteSpace(game.DeckId)
                 ? DBNull.Value
-                : (object?)match.DeckId);
+                : (object?)game.DeckId);
 
         command.Parameters.AddWithValue(
             "$deckVersion",
-            (object?)match.DeckVersion ?? DBNull.Value);
+            (object?)game.DeckVersion ?? DBNull.Value);
 
         command.Parameters.AddWithValue(
             "$player1Name",
-            match.Player1Name);
+            game.Player1Name);
 
         command.Parameters.AddWithValue(
             "$player2Name",
-            match.Player2Name);
+            game.Player2Name);
 
         command.Parameters.AddWithValue(
             "$player1Id",
-            match.Player1Id);
+            game.Player1Id);
 
         command.Parameters.AddWithValue(
             "$player2Id",
-            match.Player2Id);
+            game.Player2Id);
 
         command.Parameters.AddWithValue(
             "$winningTeamId",
-            match.WinningTeamId);
+            game.WinningTeamId);
 
         command.Parameters.AddWithValue(
             "$resultType",
-            match.ResultType);
+            game.ResultType);
 
         command.Parameters.AddWithValue(
             "$resultReason",
-            match.ResultReason);
+            game.ResultReason);
 
         command.Parameters.AddWithValue(
             "$matchWinningTeamId",
-            match.MatchWinningTeamId);
+            game.MatchWinningTeamId);
 
         command.Parameters.AddWithValue(
             "$matchResultType",
-            match.MatchResultType);
+            game.MatchResultType);
 
         command.Parameters.AddWithValue(
             "$matchResultReason",
-            match.MatchResultReason);
+            game.MatchResultReason);
 
         command.Parameters.AddWithValue(
             "$matchCompletedReason",
-            match.MatchCompletedReason);
+            game.MatchCompletedReason);
 
         command.ExecuteNonQuery();
     }
