@@ -50,18 +50,18 @@ public sealed class Players
             return null;
         }
         string token = header[prefix.Length..].Trim();
-        return Where(p => token.Length > 0 && p.AccessToken == token);
+        return FindFirst(p => token.Length > 0 && p.AccessToken == token);
     }
 
     public Player? Find(string playerId)
     {
-        return Where(p => p.PlayerId == playerId);
+        return FindFirst(p => p.PlayerId == playerId);
     }
 
     /// <summary>Usernames are matched without regard to case.</summary>
     public Player? FindByUsername(string username)
     {
-        return Where(p => string.Equals(p.Username, username, StringComparison.OrdinalIgnoreCase));
+        return FindFirst(p => string.Equals(p.Username, username, StringComparison.OrdinalIgnoreCase));
     }
 
     /// <summary>A snapshot of every player.</summary>
@@ -100,7 +100,7 @@ public sealed class Players
 
     private static readonly JsonSerializerOptions Indented = new() { WriteIndented = true };
 
-    private Player? Where(Func<Player, bool> match)
+    private Player? FindFirst(Func<Player, bool> match)
     {
         lock (all)
         {
@@ -148,7 +148,7 @@ public sealed class Players
     {
         Credentials credentials = await ReadAsync(request);
         string token = credentials.sessionToken ?? "";
-        Player? player = Where(p => token.Length > 0 && p.SessionToken == token);
+        Player? player = FindFirst(p => token.Length > 0 && p.SessionToken == token);
         if (player == null)
         {
             return Refuse(401, "Invalid session token.");

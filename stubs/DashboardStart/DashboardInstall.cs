@@ -39,7 +39,7 @@ namespace FirstStrike.DashboardStart
                 }
                 string target = Path.Combine(installRoot, folder);
                 CopyFolder(source, target);
-                WriteExeName(target, program);
+                WriteExeLauncher(target, program);
             }
             string data = Directory.CreateDirectory(Path.Combine(installRoot, "Data")).FullName;
             CopyFile(Path.Combine(AppContext.BaseDirectory, "Data", "FirstStrikeCardCatalog.db"), Path.Combine(data, "FirstStrikeCardCatalog.db"));
@@ -114,7 +114,7 @@ namespace FirstStrike.DashboardStart
         /// apphost has no extension, so "&lt;Program&gt;.exe" is a script that execs the apphost: the process
         /// keeps the id Process.Start returned and takes the apphost's name.
         /// </summary>
-        private static void WriteExeName(string folder, string program)
+        private static void WriteExeLauncher(string folder, string program)
         {
             string script = Path.Combine(folder, program + ".exe");
             if (OperatingSystem.IsWindows())
