@@ -30,15 +30,7 @@ public class DatabaseStateManager
     /// </summary>
     private void EnsureStateFileExists()
     {
-        using var mutex = new Mutex(false, MutexName);
-        try
-        {
-            mutex.WaitOne();
-        }
-        catch (AbandonedMutexException)
-        {
-            // Ownership passes to this thread when the previous holder exited without releasing.
-        }
+        using var mutex = AcquireMutex();
 
         try
         {
@@ -51,6 +43,24 @@ public class DatabaseStateManager
         {
             mutex.ReleaseMutex();
         }
+    }
+
+    /// <summary>
+    /// Waits for the mutex. When the previous holder exited without releasing it, ownership still
+    /// passes to this thread.
+    /// </summary>
+    private static Mutex AcquireMutex()
+    {
+        var mutex = new Mutex(false, MutexName);
+        try
+        {
+            mutex.WaitOne();
+        }
+        catch (AbandonedMutexException)
+        {
+        }
+
+        return mutex;
     }
 
     private DatabaseState LoadInternal()
@@ -79,15 +89,7 @@ public class DatabaseStateManager
         if (updates == DatabaseUpdateType.None)
             return;
 
-        using var mutex = new Mutex(false, MutexName);
-        try
-        {
-            mutex.WaitOne();
-        }
-        catch (AbandonedMutexException)
-        {
-            // Ownership passes to this thread when the previous holder exited without releasing.
-        }
+        using var mutex = AcquireMutex();
 
         try
         {
