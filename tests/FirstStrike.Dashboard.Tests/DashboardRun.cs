@@ -39,6 +39,9 @@ public sealed class DashboardRun : IDisposable
     /// <summary>The Dashboard's user database (accounts, profiles, ratings, settings).</summary>
     public string UserDatabase => Path.Combine(DataPath, "Database", "FirstStrikeUser.db");
 
+    /// <summary>The Dashboard's telemetry outbox.</summary>
+    public string TelemetryOutbox => Path.Combine(DataPath, "Telemetry", "TelemetryOutbox.db");
+
     public DashboardScene Scene { get; private set; }
 
     /// <summary>Writes the settings and the game's log (with detailed logs on or off) as a user's machine would hold them.</summary>

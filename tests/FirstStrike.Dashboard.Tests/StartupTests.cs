@@ -11,8 +11,7 @@ public class StartupTests
 
         run.StartUntilScreen("loginCanvas");
 
-        string outbox = Path.Combine(run.DataPath, "Telemetry", "TelemetryOutbox.db");
-        Assert.Contains("DashboardStartup", DashboardRun.Read<string>(outbox, "SELECT EventType FROM ApplicationEvents"));
+        Assert.Contains("DashboardStartup", DashboardRun.Read<string>(run.TelemetryOutbox, "SELECT EventType FROM ApplicationEvents"));
         Assert.True(File.Exists(run.UserDatabase));
         Assert.True(File.Exists(Path.Combine(SettingsStore.DefaultDataPath, "FirstStrikeCardCatalog.db")));
         Assert.True(CollectorStatusManager.Load().DetailedLogsEnabled);
@@ -64,8 +63,7 @@ public class StartupTests
 
         run.StartUntilScreen("loginCanvas");
 
-        string outbox = Path.Combine(run.DataPath, "Telemetry", "TelemetryOutbox.db");
-        Assert.Contains("UpdateCheckFailed", DashboardRun.Read<string>(outbox, "SELECT EventType FROM ApplicationEvents"));
+        Assert.Contains("UpdateCheckFailed", DashboardRun.Read<string>(run.TelemetryOutbox, "SELECT EventType FROM ApplicationEvents"));
     }
 
     [Fact]
