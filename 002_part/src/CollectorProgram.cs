@@ -189,14 +189,14 @@ internal class ArenaLogWatcher
 
         var data = reader.ReadToEnd();
 
+        // The archive is appended before the offset moves, so a failure here leaves the old offset
+        // in memory and saved, and the same text is read again on the next scan rather than lost.
+        WriteArchive(data);
+
         // The stream position, not data.Length, is stored: the reader has consumed the whole file,
         // and the string length counts characters, which differ from bytes for multi-byte text.
         // With ReadToEnd the stream ends at the file length, e.g. 48213.
         state.LastPosition = stream.Position;
-
-        // The archive is appended before SaveState, so a failure here leaves the old offset saved
-        // and the same text is read again on the next scan rather than lost.
-        WriteArchive(data);
 
         state.LastUpdate = DateTime.Now;
 

@@ -60,6 +60,31 @@ public class CollectorTests
     }
 
     [Fact]
+    public void TextThatCouldNotBeArchivedIsReadAgainOnceTheArchiveCanBeWritten()
+    {
+        using var home = new TempHome();
+        home.WriteSettings();
+        Directory.CreateDirectory(home.ArenaFolder);
+        var log = Path.Combine(home.ArenaFolder, "Player.log");
+        File.WriteAllText(log, "DETAILED LOGS: ENABLED\nfirst line\n");
+
+        using var collector = home.Start("FirstStrikeCollector");
+        var archive = ArchivePath(home);
+        Wait.Until(() => File.Exists(archive) && ReadShared(archive).Contains("first line"), "first capture");
+
+        // A folder where the archive file should be makes the append fail.
+        File.Delete(archive);
+        Directory.CreateDirectory(archive);
+        File.AppendAllText(log, "while blocked\n");
+        var logs = Path.Combine(home.AppFolder, "Logs");
+        Wait.Until(() => Directory.Exists(logs) && Directory.GetFiles(logs).Any(f => ReadShared(f).Contains("Exception")), "failed capture");
+        Directory.Delete(archive);
+
+        Wait.Until(() => File.Exists(archive) && ReadShared(archive).Contains("while blocked"), "capture after the failure");
+        Assert.Equal("while blocked\n", ReadShared(archive));
+    }
+
+    [Fact]
     public void DisabledDetailedLogsAreReportedAndNothingIsArchived()
     {
         using var home = new TempHome();
