@@ -225,8 +225,8 @@ public class CardInfoContentRenderer
     {
         string power = face != null ? face.Power : data.Power;
         string toughness = face != null ? face.Toughness : data.Toughness;
-        bool hasPower = !string.IsNullOrWhiteSpace(power);
-        bool hasToughness = !string.IsNullOrWhiteSpace(toughness);
+        bool hasPower = config.ShowPower && !string.IsNullOrWhiteSpace(power);
+        bool hasToughness = config.ShowToughness && !string.IsNullOrWhiteSpace(toughness);
 
         if (!hasPower && !hasToughness)
         {

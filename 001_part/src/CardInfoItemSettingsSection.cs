@@ -210,6 +210,20 @@ public sealed class CardInfoItemSettingsSection : WidgetSettingsSection
                     extraOneChanged = value => config.ShowColors = value;
                     extraTwoChanged = value => config.ShowConnection = value;
                     break;
+                case "PowerToughness":
+                    ConfigureExtra(
+                        extraOne,
+                        "Power",
+                        config.ShowPower
+                    );
+                    ConfigureExtra(
+                        extraTwo,
+                        "Toughness",
+                        config.ShowToughness
+                    );
+                    extraOneChanged = value => config.ShowPower = value;
+                    extraTwoChanged = value => config.ShowToughness = value;
+                    break;
             }
 
             RefreshEnabledState();

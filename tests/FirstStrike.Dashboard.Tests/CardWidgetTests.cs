@@ -37,6 +37,11 @@ public class CardWidgetTests
             Assert.Contains($"\"{text}\"", info);
         }
 
+        // With power turned off in the card info settings, the toughness is shown alone and named.
+        string toughness = run.Commands("click HistoricalDataUI card-info-widget/widget-header-settings-button", "sleep 1",
+            "set HistoricalDataUI Power off", "click HistoricalDataUI done-button", "sleep 1", "show");
+        Assert.Contains("\"Toughness: 3\"", Between(toughness, "card-info-items", "focus-layer"));
+
         // Clear resets the filters and takes the selection back from the linked widgets.
         string cleared = run.Commands("click HistoricalDataUI reset-search-button", "show");
         Assert.Contains("format-filter = \"All Formats\"", cleared);
