@@ -37,6 +37,7 @@ public class MatchInfoPanelAdapter : MonoBehaviour
         panel.SetValue(MatchField.Date.ToString(), match.StartTime?.ToString("d") ?? "");
         panel.SetValue(MatchField.StartTime.ToString(), match.StartTime?.ToString("t") ?? "");
         panel.SetValue(MatchField.EndTime.ToString(), match.EndTime?.ToString("t") ?? "");
+        panel.SetValue(MatchField.Duration.ToString(), (match.EndTime - match.StartTime)?.ToString(@"h\:mm\:ss") ?? "");
 
         return panel;
     }
