@@ -51,8 +51,9 @@ public class CollectorTests
 
         var archive = ArchivePath(home);
         Wait.Until(() => File.Exists(archive) && ReadShared(archive).Contains("first line"), "first capture");
-        var state = ReadJson(Path.Combine(home.DataPath, "RawLogs", "ArchiveState.json"));
-        Assert.Equal(new FileInfo(log).Length, state.GetProperty("LastPosition").GetInt64());
+        // The state is saved just after the archive is written, so it is read once it is there.
+        var statePath = Path.Combine(home.DataPath, "RawLogs", "ArchiveState.json");
+        Wait.Until(() => File.Exists(statePath) && ReadShared(statePath).Contains($"\"LastPosition\": {new FileInfo(log).Length}"), "offset saved");
 
         File.AppendAllText(log, "appended later\n");
         Wait.Until(() => ReadShared(archive).Contains("appended later"), "appended capture");
