@@ -58,22 +58,8 @@ public class CollectorTests
         File.AppendAllText(log, "appended later\n");
         Wait.Until(() => ReadShared(archive).Contains("appended later"), "appended capture");
         Assert.Equal("DETAILED LOGS: ENABLED\nfirst line\nappended later\n", ReadShared(archive));
-    }
 
-    [Fact]
-    public void TextThatCouldNotBeArchivedIsReadAgainOnceTheArchiveCanBeWritten()
-    {
-        using var home = new TempHome();
-        home.WriteSettings();
-        Directory.CreateDirectory(home.ArenaFolder);
-        var log = Path.Combine(home.ArenaFolder, "Player.log");
-        File.WriteAllText(log, "DETAILED LOGS: ENABLED\nfirst line\n");
-
-        using var collector = home.Start("FirstStrikeCollector");
-        var archive = ArchivePath(home);
-        Wait.Until(() => File.Exists(archive) && ReadShared(archive).Contains("first line"), "first capture");
-
-        // A folder where the archive file should be makes the append fail.
+        // A folder where the archive file should be makes the append fail; the text is read again once it can be written.
         File.Delete(archive);
         Directory.CreateDirectory(archive);
         File.AppendAllText(log, "while blocked\n");
